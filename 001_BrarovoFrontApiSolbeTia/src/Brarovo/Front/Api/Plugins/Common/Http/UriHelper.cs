@@ -1,0 +1,15 @@
+using System;
+
+namespace Brarovo.Front.Api.Plugins.Common.Http
+{
+    public static class UriHelper
+    {
+        public static Uri CombineUri(string baseUrl, string realativePath)
+        {
+            if (baseUrl == null) throw new ArgumentNullException(nameof(baseUrl));
+            var correctBaseUrl = baseUrl.TrimEnd('/');
+            var correctPath = realativePath.TrimStart('/');
+            return new Uri(correctBaseUrl + "/" + correctPath);
+        }
+    }
+}

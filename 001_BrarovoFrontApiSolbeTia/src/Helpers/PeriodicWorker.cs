@@ -1,0 +1,124 @@
+using Brarovo.Front.Api.SolbeTia.Logger;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Brarovo.Front.Api.SolbeTia.Helpers
+{
+    public class PeriodicWorker : IDisposable
+    {
+        private static readonly PluginLogger _logger = new PluginLogger("PeriodicWorker");
+
+        private int running;
+        private string actionName;
+        private Action action;
+        private CancellationTokenSource tokenSource;
+        private CancellationToken token;
+
+        public bool IsRunning => running > 0;
+        public int CheckInterval { get; private set; }
+
+        private bool waitIntervalBeforeInvoke = true;
+
+        public PeriodicWorker(Action action, int checkInterval, bool waitIntervalBeforeInvoke=false, bool runNow = true)
+        {
+            if (action == null)
+            {
+                throw new ArgumentNullException(nameof(action));
+            }
+            
+            this.actionName = action.Method.Name;
+            _logger.Info($"Action {this.actionName}, interval {checkInterval} ms., waitIntervalBeforeInvoke {waitIntervalBeforeInvoke}, runNow {runNow}");
+
+            tokenSource = new CancellationTokenSource();
+
+            this.action = action;
+            this.CheckInterval = checkInterval;
+            this.waitIntervalBeforeInvoke = waitIntervalBeforeInvoke;
+
+            if (runNow)
+            {
+                this.StartPeriodicWork();
+            }
+        }
+
+        public void StartPeriodicWork()
+        {
+            if (Interlocked.CompareExchange(ref this.running, 1, 0) > 0)
+            {
+                _logger.Info("Action: " + actionName + " already started!");
+                return;
+            }
+
+            _logger.Info($"Action: {actionName}, interval {CheckInterval} ms.");
+
+            if (this.tokenSource == null)
+            {
+                this.tokenSource = new CancellationTokenSource();
+            }
+
+            this.token = tokenSource.Token;
+
+            Task.Run(async () =>
+            {
+                try
+                {
+                    if (!this.waitIntervalBeforeInvoke)
+                    {
+                        this.action.Invoke();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn("Action: " + actionName + " exception", ex);
+                }
+
+                while (!token.IsCancellationRequested)
+                {
+                    try
+                    {
+                        await Task.Delay(this.CheckInterval, token);
+                    }
+                    catch (Exception)
+                    {
+                        _logger.Info("Action: " + actionName + " cancel requested");
+                        break;
+                    }
+
+                    try
+                    {
+                        this.action.Invoke();
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Warn("Action: " + actionName + " exception", ex);
+                    }
+                }
+            }, token).ContinueWith((_x) =>
+            {
+                tokenSource?.Dispose();
+                _logger.Info("Action: " + actionName + " completed");
+                tokenSource = null;
+                Interlocked.CompareExchange(ref this.running, 0, 1);
+            });
+        }
+
+        public void ChangeInterval(int interval)
+        {
+            _logger.Info($"Action: {actionName}. Interval {interval} ms.");
+            this.CheckInterval = interval;
+        }
+
+        public void StopPeriodicWork()
+        {
+            _logger.Info("Action: " + actionName);
+            tokenSource?.Cancel();
+        }
+
+        public void Dispose()
+        {
+            _logger.Info("Action: " + actionName);
+            this.StopPeriodicWork();
+        }
+    }
+}

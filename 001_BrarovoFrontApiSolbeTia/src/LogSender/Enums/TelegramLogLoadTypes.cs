@@ -1,0 +1,8 @@
+namespace Brarovo.Front.Api.SolbeTia.LogSender.Enums
+{
+    public enum TelegramLogLoadTypes
+    {
+        Archive,
+        FileList
+    }
+}

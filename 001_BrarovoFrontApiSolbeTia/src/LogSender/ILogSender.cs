@@ -1,0 +1,7 @@
+namespace Brarovo.Front.Api.SolbeTia.LogSender
+{
+    internal interface ILogSender
+    {
+        string Name { get; }
+    }
+}

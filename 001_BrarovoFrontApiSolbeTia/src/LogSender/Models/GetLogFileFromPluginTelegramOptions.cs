@@ -1,0 +1,14 @@
+using ObdatecService.Dashboard.Models.Logs.Enums;
+
+namespace Brarovo.Front.Api.SolbeTia.LogSender.Models
+{
+    public class GetLogFileFromPluginTelegramOptions
+    {
+        public GetLogFileFromPluginTelegramOptions(TelegramLogLoadTypes loadType)
+        {
+            this.loadType = loadType;
+        }
+
+        public TelegramLogLoadTypes loadType { get; private set; }
+    }
+}

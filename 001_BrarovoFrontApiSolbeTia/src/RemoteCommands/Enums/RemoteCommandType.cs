@@ -1,0 +1,7 @@
+namespace Brarovo.Front.Api.SolbeTia.RemoteCommands.Enums
+{
+    internal enum RemoteCommandType
+    {
+        GetLog = 0
+    }
+}

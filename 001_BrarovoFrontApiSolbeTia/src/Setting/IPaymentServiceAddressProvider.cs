@@ -1,0 +1,7 @@
+namespace Brarovo.Front.Api.SolbeTia.Setting
+{
+    public interface IPaymentServiceAddressProvider
+    {
+        string Server { get; }
+    }
+}

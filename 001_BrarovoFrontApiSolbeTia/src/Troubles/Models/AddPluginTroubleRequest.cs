@@ -1,0 +1,19 @@
+/*
+ * Body of a fault report: the trouble type plus an optional description, which is left out of the
+ * JSON when null; the identifying fields come from the base model.
+ */
+using Newtonsoft.Json;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
+using Brarovo.Front.Api.SolbeTia.Troubles.Enums;
+
+namespace Brarovo.Front.Api.SolbeTia.Troubles.Models
+{
+    public class AddPluginTroubleRequest : BaseReqRespModel
+    {
+        [JsonProperty("trouble")]
+        public PluginTroubleType Trouble { get; set; }
+        
+        [JsonProperty("description", DefaultValueHandling = DefaultValueHandling.Ignore)]
+        public string Description { get; set; }
+    }
+}

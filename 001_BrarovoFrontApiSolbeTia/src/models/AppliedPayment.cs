@@ -1,0 +1,10 @@
+namespace Brarovo.Front.Api.SolbeTia.models
+{
+    public class AppliedPayment
+    {
+        public string id { get; set; }
+        public decimal sum { get; set; }
+        public string name { get; set; }
+        public string type { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Brarovo.Front.Api.SolbeTia.models
+{
+    public class Item
+    {
+        public string positionId { get; set; }
+        public string name { get; set; }
+        public decimal qty { get; set; }
+        public decimal price { get; set; }
+        public List<Item> appliedModifiers { get; set; }
+        public decimal discount { get; set; }
+        public string productId { get; set; }
+        public decimal sum { get; set; }
+        public decimal freeOfCharge { get; set; }
+    }
+}

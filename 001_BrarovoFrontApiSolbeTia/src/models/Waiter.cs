@@ -1,0 +1,11 @@
+using System;
+
+namespace Brarovo.Front.Api.SolbeTia.models
+{
+    public class Waiter
+    {
+        public Guid? id { get; set; }
+        public string name { get; set; }
+        public string phone { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Xml.Serialization;
+
+namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
+{
+    [XmlRoot("Locked")]
+    public class Locked : ADateTimeXml
+    { }
+}

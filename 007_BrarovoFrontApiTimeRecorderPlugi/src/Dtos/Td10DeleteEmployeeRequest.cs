@@ -1,0 +1,23 @@
+using System.Xml.Serialization;
+
+namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
+{
+    [XmlRoot("TD10Request")]
+    public class Td10DeleteEmployeeRequest : Td10Request
+    {
+        [XmlElement("Employee")]
+        public Employee2 Employee { get; set; }
+
+        public Td10DeleteEmployeeRequest()
+            : base(EnumTd10Command.DeleteEmployee)
+        { }
+
+        public Td10DeleteEmployeeRequest(int cardId) : this()
+        {
+            this.Employee = new Employee2()
+            {
+                CardId = cardId.ToString()
+            };
+        }
+    }
+}
