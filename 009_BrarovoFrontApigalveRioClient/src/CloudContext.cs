@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
+using Brarovo.Front.Api.CloudApi.Client;
 using Newtonsoft.Json;
 
 namespace Brarovo.Front.Api.galveRio.Client

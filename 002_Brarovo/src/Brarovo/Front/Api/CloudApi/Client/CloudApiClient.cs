@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.CloudApi.Client.Contracts;
+using Brarovo.Front.Api.Exceptions;
 using galveRio.Utils;
 
 namespace Brarovo.Front.Api.CloudApi.Client

@@ -31,6 +31,16 @@ namespace Brarovo.Front.Api.CloudApi.Client
 		}
 
 		/// <summary>
+		/// Контекст облака поверх журнала и внешних операций хоста плагина
+		/// </summary>
+		public CloudContext()
+			: this(
+				new CloudApiClientLogAdapter(PluginContext.Log.Info, PluginContext.Log.Warn, PluginContext.Log.Error, PluginContext.Log.Error),
+				new CloudApiExternalOperationsAdapter())
+		{
+		}
+
+		/// <summary>
 		/// <para>Регистрация всех операций, помеченных атрибутом <see cref="CloudOperationAttribute"/>.</para>
 		/// <para>Класс с операций должен иметь публичный конструктор без параметров если не используется фабрика <see cref="ICloudServiceFactory"/>.</para>
 		/// <para>CloudApiClient - name for cloud operation URLs, for example:</para>

@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace Brarovo.Front.Api.DigitalSignage.Services
+namespace Brarovo.Front.Api.CloudApi.Client
 {
     /// <summary>
     /// Адаптер между CloudApi-клиентом и api внешних операций

@@ -1,6 +1,6 @@
 using System;
 
-namespace Brarovo.Front.Api.DigitalSignage.Services
+namespace Brarovo.Front.Api.CloudApi.Client
 {
     /// <summary>
     /// Адаптер, преобразующий делегаты Info/Warn/Error/Error(msg, ex) плагина

@@ -1,4 +1,4 @@
-namespace Brarovo.Front.Api.galveRio.Client
+namespace Brarovo.Front.Api.CloudApi.Client
 {
     /// <summary>
     /// Фабрика сервисов облака плагина.
