@@ -44,6 +44,11 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Cloud
             PluginContext.Log.Info("CloudService endpoint created");
         }
 
+        /// <summary>
+        /// Рабочий сервис (с Worker) для CloudContext.Register.
+        /// </summary>
+        public T CreateService<T>() => (T)(object)new CloudService();
+
         private void HandshakeAction()
         {
             string response = string.Empty;

@@ -264,7 +264,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin
                     PluginHelpers.GetErrorResult(td10Response?.Error, td10ErrorResponse, requestId);
 
                     PluginContext.Log.Info($"Worker.AddEmployees ({requestId}) :: ({user.SubRequestId}) Card '{user.CardId}' ({user.Name}) Type: {user.UserType} State: {user.State} completed");
-                    Completed(PluginHelpers.GetEnumMemberValue(EnumCloudCommand.AddPunches), requestId, user.SubRequestId);
+                    Completed(PluginHelpers.GetEnumMemberValue(EnumCloudCommand.AddEmployees), requestId, user.SubRequestId);
                 }
                 catch (Exception ex)
                 {
@@ -319,11 +319,11 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin
                         throw new TimeRecorderException("Значение cardId д.б. в диапазоне от 1-999 ");
 
                     var (td10Response, errorResponse) =
-                        uploader.SendDirectRequest<Td10DeletePunchRequest, Td10Response>(
-                            new Td10DeletePunchRequest((ulong)(cardId.CardId.Value)));
+                        uploader.SendDirectRequest<Td10DeleteEmployeeRequest, Td10Response>(
+                            new Td10DeleteEmployeeRequest(cardId.CardId.Value));
 
                     PluginHelpers.GetErrorResult(td10Response?.Error, errorResponse, requestId);
-                    Completed(PluginHelpers.GetEnumMemberValue(EnumCloudCommand.DeletePunches), requestId, cardId.SubRequestId);
+                    Completed(PluginHelpers.GetEnumMemberValue(EnumCloudCommand.DeleteEmployees), requestId, cardId.SubRequestId);
 
                     PluginContext.Log.Info($"Worker.DeleteEmployees ({requestId}) :: ({cardId.SubRequestId}) punch: {cardId.CardId} deleted.");
                 }
