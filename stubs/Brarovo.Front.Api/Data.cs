@@ -12,8 +12,6 @@ namespace Brarovo.Front.Api.Data.Organization
 
     public interface ITerminalsGroup
     {
-        Guid Id { get; }
-        string Name { get; }
         ITerminal MainTerminal { get; }
     }
 

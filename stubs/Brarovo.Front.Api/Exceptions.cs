@@ -18,8 +18,7 @@ namespace Brarovo.Front.Api.Exceptions
     public enum ExternalOperationCallingExceptionReason
     {
         PluginNotFound,
-        OperationNotRegistered,
-        OperationFailed
+        OperationNotRegistered
     }
 
     [Serializable]

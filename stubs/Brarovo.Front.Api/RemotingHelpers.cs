@@ -5,9 +5,10 @@ namespace Brarovo.Front.Api.RemotingHelpers
 {
     public abstract class DisconnectableMarshalByRefObject : MarshalByRefObject, IDisposable
     {
-        public bool IsDisposed { get; private set; }
-
-        public void Dispose() => IsDisposed = true;
+        /// <summary>Disconnects the object from remoting; in one process there is nothing to disconnect.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public sealed class RemotableFunc<T, TResult> : DisconnectableMarshalByRefObject
