@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -47,14 +46,7 @@ namespace Brarovo.Tests
 
             var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             File.WriteAllText(Path.Combine(data, "restaurant.json"), "{}");
-            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrontHost.exe")}\" \"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Dll)}\" --data \"{data}\"")
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-            using (var process = Process.Start(start))
-            {
-                process.StandardInput.WriteLine("state");
-                process.StandardInput.Close();
-                output = process.StandardOutput.ReadToEnd();
-            }
+            output = FrontHostRun.RunWith(Dll, "--data", data, "state");
             Assert.Contains("[shutdown] ", output);
             Assert.DoesNotContain("GetFiscalState", output);
         }

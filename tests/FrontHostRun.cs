@@ -10,11 +10,14 @@ namespace Brarovo.Tests
     /// <summary>Runs FrontHost under mono with a plug-in and input lines, as the README's start command does.</summary>
     internal static class FrontHostRun
     {
-        public static string Run(string pluginDll, string config, params string[] lines)
+        public static string Run(string pluginDll, string config, params string[] lines) => RunWith(pluginDll, "--config", config, lines);
+
+        /// <summary>Runs it with one option, --config or --data, when its value isn't null.</summary>
+        public static string RunWith(string pluginDll, string option, string value, params string[] lines)
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory;
             var arguments = $"\"{Path.Combine(directory, "FrontHost.exe")}\" \"{Path.Combine(directory, pluginDll)}\""
-                + (config == null ? "" : $" --config \"{config}\"");
+                + (value == null ? "" : $" {option} \"{value}\"");
             var start = new ProcessStartInfo("mono", arguments)
             {
                 UseShellExecute = false,
