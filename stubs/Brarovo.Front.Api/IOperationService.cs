@@ -10,7 +10,7 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
 {
-    public interface IOperationService
+    public partial interface IOperationService
     {
         // organization
         ITerminalsGroup GetHostTerminalsGroup();

@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api.Stub
         public Func<object, object> Handler { get; set; }
     }
 
-    public sealed class Restaurant : IOperationService, ITerminalsGroup, ITerminalSettings
+    public sealed partial class Restaurant : IOperationService, ITerminalsGroup, ITerminalSettings
     {
         private readonly List<MenuButton> buttons = new List<MenuButton>();
         private readonly List<ExternalOperation> operations = new List<ExternalOperation>();

@@ -11,7 +11,7 @@ using Brarovo.Front.Api.Stub;
 
 namespace FrontHost
 {
-    public sealed class Host : ILog
+    public sealed partial class Host : ILog
     {
         private readonly TextReader input;
         private readonly TextWriter output;
