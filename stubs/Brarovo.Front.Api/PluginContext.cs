@@ -21,12 +21,14 @@ namespace Brarovo.Front.Api
     {
         public static IOperationService Operations { get; private set; }
         public static ILog Log { get; private set; }
+        public static IIntegrationService Integration { get; private set; }
         private static Action<string> shutdown;
 
         public static void Initialize(IOperationService operations, ILog log, Action<string> onShutdown)
         {
             Operations = operations;
             Log = log;
+            Integration = operations as IIntegrationService;
             shutdown = onShutdown;
         }
 

@@ -117,6 +117,15 @@ namespace FrontHost
                 case "state":
                     PrintState();
                     break;
+                case "order":
+                    CreateOrder(rest);
+                    break;
+                case "extdata":
+                    SetExternalData(args);
+                    break;
+                case "cheque":
+                    PrintCheque(args);
+                    break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
             }
@@ -132,6 +141,8 @@ namespace FrontHost
                 Print($"user {user.Name}: personal session {(user.IsSessionOpen ? "open" : "closed")}");
             foreach (var operation in Restaurant.GetExternalOperations())
                 Print($"external operation: {operation.Item1} {operation.Item2} {operation.Item3}");
+            foreach (var processor in Restaurant.ChequeTaskProcessors)
+                Print($"cheque task processor: {processor.GetType().FullName}");
             lock (Restaurant.SentNotifications)
                 foreach (var notification in Restaurant.SentNotifications)
                     Print($"notification: {notification.Name} {notification.Message}");

@@ -18,6 +18,7 @@ namespace Servers
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             new TimeRecorderDevice().Map(app, "/td10xml");
+            new LoyaltyAdapterApi(System.IO.Path.Combine(AppContext.BaseDirectory, "loyalty-coupons.json")).Map(app, "/api/v1/", "/braratro/");
             app.Start();
             Console.WriteLine($"Servers listening on {string.Join(", ", app.Urls)}");
             app.WaitForShutdown();
