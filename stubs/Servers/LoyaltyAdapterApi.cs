@@ -31,7 +31,7 @@ namespace Servers
                 {
                     var coupon = coupons.FirstOrDefault(x => (string)x["code"] == genericCouponCode && (string)x["storeId"] == storeId);
                     if (coupon == null)
-                        return Results.Json(new { ErrorCode = "NOT_FOUND", ErrorMessage = $"Coupon {genericCouponCode} not found in store {storeId}" }, statusCode: 404);
+                        return NotFound($"Coupon {genericCouponCode} not found in store {storeId}");
                     var offer = coupon["offer"].DeepClone().AsObject();
                     offer["PromotionXmlBase64"] = Convert.ToBase64String(Encoding.UTF8.GetBytes((string)coupon["promotionXml"]));
                     return Results.Json(new JsonObject { ["CustomerInfo"] = coupon["customer"].DeepClone(), ["OfferInfo"] = offer });
@@ -43,7 +43,7 @@ namespace Servers
                 {
                     var coupon = coupons.FirstOrDefault(x => (string)x["customer"]["CustomerId"] == customer && (string)x["offer"]["OfferId"] == offer);
                     if (coupon == null)
-                        return Results.Json(new { ErrorCode = "NOT_FOUND", ErrorMessage = $"Offer {offer} of customer {customer} not found" }, statusCode: 404);
+                        return NotFound($"Offer {offer} of customer {customer} not found");
                     coupon["offer"]["Redeemed"] = true;
                     return Results.Json(coupon["offer"]);
                 }
@@ -55,9 +55,12 @@ namespace Servers
                 {
                     transactions.Add(body);
                     Console.WriteLine($"transaction {transactions.Count} kept");
-                    return Results.Json(new { transactions = transactions.Count });
+                    return Results.Json(new JsonObject { ["transactions"] = transactions.Count });
                 }
             });
         }
+
+        private static IResult NotFound(string message) =>
+            Results.Json(new JsonObject { ["ErrorCode"] = "NOT_FOUND", ["ErrorMessage"] = message }, statusCode: 404);
     }
 }
