@@ -1,5 +1,4 @@
 using System;
-using Brarovo.Front.Api;
 
 namespace Brarovo.Front.Api.MOPLoyaltyPlugin
 {
