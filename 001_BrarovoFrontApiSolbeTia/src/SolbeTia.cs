@@ -30,7 +30,6 @@ using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.UI;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Organization;
-using Brarovo.Front.Api.Data.View;
 
 namespace Brarovo.Front.Api.SolbeTia
 {

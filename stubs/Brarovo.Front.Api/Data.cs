@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.Data.Organization
         string Name { get; }
     }
 
-    public interface ITerminalsGroup
+    public partial interface ITerminalsGroup
     {
         ITerminal MainTerminal { get; }
     }
@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.Data.Organization
 
 namespace Brarovo.Front.Api.Data.Security
 {
-    public interface IUser
+    public partial interface IUser
     {
         Guid Id { get; }
         string Name { get; }

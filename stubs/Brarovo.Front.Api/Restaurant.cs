@@ -40,7 +40,7 @@ namespace Brarovo.Front.Api.Stub
         [JsonIgnore] public ICashRegister CashRegister { get; set; }
     }
 
-    public sealed class User : IUser
+    public sealed partial class User : IUser
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
@@ -51,7 +51,7 @@ namespace Brarovo.Front.Api.Stub
         IReadOnlyDictionary<string, string> IUser.PublicExternalData => PublicExternalData;
     }
 
-    public sealed class NamedItem
+    public sealed partial class NamedItem
     {
         public Guid Id { get; set; }
         public string Name { get; set; }

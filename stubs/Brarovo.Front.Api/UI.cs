@@ -6,7 +6,7 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.UI
 {
-    public interface IViewManager
+    public partial interface IViewManager
     {
         /// <summary>Shows the items and returns the index chosen, or -1.</summary>
         int ShowChooserPopup(string title, IReadOnlyList<string> items);

@@ -5,7 +5,7 @@ using Brarovo.Front.Api.UI;
 
 namespace FrontHost
 {
-    public sealed class ConsoleViewManager : IViewManager
+    public sealed partial class ConsoleViewManager : IViewManager
     {
         private readonly Host host;
 

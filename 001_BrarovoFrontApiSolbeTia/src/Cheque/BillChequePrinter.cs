@@ -6,7 +6,9 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.SolbeTia.Helpers;
 using Brarovo.Front.Api.SolbeTia.Http;
+using Brarovo.Front.Api.Plugins.Common.Http;
 using Brarovo.Front.Api.SolbeTia.Properties;
+using Brarovo.Front.Api.SolbeTia.PrechequeQR;
 
 namespace Brarovo.Front.Api.SolbeTia.Cheque
 {
@@ -17,6 +19,7 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
         private readonly string crmId;
         private readonly string restarauntId;
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
+        private readonly PrechequeQRProvider prechequeQRProvider;
 
         public BillChequePrinter()
         {
@@ -25,6 +28,11 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
             crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
 
             restarauntId = RestarauntIdBuilder.Build(organizationId, terminalId, crmId);
+        }
+
+        public BillChequePrinter(PrechequeQRProvider prechequeQRProvider) : this()
+        {
+            this.prechequeQRProvider = prechequeQRProvider;
         }
 
         public void Init()

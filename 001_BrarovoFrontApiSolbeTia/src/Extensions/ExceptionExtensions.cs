@@ -1,6 +1,6 @@
 using System;
 
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 
 namespace Brarovo.Front.Api.SolbeTia.Extensions
 {

@@ -1,4 +1,4 @@
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using System.Threading.Tasks;
 
 namespace Brarovo.Front.Api.SolbeTia.Extensions

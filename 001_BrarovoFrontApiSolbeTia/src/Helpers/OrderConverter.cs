@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using Brarovo.Front.Api.Data.Organization;
@@ -15,7 +14,7 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
     {
         private static readonly PluginLogger _logger = new PluginLogger("OrderConverter");
 
-        public static Order ConvertToOrder(IOrder a, IPointOfSale pos = null, bool include_items = true)
+        public static Order ConvertToOrder(IOrder a, IPointOfSale pos = null, bool includeItems = true)
         {
             _ = a.CustomerIds.Select(x => PluginContext.Operations.GetClientById(x)).FirstOrDefault();
             _ = SolbeTia.PaymentType;
@@ -38,7 +37,7 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
                 tableNumber = a.Tables.First().Number.ToString() ?? "",
                 total = a.FullSum,
                 sum = Math.Truncate(a.ResultSum),
-                items = include_items ? GetOrderItems(a, a.Items, pos) : null,
+                items = includeItems ? GetOrderItems(a, a.Items, pos) : null,
                 discounts = a.AppliedDiscounts.Select(x =>
                     new Discount
                     {

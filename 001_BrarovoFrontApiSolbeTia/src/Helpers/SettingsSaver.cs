@@ -1,5 +1,5 @@
 using System;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Properties;
 
 namespace Brarovo.Front.Api.SolbeTia.Helpers

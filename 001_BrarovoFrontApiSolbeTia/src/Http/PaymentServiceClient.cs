@@ -29,10 +29,10 @@ namespace Brarovo.Front.Api.SolbeTia.Http
         public PaymentServiceClient(
             IPaymentServiceAddressProvider serviceAddressProvider,
             string name,
-            bool log = false,
-            JsonSerializerSettings jsonSerializerSettings = null,
+            bool debugLog = false,
+            JsonSerializerSettings serializerSettings = null,
             TimeSpan? timeout = null
-        ) : base(name, serviceAddressProvider.Server, log, jsonSerializerSettings, timeout)
+        ) : base(name, serviceAddressProvider.Server, debugLog, serializerSettings, timeout)
         {
             this.skipBaseUrl = true;
             this.serviceAddressProvider = serviceAddressProvider;

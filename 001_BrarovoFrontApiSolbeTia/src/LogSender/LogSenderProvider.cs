@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using ObdatecService.Dashboard.Models.Logs.Enums;
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
-using Brarovo.Front.Api.SolbeTia.models;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender
 {
@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
                 .Select(x => (ILogTextSender)Activator.CreateInstance(x))
                 .ToList() ?? new List<ILogTextSender>();
 
-        public static async Task SendLogFilesByRequest(models.Request request)
+        public static async Task SendLogFilesByRequest(WebSocketRequest request)
         {
             var logData = request.data?.ToObject<GetLogFilesFromPluginRequestData>();
             if (logData == null)
@@ -172,7 +172,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
         }
 
         private static async Task SendFilesToSenders(
-            IEnumerable<(Func<Stream> stream, string filename)> fs, models.Request request,
+            IEnumerable<(Func<Stream> stream, string filename)> fs, WebSocketRequest request,
             GetLogFilesFromPluginRequestData requestData)
         {
             if (fs == null)
@@ -219,7 +219,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
         }
 
         private static async Task SendFilesToSenders(
-            IEnumerable<(byte[] bytes, string filename)> fs, models.Request request,
+            IEnumerable<(byte[] bytes, string filename)> fs, WebSocketRequest request,
             GetLogFilesFromPluginRequestData requestData)
         {
             if (fs == null)
@@ -265,7 +265,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
             }
         }
 
-        public static async Task SendLogTextByRequest(models.Request request)
+        public static async Task SendLogTextByRequest(WebSocketRequest request)
         {
             var requestData = request.data?.ToObject<GetLogTextFromPluginRequestData>();
             if (requestData == null)
@@ -277,7 +277,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
             await SendLogTextToSendersByRequest(streamToSend, request, requestData);
         }
 
-        private static async Task SendLogTextToSendersByRequest(MemoryStream stream, models.Request request,
+        private static async Task SendLogTextToSendersByRequest(MemoryStream stream, WebSocketRequest request,
             GetLogTextFromPluginRequestData requestData)
         {
             if (stream == null)
@@ -324,7 +324,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
             }
         }
 
-        private static async Task<MemoryStream> GetTextStreamToSend(models.Request request,
+        private static async Task<MemoryStream> GetTextStreamToSend(WebSocketRequest request,
             GetLogTextFromPluginRequestData requestData)
         {
             var today = DateTime.Today;

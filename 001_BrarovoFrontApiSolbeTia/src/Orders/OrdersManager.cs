@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Organization.Sections;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models;
 
 namespace Brarovo.Front.Api.SolbeTia.Orders

@@ -6,7 +6,8 @@ using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.SolbeTia.Helpers;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
+using Brarovo.Front.Api.Plugins.Common.Helpers;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 
 using Brarovo.Front.Api.SolbeTia.WebSocket;

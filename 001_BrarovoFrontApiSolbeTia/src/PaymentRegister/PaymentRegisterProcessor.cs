@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.CloudApi.Client;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.PaymentRegister.Models;
 using Brarovo.Front.Api.SolbeTia.PaymentRegister.Options;
 using System;

@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
         public RemoteCommandManager(IPaymentServiceAddressProvider serviceAddressProvider)
         {
             client = new RemoteCommandClient(serviceAddressProvider);
-            getCommandsWorker = new PeriodicWorker(CommandBackgroundProcess, GET_COMMANDS_INTERVAL, postpone: false, waitUntilActionIsFinished: true);
+            getCommandsWorker = new PeriodicWorker(CommandBackgroundProcess, GET_COMMANDS_INTERVAL, waitIntervalBeforeInvoke: false, runNow: true);
         }
 
         private void CommandBackgroundProcess()
@@ -168,7 +168,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
             // A new worker is installed only when the field is null. If one is already running, it
             // is kept and the one built here is not stored.
             Interlocked.CompareExchange(ref checkDelayedCommandsWorker,
-                new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, postpone: true, waitUntilActionIsFinished: true), null);
+                new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, waitIntervalBeforeInvoke: true, runNow: true), null);
         }
 
         private void StopDelayedCommandWorker()

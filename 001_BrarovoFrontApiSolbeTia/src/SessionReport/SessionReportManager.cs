@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.SessionReport.Models;
 using Brarovo.Front.Api.SolbeTia.Setting;
 using Brarovo.Front.Api.UI;

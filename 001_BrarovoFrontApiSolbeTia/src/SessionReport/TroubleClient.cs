@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.SolbeTia.Http;
+using Brarovo.Front.Api.Plugins.Common.Http;
 using Brarovo.Front.Api.SolbeTia.Setting;
 using Brarovo.Front.Api.SolbeTia.Troubles.Models;
 

@@ -25,10 +25,11 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
 
         private readonly SettingsClient settingsClient;
         private readonly CloudSettingsClient cloudSettingsClient;
-        public string Server
-        {
-            get { return WebSocketServer.Replace("wss", "https").Replace("ws", "http"); }
-        }
+        public string Server => WebSocketServer.StartsWith("wss")
+            ? "https" + WebSocketServer.Substring(3)
+            : WebSocketServer.StartsWith("ws")
+                ? "http" + WebSocketServer.Substring(2)
+                : WebSocketServer;
         /// <summary>
         /// Starts from the saved address when it is non-blank, otherwise from the default one in
         /// the settings.

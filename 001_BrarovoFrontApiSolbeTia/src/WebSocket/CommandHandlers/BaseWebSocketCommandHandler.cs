@@ -2,9 +2,7 @@ using System;
 using System.Runtime.Remoting;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.SolbeTia.Exceptions;
-using Brarovo.Front.Api.SolbeTia.Http.Dto;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 

@@ -1,6 +1,6 @@
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.SolbeTia.Extensions;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using Brarovo.Front.Api.SolbeTia.Orders;

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.SolbeTia.Helpers;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using Brarovo.Front.Api.SolbeTia.Orders;

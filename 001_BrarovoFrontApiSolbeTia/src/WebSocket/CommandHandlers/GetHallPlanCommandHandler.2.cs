@@ -1,5 +1,5 @@
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using Brarovo.Front.Api.SolbeTia.Orders;
 using System;

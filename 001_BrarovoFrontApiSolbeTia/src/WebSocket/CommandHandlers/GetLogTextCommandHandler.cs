@@ -1,4 +1,4 @@
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.LogSender;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using System;

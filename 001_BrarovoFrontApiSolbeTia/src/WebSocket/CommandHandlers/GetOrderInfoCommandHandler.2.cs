@@ -1,6 +1,6 @@
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.SolbeTia.Helpers;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using System;
 using System.Threading.Tasks;

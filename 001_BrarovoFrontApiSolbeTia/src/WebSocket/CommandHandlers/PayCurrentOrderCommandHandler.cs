@@ -18,7 +18,6 @@ using Brarovo.Front.Api.SolbeTia.Helpers;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using Brarovo.Front.Api.SolbeTia.Orders;
-using Brarovo.Front.Api.SolbeTia.Processor;
 using Brarovo.Front.Api.SolbeTia.WebSocket;
 using Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers;
 using Brarovo.Front.Api.Plugins.Common.Logger;

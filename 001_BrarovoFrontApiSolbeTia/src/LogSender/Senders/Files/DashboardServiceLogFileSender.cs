@@ -1,6 +1,7 @@
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
-using Brarovo.Front.Api.SolbeTia.models;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
+using Brarovo.Front.Api.Plugins.Common.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +13,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Files
 {
     internal class DashboardServiceLogFileSender : DashboardServiceLogSenderBase, ILogFileSender
     {
-        public async Task<LogSendResult> SendFilesByRequest(IEnumerable<(Func<Stream> stream, string filePath)> streams, Request request, GetLogFilesFromPluginRequestData requestData)
+        public async Task<LogSendResult> SendFilesByRequest(IEnumerable<(Func<Stream> streams, string FileName)> streams, WebSocketRequest request, GetLogFilesFromPluginRequestData requestData)
         {
             if (request == null)
             {
@@ -43,7 +44,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Files
             return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, responseContent);
         }
 
-        public async Task<LogSendResult> SendFilesByRequest(IEnumerable<(byte[] stream, string filePath)> streams, Request request, GetLogFilesFromPluginRequestData requestData)
+        public async Task<LogSendResult> SendFilesByRequest(IEnumerable<(byte[] streams, string FileName)> streams, WebSocketRequest request, GetLogFilesFromPluginRequestData requestData)
         {
             if (request == null)
             {

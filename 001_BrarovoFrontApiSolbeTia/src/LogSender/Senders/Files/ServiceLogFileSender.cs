@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Brarovo.Front.Api.SolbeTia.Http;
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
-using Brarovo.Front.Api.SolbeTia.Logger;
+using Brarovo.Front.Api.Plugins.Common.Logger;
 using static Brarovo.Front.Api.SolbeTia.SolbeTia;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Files;

@@ -1,6 +1,6 @@
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
-using Brarovo.Front.Api.SolbeTia.models;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -12,7 +12,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text
 {
     internal class DashboarServiceLogTextSender : DashboardServiceLogSenderBase, ILogTextSender
     {
-        public async Task<LogSendResult> SendTextByRequest(string text, Request request, GetLogTextFromPluginRequestData requestData)
+        public async Task<LogSendResult> SendTextByRequest(string text, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
         {
             if (request == null)
             {
@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text
             return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, text3);
         }
 
-        public async Task<LogSendResult> SendTextByRequest(MemoryStream stream, Request request, GetLogTextFromPluginRequestData requestData)
+        public async Task<LogSendResult> SendTextByRequest(MemoryStream stream, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
         {
             if (request == null)
             {

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 
 namespace Brarovo.Front.Api.Plugins.Common.Helpers
 {
@@ -32,6 +33,12 @@ namespace Brarovo.Front.Api.Plugins.Common.Helpers
             outStream.Position = 0;
             // The caller owns the returned MemoryStream and must dispose it.
             return outStream;
+        }
+
+        public static byte[] Create(IEnumerable<(byte[], string)> files)
+        {
+            using (var stream = (MemoryStream)CreateStream(files.Select(x => ((Func<Stream>)(() => new MemoryStream(x.Item1)), x.Item2))))
+                return stream.ToArray();
         }
 
         private static void CreateArchiveEntry(ZipArchive archive, string fileLogName, Stream stream)

@@ -1,0 +1,252 @@
+// Stand-in for the host program behind the SDK, the parts 001 (SolbeTia) uses: the restaurant's ids, tables
+// and sections, orders with their payments, payment systems, the pay screen and the notifications.
+// Read from restaurant.json like the rest; calls change the state for real.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using Brarovo.Front.Api.Data.Cheques;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.DataTransferObjects;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Organization.Sections;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Screens;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.Exceptions;
+using Brarovo.Front.Api.UI;
+using Newtonsoft.Json;
+
+namespace Brarovo.Front.Api.Data.Organization
+{
+    public partial interface ITerminalsGroup
+    {
+        Guid Id { get; }
+    }
+}
+
+namespace Brarovo.Front.Api.Data.Security
+{
+    public partial interface IUser
+    {
+        string CellPhone { get; }
+    }
+}
+
+namespace Brarovo.Front.Api.Stub
+{
+    public sealed partial class User
+    {
+        public string CellPhone { get; set; }
+    }
+
+    /// <summary>A product, payment or discount type; a payment type names the payment system it is paid with.</summary>
+    public sealed partial class NamedItem : IPaymentType, IDiscountType, IProduct
+    {
+        public string PaymentSystemKey { get; set; }
+    }
+
+    public sealed class Table : ITable
+    {
+        public Guid Id { get; set; }
+        public int Number { get; set; }
+        public string Name { get; set; }
+        public int SeatingCapacity { get; set; }
+    }
+
+    public sealed class Section : IRestaurantSection
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public IOrderType DefaultOrderType { get; set; }
+        public List<Table> Tables { get; set; } = new List<Table>();
+        IReadOnlyList<ITable> IRestaurantSection.Tables => Tables;
+    }
+
+    public sealed class PaymentItem : IPaymentItem
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public IPaymentType Type { get; set; }
+        public decimal Sum { get; set; }
+        public PaymentStatus Status { get; set; }
+        public bool IsProcessedExternally { get; set; }
+        public ExternalPaymentItemAdditionalData AdditionalData { get; set; }
+    }
+
+    public sealed class Order : IOrder
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public int Number { get; set; }
+        public OrderStatus Status { get; set; }
+        public DateTime OpenTime { get; set; } = DateTime.Now;
+        public DateTime? CloseTime { get; set; }
+        public IUser Waiter { get; set; }
+        public List<ITable> Tables { get; set; } = new List<ITable>();
+        public decimal FullSum { get; set; }
+        public decimal ResultSum { get; set; }
+        public decimal ProcessedPaymentsSum => Payments.Where(x => x.Status != PaymentStatus.New).Sum(x => x.Sum);
+        public List<IOrderRootItem> Items { get; set; } = new List<IOrderRootItem>();
+        public List<IAppliedDiscount> AppliedDiscounts { get; set; } = new List<IAppliedDiscount>();
+        public IReserve Reserve { get; set; }
+        public List<Guid> CustomerIds { get; set; } = new List<Guid>();
+        public List<PaymentItem> Payments { get; set; } = new List<PaymentItem>();
+        public bool IsFastFoodOrder { get; set; }
+        public int EstimatedGuestsCount { get; set; }
+        public List<IGuest> Guests { get; set; } = new List<IGuest>();
+        public string Comment { get; set; }
+
+        IReadOnlyList<ITable> IOrder.Tables => Tables;
+        IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
+        IReadOnlyList<IAppliedDiscount> IOrder.AppliedDiscounts => AppliedDiscounts;
+        IReadOnlyList<Guid> IOrder.CustomerIds => CustomerIds;
+        IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
+        IReadOnlyList<IGuest> IOrder.Guests => Guests;
+    }
+
+    public sealed class OrderPayScreen : IOrderPayScreen
+    {
+        public IOrder Order { get; set; }
+    }
+
+    public sealed partial class Restaurant : IRestaurant, INotificationService, IIntegrationService, IBillChequePrintingNotification
+    {
+        private readonly Dictionary<string, IPaymentProcessor> paymentSystems = new Dictionary<string, IPaymentProcessor>();
+        private readonly List<Func<Guid, BillCheque>> billChequeHandlers = new List<Func<Guid, BillCheque>>();
+        private readonly Subject<IScreen> screenChanged = new Subject<IScreen>();
+        private readonly Subject<EntityChangedEventArgs<IOrder>> orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
+        private readonly Subject<(IReceiptPrinter, IViewManager)> cafeSessionOpening = new Subject<(IReceiptPrinter, IViewManager)>();
+        private readonly Subject<(IReceiptPrinter, IViewManager)> cafeSessionClosing = new Subject<(IReceiptPrinter, IViewManager)>();
+
+        public Guid DepartmentId { get; set; }
+        public Guid CrmId { get; set; }
+        public List<Section> Sections { get; set; } = new List<Section>();
+        public List<Order> Orders { get; set; } = new List<Order>();
+        /// <summary>Where the plug-ins keep their configuration files.</summary>
+        public string ConfigsDirectory { get; set; } = Path.GetTempPath();
+        [JsonIgnore] public IScreen CurrentScreen { get; private set; }
+        [JsonIgnore] public IReadOnlyCollection<string> PaymentSystemKeys { get { lock (paymentSystems) return paymentSystems.Keys.ToList(); } }
+
+        // organization
+        public IRestaurant GetHostRestaurant() => this;
+        public ITerminal GetHostTerminal() => Terminals.Single(x => x.Id == HostTerminalId);
+        public ITerminal GetTerminalById(Guid id) => Terminals.SingleOrDefault(x => x.Id == id) ?? throw new ArgumentException($"Terminal {id} not found");
+        public IEnumerable<ITerminalsGroup> GetTerminalsGroups() => new ITerminalsGroup[] { this };
+        public IEnumerable<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group) => Terminals;
+        public IReadOnlyList<IRestaurantSection> GetRestaurantSections() => Sections;
+        public IReadOnlyList<IRestaurantSection> GetTerminalsGroupRestaurantSections(ITerminalsGroup group) => Sections;
+        public ICredentials AuthenticateByUser(IUser user, Guid sessionId) => new Credentials(Users.Single(x => x.Id == user.Id));
+        public void AddNotificationMessage(string message, string source) => AddNotificationMessage(message, source, TimeSpan.Zero);
+        public void AddErrorMessage(string message, string source, TimeSpan? timeout) => AddErrorMessage(message, source);
+
+        // payment systems
+        public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor, bool shouldConfigurePaymentOnServer, FiscalPaymentTypeGroup fiscalPaymentTypeGroup)
+        {
+            lock (paymentSystems)
+            {
+                if (paymentSystems.ContainsKey(paymentProcessor.PaymentSystemKey))
+                    throw new ConstraintViolationException($"Payment system {paymentProcessor.PaymentSystemKey} is already registered");
+                paymentSystems.Add(paymentProcessor.PaymentSystemKey, paymentProcessor);
+            }
+            return Disposable.Create(() => { lock (paymentSystems) paymentSystems.Remove(paymentProcessor.PaymentSystemKey); });
+        }
+
+        public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
+        public IReadOnlyList<IDiscountType> GetDiscountTypes() => DiscountTypes;
+        public string GetPaymentSystemKey(IPaymentType paymentType) => ((NamedItem)paymentType).PaymentSystemKey;
+
+        // orders, reserves, clients, cafe sessions
+        public IOrder GetOrderById(Guid id) => TryGetOrderById(id) ?? throw new ArgumentException($"Order {id} not found");
+        public IOrder TryGetOrderById(Guid id) { lock (Orders) return Orders.SingleOrDefault(x => x.Id == id); }
+        public IEnumerable<IOrder> GetOrders(bool includeDeleted, bool includeClosed)
+        {
+            lock (Orders)
+                return Orders.Where(x => (includeDeleted || x.Status != OrderStatus.Deleted) && (includeClosed || x.Status != OrderStatus.Closed)).ToList();
+        }
+        public IReserve GetReserveById(Guid id) => TryGetReserveById(id) ?? throw new ArgumentException($"Reserve {id} not found");
+        public IReserve TryGetReserveById(Guid id) { lock (Orders) return Orders.Select(x => x.Reserve).FirstOrDefault(x => x?.Id == id); }
+        public IClient GetClientById(Guid id) => throw new ArgumentException($"Client {id} not found");
+        public IEnumerable<ICafeSession> GetCafeSessions() => new ICafeSession[0];
+
+        // order editing: the stand-in edits the order at once, in the calling operation
+        public void ExecuteContinuousOperation(Action<IOperationService> operation) => operation(this);
+        public void ChangeOrderComment(string comment, IOrder order, ICredentials credentials) => Change(order, x => x.Comment = comment);
+        public void ChangeReserveGuestsCount(int guestsCount, IReserve reserve, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no reserves");
+        public void ChangeEstimatedOrderGuestsCount(int guestsCount, IOrder order, ICredentials credentials) => Change(order, x => x.EstimatedGuestsCount = guestsCount);
+        public void StopService(IOrder order, IOrderServiceItem serviceItem, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no service items");
+        public void PrintOrderItems(IOrder order, IReadOnlyList<IOrderCookingItem> items, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no cooking items");
+        public void BillOrder(IOrder order, int? guestsCount, ICredentials credentials) => Change(order, x => x.Status = OrderStatus.Bill);
+        public SplitCheck NeedToSplitOrderBeforePayment(IOrder order) => new SplitCheck { CheckSplitRequiredResult = CheckSplitRequiredResult.NotRequired, PointOfSale = PointsOfSale.FirstOrDefault() };
+        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials) => new[] { GetOrderById(order.Id) };
+
+        public IPaymentItem AddExternalPaymentItem(decimal sum, bool isProcessed, ExternalPaymentItemAdditionalData additionalData,
+            IPaymentDataContext context, IPaymentType paymentType, IOrder order, ICredentials credentials, IPointOfSale pointOfSale)
+        {
+            var item = new PaymentItem { Type = paymentType, Sum = sum, Status = isProcessed ? PaymentStatus.Processed : PaymentStatus.New, IsProcessedExternally = true, AdditionalData = additionalData };
+            Change(order, x => x.Payments.Add(item));
+            return item;
+        }
+
+        public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => Change(order, x => x.Payments.RemoveAll(p => p.Id == paymentItem.Id));
+        public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => DeletePaymentItem(paymentItem, order, credentials);
+
+        public void PayOrder(IOrder order, bool isProcessed, ICredentials credentials, IPointOfSale pointOfSale) => Change(order, x =>
+        {
+            if (x.Payments.Sum(p => p.Sum) < x.ResultSum)
+                throw new ConstraintViolationException($"Order {x.Number} is not fully paid");
+            x.Payments.ForEach(p => p.Status = PaymentStatus.Confirmed);
+            x.Status = OrderStatus.Closed;
+            x.CloseTime = DateTime.Now;
+        });
+
+        /// <summary>Adds an order and tells the plug-ins.</summary>
+        public Order AddOrder(Order order)
+        {
+            lock (Orders)
+            {
+                order.Number = Orders.Count + 1;
+                Orders.Add(order);
+            }
+            orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Created));
+            return order;
+        }
+
+        private void Change(IOrder order, Action<Order> change)
+        {
+            var stored = (Order)GetOrderById(order.Id);
+            lock (Orders)
+            {
+                if (stored.Status == OrderStatus.Closed || stored.Status == OrderStatus.Deleted)
+                    throw new ConstraintViolationException($"Order {stored.Number} is {stored.Status}");
+                change(stored);
+            }
+            orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(stored, EntityEventType.Updated));
+        }
+
+        // screens and notifications
+        /// <summary>Shows a screen (the pay screen of an order, or null for none) and tells the plug-ins.</summary>
+        public void ShowScreen(IScreen screen)
+        {
+            CurrentScreen = screen;
+            screenChanged.OnNext(screen);
+        }
+
+        public IObservable<IScreen> ScreenChanged => screenChanged;
+        public IObservable<EntityChangedEventArgs<IOrder>> OrderChanged => orderChanged;
+        public IObservable<(IReceiptPrinter printer, IViewManager vm)> CafeSessionOpening => cafeSessionOpening;
+        public IObservable<(IReceiptPrinter printer, IViewManager vm)> CafeSessionClosing => cafeSessionClosing;
+        public IBillChequePrintingNotification BillChequePrinting => this;
+
+        public IDisposable Subscribe(Func<Guid, BillCheque> handler)
+        {
+            lock (billChequeHandlers) billChequeHandlers.Add(handler);
+            return Disposable.Create(() => { lock (billChequeHandlers) billChequeHandlers.Remove(handler); });
+        }
+
+        // integration
+        public string GetConfigsDirectoryPath() => ConfigsDirectory;
+        public string GetApplicationVersion() => typeof(Restaurant).Assembly.GetName().Version.ToString();
+    }
+}
