@@ -36,7 +36,9 @@ namespace FrontHost
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(x => x != null).ToArray(); }
-            var type = types.Single(x => typeof(IFrontPlugin).IsAssignableFrom(x) && !x.IsAbstract);
+            // Under Mono a type whose fields are of WPF types can't be loaded: it is not the plug-in's class.
+            bool IsPlugin(Type x) { try { return typeof(IFrontPlugin).IsAssignableFrom(x) && !x.IsAbstract; } catch (TypeLoadException) { return false; } }
+            var type = types.Single(IsPlugin);
             Restaurant.CurrentModuleId = type.GetCustomAttribute<PluginLicenseModuleIdAttribute>()?.ModuleId ?? 0;
             Print($"Loading plug-in {type.FullName} (licence module {Restaurant.CurrentModuleId})");
             try

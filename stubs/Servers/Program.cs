@@ -18,6 +18,7 @@ namespace Servers
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             new TimeRecorderDevice().Map(app, "/td10xml");
+            new LorbebexPaymentService().Map(app);
             app.Start();
             Console.WriteLine($"Servers listening on {string.Join(", ", app.Urls)}");
             app.WaitForShutdown();
