@@ -56,8 +56,9 @@ namespace Servers
                 var hash = Guid.NewGuid().ToString("N");
                 lock (sync)
                 {
+                    // A refused code is a normal reply without data: the plug-in shows its message.
                     if (code == null || !issuedCodes.Remove(code))
-                        return Results.Json(Error("ERR_INVALID_CODE", "Неверный код подключения"), statusCode: 400);
+                        return Results.Json(Error("ERR_INVALID_CODE", "Неверный код подключения"));
                     connectedRestaurants[crmId] = hash;
                 }
                 Console.WriteLine($"Payment service: restaurant {crmId} connected with code {code}");
