@@ -57,7 +57,6 @@ namespace Brarovo.Tests
 
             Host = new Host(new QueueReader(Answers), output, Path.Combine(directory, "data/SolbeTia"));
             Host.Restaurant.CurrentModuleId = SolbeTia.MODULE_ID;
-            Host.Restaurant.ConfigsDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             if (!mainTerminal)
                 Host.Restaurant.HostTerminalId = Host.Restaurant.Terminals.Single(x => x.Id != Host.Restaurant.MainTerminalId).Id;
             // The settings a config file would give: the service and the cloud settings at the stand-in.
@@ -253,7 +252,7 @@ namespace Brarovo.Tests
         }
 
         [Fact]
-        public void PayScreenOperationsFollowThePaymentThatWaits()
+        public async Task PayScreenOperationsFollowThePaymentThatWaits()
         {
             using (var run = new SolbeTiaRun(true))
             {
@@ -279,7 +278,7 @@ namespace Brarovo.Tests
                 run.Restaurant.AddExternalPaymentItem(500, true, null, null, SolbeTia.PaymentType, order, null, null);
                 run.Restaurant.PayOrder(order, true, null, null);
                 LorbebexPaymentProcessor.OrderPayInfo.wait_for_payment = false;
-                var paid = JObject.Parse(pay.Result);
+                var paid = JObject.Parse(await pay);
                 Assert.Equal("Closed", (string)paid["status"]);
                 Assert.Equal(0m, (decimal)paid["unPaid"]);
             }

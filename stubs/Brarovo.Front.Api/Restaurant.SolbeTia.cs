@@ -124,8 +124,8 @@ namespace Brarovo.Front.Api.Stub
         public Guid CrmId { get; set; }
         public List<Section> Sections { get; set; } = new List<Section>();
         public List<Order> Orders { get; set; } = new List<Order>();
-        /// <summary>Where the plug-ins keep their configuration files.</summary>
-        public string ConfigsDirectory { get; set; } = Path.GetTempPath();
+        /// <summary>Where the plug-ins keep their configuration files (a plug-in may empty it).</summary>
+        public string ConfigsDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "FrontHost.configs");
         [JsonIgnore] public IScreen CurrentScreen { get; private set; }
         [JsonIgnore] public IReadOnlyCollection<string> PaymentSystemKeys { get { lock (paymentSystems) return paymentSystems.Keys.ToList(); } }
 
@@ -246,7 +246,7 @@ namespace Brarovo.Front.Api.Stub
         }
 
         // integration
-        public string GetConfigsDirectoryPath() => ConfigsDirectory;
+        public string GetConfigsDirectoryPath() => Directory.CreateDirectory(ConfigsDirectory).FullName;
         public string GetApplicationVersion() => typeof(Restaurant).Assembly.GetName().Version.ToString();
     }
 }
