@@ -11,8 +11,6 @@ namespace Brarovo.Front.Api
     public partial interface IOperationService
     {
         // orders
-        IOrder GetOrderById(Guid orderId);
-        IOrder TryGetOrderById(Guid orderId);
         string TryGetOrderExternalDataByKey(IOrder order, string key);
         void AddOrderExternalData(string key, ExternalDataItem item, IOrder order, ICredentials credentials);
         IEditSession CreateEditSession();

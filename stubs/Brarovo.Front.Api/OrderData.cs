@@ -1,25 +1,9 @@
-// Stand-in for the host SDK's orders with their external data, edit sessions, the plug-in's data directory and
-// the exceptions of concurrent order changes, as the plug-ins use them.
+// Stand-in for the host SDK's orders with their external data, edit sessions and the exception of a concurrent
+// order change, as the plug-ins use them.
 using System;
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public enum OrderStatus
-    {
-        New,
-        Closed,
-        Deleted
-    }
-
-    public interface IOrder
-    {
-        OrderStatus Status { get; }
-    }
-
-    public interface IOrderModifierItem
-    {
-    }
-
     /// <summary>A value a plug-in keeps on an order under its own key.</summary>
     public sealed class ExternalDataItem
     {
@@ -44,23 +28,10 @@ namespace Brarovo.Front.Api.Editors
     }
 }
 
-namespace Brarovo.Front.Api
-{
-    public interface IIntegrationService
-    {
-        string GetDataStorageDirectoryPath();
-    }
-}
-
 namespace Brarovo.Front.Api.Exceptions
 {
     public class EntityModifiedException : Exception
     {
         public EntityModifiedException(string message) : base(message) { }
-    }
-
-    public class EntityAlreadyInUseException : Exception
-    {
-        public EntityAlreadyInUseException(string message) : base(message) { }
     }
 }

@@ -17,18 +17,16 @@ namespace Brarovo.Front.Api
     }
 
     /// <summary>What the host hands to the running plug-in; the host sets it before it creates the plug-in.</summary>
-    public static class PluginContext
+    public static partial class PluginContext
     {
         public static IOperationService Operations { get; private set; }
         public static ILog Log { get; private set; }
-        public static IIntegrationService Integration { get; private set; }
         private static Action<string> shutdown;
 
         public static void Initialize(IOperationService operations, ILog log, Action<string> onShutdown)
         {
             Operations = operations;
             Log = log;
-            Integration = operations as IIntegrationService;
             shutdown = onShutdown;
         }
 

@@ -1,5 +1,6 @@
-// Stand-in for the host program behind the SDK: orders (products and external data), custom data and the
-// registered cheque task processors of the in-memory restaurant; FrontHost's commands create and print them.
+// Stand-in for the host program behind the SDK: order products and external data, custom data and the
+// registered cheque task processors of the in-memory restaurant (orders: Restaurant.SolbeTia.cs);
+// FrontHost's commands create and print them.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,34 +15,32 @@ using Newtonsoft.Json;
 
 namespace Brarovo.Front.Api.Stub
 {
-    public sealed class Order : IOrder
+    /// <summary>A product on an order, one of it at its price.</summary>
+    public sealed class OrderProductItem : IOrderProductItem
     {
-        public Guid Id { get; set; }
-        public int Number { get; set; }
-        public OrderStatus Status { get; set; }
-        public List<NamedItem> Items { get; set; } = new List<NamedItem>();
-        public ConcurrentDictionary<string, string> ExternalData { get; } = new ConcurrentDictionary<string, string>();
+        public Guid Id { get; } = Guid.NewGuid();
+        public bool Deleted { get; set; }
+        public DateTime? PrintTime { get; set; }
+        public IProduct Product { get; set; }
+        public decimal Amount { get; set; } = 1;
+        public decimal Price { get; set; }
+        public decimal ResultSum => Amount * Price;
+        public IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; } = new IOrderModifierItem[0];
     }
 
     public sealed partial class Restaurant : IIntegrationService
     {
-        private readonly ConcurrentDictionary<Guid, Order> orders = new ConcurrentDictionary<Guid, Order>();
         private readonly ConcurrentDictionary<string, string> customData = new ConcurrentDictionary<string, string>();
         private readonly List<IChequeTaskProcessor> chequeTaskProcessors = new List<IChequeTaskProcessor>();
 
-        [JsonIgnore] public IEnumerable<Order> Orders => orders.Values;
         [JsonIgnore] public IReadOnlyList<IChequeTaskProcessor> ChequeTaskProcessors { get { lock (chequeTaskProcessors) return chequeTaskProcessors.ToList(); } }
 
         public Order CreateOrder(IEnumerable<NamedItem> products)
         {
-            var order = new Order { Id = Guid.NewGuid(), Number = ++OrderCounter, Items = products.ToList() };
-            orders[order.Id] = order;
-            return order;
+            var items = products.Select(x => new OrderProductItem { Product = x, Price = x.Price }).ToList();
+            var sum = items.Sum(x => x.ResultSum);
+            return AddOrder(new Order { Items = items.ToList<IOrderRootItem>(), FullSum = sum, ResultSum = sum });
         }
-
-        public IOrder GetOrderById(Guid orderId) => TryGetOrderById(orderId) ?? throw new ArgumentException($"Order {orderId} not found");
-
-        public IOrder TryGetOrderById(Guid orderId) => orders.TryGetValue(orderId, out var order) ? order : null;
 
         public string TryGetOrderExternalDataByKey(IOrder order, string key) => ((Order)order).ExternalData.TryGetValue(key, out var value) ? value : null;
 

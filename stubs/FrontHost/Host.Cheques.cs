@@ -35,7 +35,7 @@ namespace FrontHost
                 OrderId = kind == "past" ? Guid.NewGuid() : order.Id,
                 IsCancellation = kind == "cancel",
                 IsRefund = kind == "refund" || kind == "past",
-                Sales = order.Items.Select(x => new ChequeSale { ProductId = x.Id, Name = x.Name, Price = x.Price }).ToList(),
+                Sales = order.Items.OfType<IOrderProductItem>().Select(x => new ChequeSale { ProductId = x.Product.Id, Name = x.Product.Name, Price = x.Price }).ToList(),
             };
             var extensions = new CashRegisterChequeExtensions { PastOrderId = kind == "past" ? order.Id : (Guid?)null };
             foreach (var processor in Restaurant.ChequeTaskProcessors)

@@ -19,6 +19,7 @@ namespace Servers
             var app = builder.Build();
             new TimeRecorderDevice().Map(app, "/td10xml");
             new LoyaltyAdapterApi(System.IO.Path.Combine(AppContext.BaseDirectory, "loyalty-coupons.json")).Map(app, "/api/v1/", "/braratro/");
+            new LorbebexPaymentService().Map(app);
             app.Start();
             Console.WriteLine($"Servers listening on {string.Join(", ", app.Urls)}");
             app.WaitForShutdown();
