@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api
     }
 
     /// <summary>What the host hands to the running plug-in; the host sets it before it creates the plug-in.</summary>
-    public static class PluginContext
+    public static partial class PluginContext
     {
         public static IOperationService Operations { get; private set; }
         public static ILog Log { get; private set; }

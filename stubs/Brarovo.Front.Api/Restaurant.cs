@@ -105,6 +105,7 @@ namespace Brarovo.Front.Api.Stub
             var restaurant = JsonConvert.DeserializeObject<Restaurant>(File.ReadAllText(path));
             foreach (var pos in restaurant.PointsOfSale)
                 pos.CashRegister = restaurant.CashRegisters.Single(x => x.Id == pos.CashRegisterId);
+            restaurant.DataDirectory = Path.GetDirectoryName(Path.GetFullPath(path));
             return restaurant;
         }
 

@@ -13,7 +13,10 @@ namespace Brarovo.Front.Api.UI
         string ShowKeyboard(string title, string initialText);
         void ShowErrorPopup(string message);
     }
+}
 
+namespace Brarovo.Front.Api
+{
     public interface IReceiptPrinter
     {
     }

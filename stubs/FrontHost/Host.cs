@@ -33,6 +33,7 @@ namespace FrontHost
         public void Load(string pluginPath)
         {
             var assembly = Assembly.LoadFrom(pluginPath);
+            Restaurant.PluginName = Path.GetFileNameWithoutExtension(pluginPath);
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(x => x != null).ToArray(); }

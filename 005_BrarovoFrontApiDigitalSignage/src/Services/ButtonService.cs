@@ -115,7 +115,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                         {
                             PluginContext.Operations.AddErrorMessage(LocalizedStrings.ErrorSettingsFailed, LocalizedStrings.PluginDisplayName);
                         }
-                        else if (updateStatus == SettingsService.SettingsUpdateResult.Ok)
+                        else if (updateStatus == SettingsService.SettingsUpdateResult.Applied)
                         {
                             PluginContext.Operations.AddNotificationMessage(LocalizedStrings.NotificationSettingsSuccess, LocalizedStrings.PluginDisplayName);
                         }

@@ -4,8 +4,6 @@
  */
 using System;
 using Brarovo.Front.Api.CloudApi.Client;
-using Brarovo.Front.Api.CloudApi.Client.Requests;
-using Brarovo.Front.Api.CloudApi.Client.Responses;
 
 namespace Brarovo.Front.Api.DigitalSignage.Services
 {

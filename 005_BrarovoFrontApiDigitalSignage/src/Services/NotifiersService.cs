@@ -19,7 +19,6 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
     using Brarovo.Front.Api.DigitalSignage.Storage;
     using Brarovo.Front.Api.DigitalSignage.Windows;
     using Brarovo.Front.Api.Extensions;
-    using Brarovo.Front.Api.Infrastructure.Disposables;
     using Brarovo.Front.Api.OperationContexts;
     using Brarovo.Front.Api.UI;
     using System;

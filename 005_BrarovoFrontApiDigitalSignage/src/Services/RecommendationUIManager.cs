@@ -1,4 +1,3 @@
-using Brarovo.Front.Api.ApiPlus;
 using Brarovo.Front.Api.DigitalSignage.Helpers;
 using Brarovo.Front.Api.DigitalSignage.Models;
 using Brarovo.Front.Api.DigitalSignage.Models.Recommendation;
@@ -29,7 +28,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// <param name="screenState">The shared screen state.</param>
         /// <param name="recommendationService">The recommendation domain service.</param>
         /// <param name="activeRecommendationStorage">Storage for applied recommendations.</param>
-        public RecommendationUIManager(ScreenStateManager screenState, RecommendationService recommendationService, ActiveRecommendationStorage activeRecommendationStorage)
+        internal RecommendationUIManager(ScreenStateManager screenState, RecommendationService recommendationService, ActiveRecommendationStorage activeRecommendationStorage)
         {
             _screenState = screenState;
             _recommendationService = recommendationService;

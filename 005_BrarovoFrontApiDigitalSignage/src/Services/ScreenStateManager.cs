@@ -54,7 +54,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         internal string _defaultImage = null;
         private Timeout _completedToWaitingTimeout;
 
-        public ScreenStateManager(
+        internal ScreenStateManager(
             CustomerScreen customerScreen,
             IHubContext<CustomerScreenHub, ICustomerScreenHubClient> customerScreenHubContext,
             CustomerScreenOrderFactory orderFactory,

@@ -12,13 +12,10 @@ using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brarovo.Front.Api.CloudApi.Client;
-using Brarovo.Front.Api.DigitalSignage.CloudApi;
-using Brarovo.Front.Api.DigitalSignage.CloudApi.Models.Image;
 using Brarovo.Front.Api.DigitalSignage.Hubs;
 using Brarovo.Front.Api.DigitalSignage.Hubs.Interfaces;
 using Brarovo.Front.Api.DigitalSignage.Log;
 using Brarovo.Front.Api.DigitalSignage.Models;
-using Brarovo.Front.Api.DigitalSignage.Models.Menu;
 using Brarovo.Front.Api.DigitalSignage.Models.Recommendation;
 using Brarovo.Front.Api.DigitalSignage.Properties;
 using Brarovo.Front.Api.DigitalSignage.Services.Interfaces;
@@ -478,7 +475,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             {
                 // Any pending hide timer is cancelled on every call. The hub message is sent only
                 // on the hidden→shown transition, so repeated updates do not spam clients.
-                customerScreenLicenseNotificationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                customerScreenLicenseNotificationTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 if (!customerScreenLicenseNotificationShown)
                 {
                     customerScreenLicenseNotificationShown = true;
@@ -502,7 +499,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             var shouldSend = false;
             lock (customerScreenLicenseNotificationSync)
             {
-                customerScreenLicenseNotificationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                customerScreenLicenseNotificationTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 // Returning inside the lock is fine: lock releases on return. When the notice was
                 // not shown, no message is sent.
                 if (!customerScreenLicenseNotificationShown)

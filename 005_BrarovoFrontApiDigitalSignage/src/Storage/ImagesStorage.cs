@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         /// null. On no match, LastOrDefault yields a default pair whose Key is null, which is what
         /// the null check tests.
         /// </summary>
-        public string GetData(string productNumber, string name)
+        public string GetData(string productNumber, string name = null)
         {
             if (string.IsNullOrWhiteSpace(productNumber))
                 return null;

@@ -6,7 +6,6 @@ using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.DigitalSignage.Common;
 using Brarovo.Front.Api.DigitalSignage.Services;
 using Brarovo.Front.Api.DigitalSignage.Settings;
 
@@ -40,12 +39,12 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Observers
 
                 if (_stateManager.pendingPaymentCloseOrderId.HasValue && changedOrder.Id == _stateManager.pendingPaymentCloseOrderId.Value)
                 {
-                    var isOrderClosed = changedOrder.BillTime.HasValue &&
+                    var isPendingOrderClosed = changedOrder.BillTime.HasValue &&
                                         changedOrder.Payments.Any() &&
                                         changedOrder.Payments.All(x => x.Status == PaymentStatus.Processed) &&
                                         (changedOrder.Status == OrderStatus.Closed || changedOrder.Status == OrderStatus.Bill);
 
-                    if (isOrderClosed)
+                    if (isPendingOrderClosed)
                     {
                         PluginContext.Log.Info($"OnOrderChanged pending close captured for order {changedOrder.Number} ({changedOrder.Status}). Show completed screen.");
 

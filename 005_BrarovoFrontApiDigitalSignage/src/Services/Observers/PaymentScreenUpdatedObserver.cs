@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.DigitalSignage.Common;
 using Brarovo.Front.Api.DigitalSignage.Storage;
 
 namespace Brarovo.Front.Api.DigitalSignage.Services.Observers
