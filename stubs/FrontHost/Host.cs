@@ -37,7 +37,7 @@ namespace FrontHost
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(x => x != null).ToArray(); }
-            var type = types.Single(x => typeof(IFrontPlugin).IsAssignableFrom(x) && !x.IsAbstract);
+            var type = types.Single(IsPluginClass);
             Restaurant.CurrentModuleId = type.GetCustomAttribute<PluginLicenseModuleIdAttribute>()?.ModuleId ?? 0;
             Print($"Loading plug-in {type.FullName} (licence module {Restaurant.CurrentModuleId})");
             try
@@ -50,6 +50,13 @@ namespace FrontHost
                 Print($"Plug-in constructor failed: {ex.InnerException}");
             }
             Cloud.Connect();
+        }
+
+        /// <summary>A type that can't be loaded here (one that needs WPF, under Mono) is not the plug-in's class.</summary>
+        private static bool IsPluginClass(Type type)
+        {
+            try { return typeof(IFrontPlugin).IsAssignableFrom(type) && !type.IsAbstract; }
+            catch (TypeLoadException) { return false; }
         }
 
         /// <summary>Runs the commands until quit or the end of the input.</summary>

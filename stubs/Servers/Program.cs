@@ -18,6 +18,7 @@ namespace Servers
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             new TimeRecorderDevice().Map(app, "/td10xml");
+            new DigitalSignageFiles().Map(app, "/digital-signage");
             app.Start();
             Console.WriteLine($"Servers listening on {string.Join(", ", app.Urls)}");
             app.WaitForShutdown();

@@ -8,18 +8,20 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.DigitalSignage.Log;
+using Brarovo.Front.Api.DigitalSignage.Settings;
 
 namespace Brarovo.Front.Api.DigitalSignage.Services
 {
     public class CsImagesClient
     {
-        private const string CsImagesBaseUrl = "https://csimages.braratro.services";
+        private readonly string CsImagesBaseUrl;
 
         private readonly IHttpClientFactory httpClientFactory;
         private readonly PluginLogger log;
 
-        public CsImagesClient(IHttpClientFactory httpClientFactory, PluginLogger log)
+        public CsImagesClient(IHttpClientFactory httpClientFactory, PluginLogger log, AppSettings appSettings)
         {
+            CsImagesBaseUrl = appSettings.CsImagesBaseUrl;
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
             this.log = log ?? throw new ArgumentNullException(nameof(log));
         }

@@ -42,6 +42,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Settings
             ScreenRotation = 0;
             DishAnimationDelay = 1;
             RecommendationDiscountName = "Referral discount";
+            CsImagesBaseUrl = "https://csimages.braratro.services";
         }
 
         public string ServiceAddress { get; set; }
@@ -122,6 +123,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Settings
         /// Not set in the constructor, so it is false unless the file sets it.
         /// </summary>
         public bool UseAdaptiveNameForKitchen { get; set; }
+
+        /// <summary>
+        /// Адрес сервиса изображений, куда загружаются скриншоты экрана
+        /// </summary>
+        public string CsImagesBaseUrl { get; set; }
     }
 
     public class ExternalDataToHideOrderSettings
