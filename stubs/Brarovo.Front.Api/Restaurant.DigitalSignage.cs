@@ -52,7 +52,13 @@ namespace Brarovo.Front.Api.Stub
         [JsonIgnore] public Dictionary<Guid, IOrder> Orders { get; } = new Dictionary<Guid, IOrder>();
         [JsonIgnore] public Dictionary<(Guid Order, string Key), string> OrderExternalData { get; } = new Dictionary<(Guid, string), string>();
 
-        public string GetConfigsDirectoryPath() => Directory.CreateDirectory(Path.Combine(DataDirectory, "Configs", PluginName)).FullName;
+        /// <summary>Configs/&lt;plug-in&gt; beside the host's Logs folder, which the host makes too.</summary>
+        public string GetConfigsDirectoryPath()
+        {
+            Directory.CreateDirectory(Path.Combine(DataDirectory, "Logs"));
+            return Directory.CreateDirectory(Path.Combine(DataDirectory, "Configs", PluginName)).FullName;
+        }
+
         public string GetDataStorageDirectoryPath() => Directory.CreateDirectory(Path.Combine(DataDirectory, "DataStorage", PluginName)).FullName;
 
         public ICurrencySettings Currency => CurrencySettings;
