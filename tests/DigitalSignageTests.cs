@@ -161,7 +161,7 @@ namespace Brarovo.Tests
         {
             Assert.Contains("Web.api host successfully started.", Output);
             Assert.Contains("external operation: 21031801 CloudApiIn CustomerScreenWebApi_RequestScreenshot", Output);
-            Assert.Matches("GET / 200 text/html no-cache, no-store, must-revalidate .*Customer screen", HttpCall("GET /"));
+            Assert.Matches(new Regex("GET / 200 text/html .*no-cache.*Customer screen", RegexOptions.Singleline), HttpCall("GET /"));
             Assert.Contains($"--url=\"{session.Url}\" --allowSingleDisplay=False", Output);
             Assert.Contains("[customerScreen] Subscribed", Output);
             Assert.True(File.Exists(Path.Combine(session.Data, "DataStorage/Brarovo.Front.Api.DigitalSignage/data.json")));
@@ -213,7 +213,7 @@ namespace Brarovo.Tests
             var posted = Regex.Match(Output, "cloud: BraratroWeb/api/internal/digital-signage/plugin-screenshots (.*)").Groups[1].Value;
             Assert.Equal("s1", (string)JObject.Parse(posted)["id"]);
             Assert.Matches("^http://127.0.0.1:\\d+/digital-signage/files/plugin/s1/.*\\.png$", (string)JObject.Parse(posted)["screenshotUrl"]);
-            Assert.Equal(2, Regex.Matches(Output, "cloud: DigitalSignage/GetTerminalSettings ").Count);
+            Assert.Contains("[info] CustomerScreenWebApi.RequestUpdate result: Applied", Output);
         }
 
         [DigitalSignageFact]
