@@ -57,6 +57,7 @@ namespace Brarovo.Tests
 
             Host = new Host(new QueueReader(Answers), output, Path.Combine(directory, "data/SolbeTia"));
             Host.Restaurant.CurrentModuleId = SolbeTia.MODULE_ID;
+            Host.Restaurant.PluginName = typeof(SolbeTia).Assembly.GetName().Name;
             if (!mainTerminal)
                 Host.Restaurant.HostTerminalId = Host.Restaurant.Terminals.Single(x => x.Id != Host.Restaurant.MainTerminalId).Id;
             // The settings a config file would give: the service and the cloud settings at the stand-in.

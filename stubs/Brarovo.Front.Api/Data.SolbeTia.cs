@@ -9,23 +9,7 @@ using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.Data.Orders
 {
-    public enum OrderStatus { New, Bill, Closed, Deleted }
-
     public enum OrderCloseReason { Paid, Withdrawn }
-
-    public enum PaymentStatus { New, Processed, Confirmed, Storned }
-
-    public interface IProduct
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
-
-    public interface IService
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
 
     public interface ITable
     {
@@ -35,27 +19,10 @@ namespace Brarovo.Front.Api.Data.Orders
         int SeatingCapacity { get; }
     }
 
-    public interface IGuest
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
-
     public interface IReserve
     {
         Guid Id { get; }
         int GuestsCount { get; }
-    }
-
-    public interface IDiscountType
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
-
-    public interface IDiscountItem
-    {
-        IDiscountType DiscountType { get; }
     }
 
     public interface IAppliedDiscount
@@ -64,102 +31,10 @@ namespace Brarovo.Front.Api.Data.Orders
         decimal DiscountSum { get; }
     }
 
-    public interface IOrderRootItem
-    {
-        Guid Id { get; }
-        bool Deleted { get; }
-        DateTime? PrintTime { get; }
-    }
-
-    public interface IOrderCookingItem : IOrderRootItem
-    {
-    }
-
-    public interface IOrderModifierItem
-    {
-        Guid Id { get; }
-        IProduct Product { get; }
-        decimal Amount { get; }
-        decimal PayableAmount { get; }
-        decimal Price { get; }
-        decimal ResultSum { get; }
-        bool Deleted { get; }
-    }
-
-    public interface IOrderProductItem : IOrderCookingItem
-    {
-        IProduct Product { get; }
-        decimal Amount { get; }
-        decimal Price { get; }
-        decimal ResultSum { get; }
-        IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; }
-    }
-
-    public interface IOrderCompoundItemComponent
-    {
-        Guid Id { get; }
-        IProduct Product { get; }
-        decimal Price { get; }
-        decimal ResultSum { get; }
-        IReadOnlyList<IOrderModifierItem> Modifiers { get; }
-    }
-
-    public interface IOrderCompoundItem : IOrderCookingItem
-    {
-        IOrderCompoundItemComponent PrimaryComponent { get; }
-        IOrderCompoundItemComponent SecondaryComponent { get; }
-        IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
-        IProduct Template { get; }
-        decimal Amount { get; }
-    }
-
-    public interface IOrderServiceItem : IOrderRootItem
-    {
-        IService Service { get; }
-        string ServiceCustomName { get; }
-        decimal Cost { get; }
-        decimal ResultSum { get; }
-        bool IsStarted { get; }
-    }
-
-    public interface IOrder
-    {
-        Guid Id { get; }
-        int Number { get; }
-        OrderStatus Status { get; }
-        DateTime OpenTime { get; }
-        DateTime? CloseTime { get; }
-        IUser Waiter { get; }
-        IReadOnlyList<ITable> Tables { get; }
-        decimal FullSum { get; }
-        decimal ResultSum { get; }
-        decimal ProcessedPaymentsSum { get; }
-        IReadOnlyList<IOrderRootItem> Items { get; }
-        IReadOnlyList<IAppliedDiscount> AppliedDiscounts { get; }
-        IReserve Reserve { get; }
-        IReadOnlyList<Guid> CustomerIds { get; }
-        IReadOnlyList<Payments.IPaymentItem> Payments { get; }
-        bool IsFastFoodOrder { get; }
-        int EstimatedGuestsCount { get; }
-        IReadOnlyList<IGuest> Guests { get; }
-    }
-
     public interface IOrderType
     {
         Guid Id { get; }
         string Name { get; }
-    }
-
-    public interface IDeliveryOrder : IOrder
-    {
-    }
-
-    /// <summary>A cafe session (shift) of the restaurant.</summary>
-    public interface ICafeSession
-    {
-        Guid Id { get; }
-        int Number { get; }
-        DateTime OpenTime { get; }
     }
 
     public interface IClient
@@ -173,25 +48,9 @@ namespace Brarovo.Front.Api.Data.Payments
 {
     public enum FiscalPaymentTypeGroup { Fiscal, NotFiscal }
 
-    public interface IPaymentType
-    {
-        Guid Id { get; }
-        string Name { get; }
-    }
-
     public sealed class ExternalPaymentItemAdditionalData
     {
         public string CustomData { get; set; }
-    }
-
-    public interface IPaymentItem
-    {
-        Guid Id { get; }
-        IPaymentType Type { get; }
-        decimal Sum { get; }
-        PaymentStatus Status { get; }
-        bool IsProcessedExternally { get; }
-        ExternalPaymentItemAdditionalData AdditionalData { get; }
     }
 }
 
@@ -232,15 +91,6 @@ namespace Brarovo.Front.Api
     }
 }
 
-namespace Brarovo.Front.Api.Data.Organization
-{
-    public interface IRestaurant
-    {
-        Guid DepartmentId { get; }
-        Guid CrmId { get; }
-    }
-}
-
 namespace Brarovo.Front.Api.Data.Organization.Sections
 {
     public interface IRestaurantSection
@@ -249,18 +99,6 @@ namespace Brarovo.Front.Api.Data.Organization.Sections
         string Name { get; }
         IOrderType DefaultOrderType { get; }
         IReadOnlyList<ITable> Tables { get; }
-    }
-}
-
-namespace Brarovo.Front.Api.Data.Screens
-{
-    public interface IScreen
-    {
-    }
-
-    public interface IOrderPayScreen : IScreen
-    {
-        IOrder Order { get; }
     }
 }
 
@@ -273,19 +111,3 @@ namespace Brarovo.Front.Api.Data.Cheques
     }
 }
 
-namespace Brarovo.Front.Api.Data.Common
-{
-    public enum EntityEventType { Created, Updated, Removed }
-
-    public sealed class EntityChangedEventArgs<T>
-    {
-        public EntityChangedEventArgs(T entity, EntityEventType eventType)
-        {
-            Entity = entity;
-            EventType = eventType;
-        }
-
-        public T Entity { get; }
-        public EntityEventType EventType { get; }
-    }
-}

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Brarovo.Front.Api.Data.DataTransferObjects;
+using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Organization.Sections;

@@ -1,5 +1,4 @@
-// Stand-in for the host SDK's orders with their external data, edit sessions and the exception of a concurrent
-// order change, as the plug-ins use them.
+// Stand-in for the host SDK's external data of orders, as the plug-ins keep it.
 using System;
 
 namespace Brarovo.Front.Api.Data.Orders
@@ -15,23 +14,5 @@ namespace Brarovo.Front.Api.Data.Orders
 
         public string Value { get; }
         public bool IsPublic { get; }
-    }
-}
-
-namespace Brarovo.Front.Api.Editors
-{
-    using Brarovo.Front.Api.Data.Orders;
-
-    public interface IEditSession
-    {
-        void AddOrderExternalData(string key, ExternalDataItem item, IOrder order);
-    }
-}
-
-namespace Brarovo.Front.Api.Exceptions
-{
-    public class EntityModifiedException : Exception
-    {
-        public EntityModifiedException(string message) : base(message) { }
     }
 }

@@ -1,10 +1,13 @@
-// Stand-in for the host SDK's notification and integration services (001 SolbeTia). The stand-in
+// Stand-in for the host SDK's notification and integration services. The stand-in
 // restaurant behind PluginContext.Operations provides them too.
 using System;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Screens;
+using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
@@ -18,6 +21,10 @@ namespace Brarovo.Front.Api
     public interface INotificationService
     {
         IObservable<IScreen> ScreenChanged { get; }
+        IObservable<(IPaymentScreenUpdatedContext context, IViewManager vm)> PaymentScreenUpdated { get; }
+        IObservable<decimal> ChangeSumChanged { get; }
+        IObservable<IRestaurant> RestaurantChanged { get; }
+        IObservable<EntityChangedEventArgs<ICafeSession>> CafeSessionChanged { get; }
         IObservable<EntityChangedEventArgs<IOrder>> OrderChanged { get; }
         IObservable<(IReceiptPrinter printer, IViewManager vm)> CafeSessionOpening { get; }
         IObservable<(IReceiptPrinter printer, IViewManager vm)> CafeSessionClosing { get; }

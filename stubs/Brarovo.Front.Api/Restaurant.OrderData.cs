@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
+using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Devices;
@@ -21,14 +22,21 @@ namespace Brarovo.Front.Api.Stub
         public Guid Id { get; } = Guid.NewGuid();
         public bool Deleted { get; set; }
         public DateTime? PrintTime { get; set; }
+        public IGuest Guest { get; set; }
         public IProduct Product { get; set; }
+        public string ProductCustomName { get; set; }
+        public IProductSize Size { get; set; }
         public decimal Amount { get; set; } = 1;
         public decimal Price { get; set; }
         public decimal ResultSum => Amount * Price;
+        public IComment Comment { get; set; }
+        public IDeletionMethod DeletionMethod { get; set; }
         public IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; } = new IOrderModifierItem[0];
+        public IReadOnlyList<IFixedSimpleModifier> AvailableSimpleModifiers { get; } = new IFixedSimpleModifier[0];
+        public IReadOnlyList<IFixedGroupModifier> AvailableGroupModifiers { get; } = new IFixedGroupModifier[0];
     }
 
-    public sealed partial class Restaurant : IIntegrationService
+    public sealed partial class Restaurant
     {
         private readonly ConcurrentDictionary<string, string> customData = new ConcurrentDictionary<string, string>();
         private readonly List<IChequeTaskProcessor> chequeTaskProcessors = new List<IChequeTaskProcessor>();
@@ -66,12 +74,20 @@ namespace Brarovo.Front.Api.Stub
             return Disposable.Create(() => { lock (chequeTaskProcessors) chequeTaskProcessors.Remove(processor); });
         }
 
-        public string GetDataStorageDirectoryPath() => Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PluginData")).FullName;
-
-        /// <summary>Changes orders at once: the stand-in has no other session that could conflict with it.</summary>
+        /// <summary>
+        /// Changes orders at once: the stand-in has no other session that could conflict with it. It keeps external
+        /// data; items and discounts are not kept yet.
+        /// </summary>
         private sealed class EditSession : IEditSession
         {
+            public bool HasChanges => false;
             public void AddOrderExternalData(string key, ExternalDataItem item, IOrder order) => ((Order)order).ExternalData[key] = item.Value;
+            public IOrderProductItem AddOrderProductItem(decimal amount, IProduct product, IOrder order, IGuest guest) => throw new NotSupportedException();
+            public IOrderModifierItem AddOrderModifierItem(decimal amount, IProduct product, IProductGroup productGroup, IOrder order, IOrderProductItem productItem) => throw new NotSupportedException();
+            public void ChangeSelectiveDiscount(List<(Guid, decimal)> items, IOrder order, IDiscountType discountType) => throw new NotSupportedException();
+            public void ChangeSelectiveDiscount(IOrder order, IDiscountType discountType, List<IOrderProductItem> productItems, List<IOrderProductItem> removedItems, object details) => throw new NotSupportedException();
+            public void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order) => throw new NotSupportedException();
+            public void AddDiscount(IDiscountType discountType, IOrder order) => throw new NotSupportedException();
         }
     }
 }

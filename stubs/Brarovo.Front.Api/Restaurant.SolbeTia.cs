@@ -11,6 +11,7 @@ using System.Reactive.Subjects;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.DataTransferObjects;
+using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Organization.Sections;
@@ -45,7 +46,7 @@ namespace Brarovo.Front.Api.Stub
     }
 
     /// <summary>A product, payment or discount type; a payment type names the payment system it is paid with.</summary>
-    public sealed partial class NamedItem : IPaymentType, IDiscountType, IProduct
+    public sealed partial class NamedItem : IPaymentType, IDiscountType, Data.Assortment.IProduct
     {
         public string PaymentSystemKey { get; set; }
     }
@@ -75,6 +76,7 @@ namespace Brarovo.Front.Api.Stub
         public PaymentStatus Status { get; set; }
         public bool IsProcessedExternally { get; set; }
         public ExternalPaymentItemAdditionalData AdditionalData { get; set; }
+        public bool IsPrepay { get; set; }
     }
 
     public sealed class Order : IOrder
@@ -98,11 +100,15 @@ namespace Brarovo.Front.Api.Stub
         public int EstimatedGuestsCount { get; set; }
         public List<IGuest> Guests { get; set; } = new List<IGuest>();
         public string Comment { get; set; }
+        public DateTime? BillTime { get; set; }
+        public Guid LastChangedTerminalId { get; set; }
+        public List<IDiscountItem> Discounts { get; set; } = new List<IDiscountItem>();
         public ConcurrentDictionary<string, string> ExternalData { get; } = new ConcurrentDictionary<string, string>();
 
         IReadOnlyList<ITable> IOrder.Tables => Tables;
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
         IReadOnlyList<IAppliedDiscount> IOrder.AppliedDiscounts => AppliedDiscounts;
+        IReadOnlyList<IDiscountItem> IOrder.Discounts => Discounts;
         IReadOnlyList<Guid> IOrder.CustomerIds => CustomerIds;
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         IReadOnlyList<IGuest> IOrder.Guests => Guests;
@@ -126,8 +132,6 @@ namespace Brarovo.Front.Api.Stub
         public Guid CrmId { get; set; }
         public List<Section> Sections { get; set; } = new List<Section>();
         public List<Order> Orders { get; set; } = new List<Order>();
-        /// <summary>Where the plug-ins keep their configuration files (a plug-in may empty it).</summary>
-        public string ConfigsDirectory { get; set; } = Path.Combine(Path.GetTempPath(), "FrontHost.configs");
         [JsonIgnore] public IScreen CurrentScreen { get; private set; }
         [JsonIgnore] public IReadOnlyCollection<string> PaymentSystemKeys { get { lock (paymentSystems) return paymentSystems.Keys.ToList(); } }
 
@@ -248,7 +252,6 @@ namespace Brarovo.Front.Api.Stub
         }
 
         // integration
-        public string GetConfigsDirectoryPath() => Directory.CreateDirectory(ConfigsDirectory).FullName;
         public string GetApplicationVersion() => typeof(Restaurant).Assembly.GetName().Version.ToString();
     }
 }
