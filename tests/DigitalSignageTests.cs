@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -35,31 +33,18 @@ namespace Brarovo.Tests
     /// </summary>
     public sealed class DigitalSignageSession : IDisposable
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         public DigitalSignageSession()
         {
             if (new DigitalSignageFactAttribute().Skip != null)
                 return;
             var directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            var serversPort = FreePort();
-            var dll = Path.GetFullPath(Path.Combine(directory, "../../../../stubs/Servers/bin", Path.GetFileName(Path.GetDirectoryName(directory)), "net10.0/Servers.dll"));
-            var servers = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{serversPort}") { UseShellExecute = false, RedirectStandardOutput = true });
-            servers.OutputDataReceived += delegate { };
-            servers.BeginOutputReadLine();
+            var servers = FrontHostRun.StartServers(out var serversPort);
             try
             {
                 Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DigitalSignage." + Guid.NewGuid())).FullName;
                 File.Copy(Path.Combine(directory, "data/restaurant.json"), Path.Combine(Data, "restaurant.json"));
                 File.WriteAllText(Path.Combine(Data, "cloud.json"), File.ReadAllText(Path.Combine(directory, "data/cloud.json")).Replace("127.0.0.1:7080", "127.0.0.1:" + serversPort));
-                Url = $"http://127.0.0.1:{FreePort()}";
+                Url = $"http://127.0.0.1:{FrontHostRun.FreePort()}";
                 Welcome = $"http://127.0.0.1:{serversPort}/digital-signage/files/welcome.png";
                 Configs = Directory.CreateDirectory(Path.Combine(Data, "Configs", "Brarovo.Front.Api.DigitalSignage")).FullName;
                 File.WriteAllText(Path.Combine(Configs, "appsettings.json"),

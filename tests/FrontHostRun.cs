@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,5 +40,43 @@ namespace Brarovo.Tests
                 return output;
             }
         }
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the servers stand-in (stubs/Servers) on a free port and returns once it listens; its output is drained from then on.</summary>
+        public static Process StartServers(out int port)
+        {
+            var directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+            port = FreePort();
+            var dll = Path.GetFullPath(Path.Combine(directory, "../../../../stubs/Servers/bin", Path.GetFileName(Path.GetDirectoryName(directory)), "net10.0/Servers.dll"));
+            var servers = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            string line;
+            while ((line = servers.StandardOutput.ReadLine()) != null && !line.StartsWith("Servers listening on")) { }
+            if (line == null)
+            {
+                servers.Dispose();
+                throw new InvalidOperationException($"The servers stand-in {dll} ended before it listened");
+            }
+            Task.Run(() => { while (servers.StandardOutput.ReadLine() != null) { } });
+            return servers;
+        }
+    }
+
+    /// <summary>A reader of the lines queued for a host in this process; it reads null when none is left.</summary>
+    internal sealed class QueueReader : TextReader
+    {
+        private readonly ConcurrentQueue<string> lines;
+
+        public QueueReader(ConcurrentQueue<string> lines) => this.lines = lines;
+
+        public override string ReadLine() => lines.TryDequeue(out var line) ? line : null;
     }
 }

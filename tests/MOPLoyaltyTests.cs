@@ -1,11 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.MOPLoyaltyPlugin;
 using Brarovo.Front.Api.MOPLoyaltyPlugin.Properties;
@@ -23,21 +21,9 @@ namespace Brarovo.Tests
 
         public LoyaltyServer()
         {
-            var directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var dll = Path.GetFullPath(Path.Combine(directory, "../../../../stubs/Servers/bin", Path.GetFileName(Path.GetDirectoryName(directory)), "net10.0/Servers.dll"));
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.OutputDataReceived += delegate { };
-            server.BeginOutputReadLine();
+            server = FrontHostRun.StartServers(out var port);
             Settings.Default["coupons_url"] = $"http://127.0.0.1:{port}/api/v1/";
             Settings.Default["transactions_url"] = $"http://127.0.0.1:{port}/braratro/";
-            for (var i = 0; ; i++)
-                try { new WebClient().DownloadString(Settings.Default.coupons_url + "coupons"); break; }
-                catch (WebException ex) when (ex.Response == null && i < 100 && !server.HasExited) { Thread.Sleep(200); }
-                catch (WebException ex) when (ex.Response != null) { break; }
         }
 
         public void Dispose()
@@ -54,18 +40,12 @@ namespace Brarovo.Tests
         private const string Espresso = "0e4d1c2a-0000-4000-8000-000000000051";
         private const string LoyaltyData = "Brarovo.Front.Api.SelnoviaPlugin.SelnoviaData";
 
-        /// <summary>A host in this process, reading the lines queued before it runs.</summary>
-        private sealed class Lines : TextReader
-        {
-            public readonly Queue<string> Queue = new Queue<string>();
-            public override string ReadLine() => Queue.Count > 0 ? Queue.Dequeue() : null;
-        }
-
-        private readonly Lines input = new Lines();
+        /// <summary>The lines a host in this process reads, queued before it runs.</summary>
+        private readonly ConcurrentQueue<string> input = new ConcurrentQueue<string>();
         private readonly StringWriter output = new StringWriter();
         private readonly Host host;
 
-        public MOPLoyaltyTests() => host = new Host(input, output, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+        public MOPLoyaltyTests() => host = new Host(new QueueReader(input), output, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
 
         [Fact]
         public void StartRegistersTheChequeProcessor()
@@ -91,7 +71,7 @@ namespace Brarovo.Tests
             host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Dll));
             var order = host.Restaurant.CreateOrder(host.Restaurant.Products);
             SyncStorage.AddData(order.Id, new TransactionRequest { View = new View { _orderId = order.Id.ToString(), _totalAmount = 470m } });
-            input.Queue.Enqueue($"cheque {order.Number} past");
+            input.Enqueue($"cheque {order.Number} past");
             host.Run();
             Assert.Contains($"\"_orderId\": \"{order.Id}\"", output.ToString());
             Assert.Contains("\"_totalAmount\": \"470.0\"", output.ToString());

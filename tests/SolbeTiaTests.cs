@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
@@ -42,18 +41,8 @@ namespace Brarovo.Tests
         public SolbeTiaRun(bool mainTerminal)
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var dll = Path.GetFullPath(Path.Combine(directory, "../../../../stubs/Servers/bin", Path.GetFileName(Path.GetDirectoryName(directory)), "net10.0/Servers.dll"));
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.OutputDataReceived += delegate { };
-            server.BeginOutputReadLine();
+            server = FrontHostRun.StartServers(out var port);
             Url = $"http://127.0.0.1:{port}";
-            for (var i = 0; ; i++)
-                try { Send("GET", "/api/settings/getSettings"); break; }
-                catch (WebException) when (i < 100 && !server.HasExited) { Thread.Sleep(200); }
 
             Host = new Host(new QueueReader(Answers), output, Path.Combine(directory, "data/SolbeTia"));
             Host.Restaurant.CurrentModuleId = SolbeTia.MODULE_ID;
@@ -168,15 +157,6 @@ namespace Brarovo.Tests
             server.Kill();
             server.Dispose();
         }
-    }
-
-    internal sealed class QueueReader : TextReader
-    {
-        private readonly ConcurrentQueue<string> lines;
-
-        public QueueReader(ConcurrentQueue<string> lines) => this.lines = lines;
-
-        public override string ReadLine() => lines.TryDequeue(out var line) ? line : null;
     }
 
     public class SolbeTiaTests

@@ -3,10 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -21,20 +19,10 @@ namespace Brarovo.Tests
         public TimeRecorderDevice()
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var dll = Path.GetFullPath(Path.Combine(directory, "../../../../stubs/Servers/bin", Path.GetFileName(Path.GetDirectoryName(directory)), "net10.0/Servers.dll"));
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.OutputDataReceived += delegate { };
-            server.BeginOutputReadLine();
+            server = FrontHostRun.StartServers(out var port);
             url = $"http://127.0.0.1:{port}/td10xml";
             Config = Path.Combine(Path.GetTempPath(), $"TimeRecorderPlugin.{port}.config");
             File.WriteAllText(Config, File.ReadAllText(Path.Combine(directory, "data/TimeRecorderPlugin.config")).Replace("http://127.0.0.1:7080/td10xml", url));
-            for (var i = 0; ; i++)
-                try { Send("GetDate"); break; }
-                catch (WebException) when (i < 100 && !server.HasExited) { Thread.Sleep(200); }
         }
 
         public string Config { get; }
