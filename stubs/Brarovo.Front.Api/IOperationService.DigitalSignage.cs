@@ -3,16 +3,12 @@
 using System;
 using System.Collections.Generic;
 using Brarovo.Front.Api.Data.Assortment;
-using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Organization;
-using Brarovo.Front.Api.Data.Screens;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Editors;
-using Brarovo.Front.Api.OperationContexts;
 using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api
