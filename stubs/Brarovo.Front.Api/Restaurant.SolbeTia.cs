@@ -1,12 +1,17 @@
 // Stand-in for the host program behind the SDK, the parts 001 (SolbeTia) uses: the restaurant's ids, tables
 // and sections, orders with their payments, payment systems, the pay screen and the notifications.
-// Read from restaurant.json like the rest; calls change the state for real.
+// Read from restaurant.json like the rest; calls change the state for real. An order changed inside a
+// continuous operation is held by it until the operation ends; other callers then get EntityAlreadyInUseException.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Reactive.Subjects;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
@@ -46,9 +51,23 @@ namespace Brarovo.Front.Api.Stub
     }
 
     /// <summary>A product, payment or discount type; a payment type names the payment system it is paid with.</summary>
-    public sealed partial class NamedItem : IPaymentType, IDiscountType, Data.Assortment.IProduct
+    public sealed partial class NamedItem : IPaymentType, IDiscountType, Data.Assortment.IProduct, IService
     {
         public string PaymentSystemKey { get; set; }
+        /// <summary>Where a product is sold (its cash register); none: the host terminal's first point of sale.</summary>
+        public Guid? PointOfSaleId { get; set; }
+    }
+
+    public sealed class Guest : IGuest
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public string Name { get; set; }
+    }
+
+    public sealed class Reserve : IReserve
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public int GuestsCount { get; set; }
     }
 
     public sealed class Table : ITable
@@ -104,6 +123,8 @@ namespace Brarovo.Front.Api.Stub
         public Guid LastChangedTerminalId { get; set; }
         public List<IDiscountItem> Discounts { get; set; } = new List<IDiscountItem>();
         public ConcurrentDictionary<string, string> ExternalData { get; } = new ConcurrentDictionary<string, string>();
+        /// <summary>The continuous operation that holds the order (it changed it), or null.</summary>
+        [JsonIgnore] public object HeldBy { get; set; }
 
         IReadOnlyList<ITable> IOrder.Tables => Tables;
         IReadOnlyList<IOrderRootItem> IOrder.Items => Items;
@@ -112,6 +133,57 @@ namespace Brarovo.Front.Api.Stub
         IReadOnlyList<Guid> IOrder.CustomerIds => CustomerIds;
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         IReadOnlyList<IGuest> IOrder.Guests => Guests;
+    }
+
+    /// <summary>A compound item: two halves of products (a pizza of two kinds), each at half its product's price.</summary>
+    public sealed class OrderCompoundItem : IOrderCompoundItem
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public bool Deleted { get; set; }
+        public DateTime? PrintTime { get; set; }
+        public IGuest Guest { get; set; }
+        public decimal Amount { get; set; } = 1;
+        public IComment Comment { get; set; }
+        public IOrderCompoundItemTemplate Template { get; set; }
+        public Data.Assortment.IProductSize Size { get; set; }
+        public IOrderCompoundItemComponent PrimaryComponent { get; set; }
+        public IOrderCompoundItemComponent SecondaryComponent { get; set; }
+        public IReadOnlyList<IOrderModifierItem> CommonModifiers { get; } = new IOrderModifierItem[0];
+        public IReadOnlyList<IFixedSimpleModifier> AvailableCommonSimpleModifiers { get; } = new IFixedSimpleModifier[0];
+        public IReadOnlyList<IFixedGroupModifier> AvailableCommonGroupModifiers { get; } = new IFixedGroupModifier[0];
+        public IReadOnlyList<IFixedSimpleModifier> AvailableComponentSimpleModifiers { get; } = new IFixedSimpleModifier[0];
+        public IReadOnlyList<IFixedGroupModifier> AvailableComponentGroupModifiers { get; } = new IFixedGroupModifier[0];
+    }
+
+    public sealed class OrderCompoundItemComponent : IOrderCompoundItemComponent
+    {
+        public OrderCompoundItemComponent(NamedItem product, decimal amount)
+        {
+            Product = product;
+            Price = product.Price / 2;
+            ResultSum = Price * amount;
+        }
+
+        public Guid Id { get; } = Guid.NewGuid();
+        public Data.Assortment.IProduct Product { get; }
+        public string ProductCustomName { get; set; }
+        public decimal Price { get; }
+        public decimal ResultSum { get; }
+        public IReadOnlyList<IOrderModifierItem> Modifiers { get; } = new IOrderModifierItem[0];
+    }
+
+    /// <summary>A service item (a paid time, a room), started when it is added.</summary>
+    public sealed class OrderServiceItem : IOrderServiceItem
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public bool Deleted { get; set; }
+        public DateTime? PrintTime { get; set; }
+        public IGuest Guest { get; set; }
+        public IService Service { get; set; }
+        public string ServiceCustomName { get; set; }
+        public decimal Cost { get; set; }
+        public decimal ResultSum => Cost;
+        public bool IsStarted { get; set; } = true;
     }
 
     public sealed class OrderPayScreen : IOrderPayScreen
@@ -176,16 +248,117 @@ namespace Brarovo.Front.Api.Stub
         public IClient GetClientById(Guid id) => throw new ArgumentException($"Client {id} not found");
         public IEnumerable<ICafeSession> GetCafeSessions() => new ICafeSession[0];
 
-        // order editing: the stand-in edits the order at once, in the calling operation
-        public void ExecuteContinuousOperation(Action<IOperationService> operation) => operation(this);
+        // order editing: a continuous operation holds each order it changes until it ends
+        public void ExecuteContinuousOperation(Action<IOperationService> operation)
+        {
+            var session = new OperationSession(this);
+            try
+            {
+                operation((IOperationService)session.GetTransparentProxy());
+            }
+            finally
+            {
+                session.Ended = true;
+                lock (Orders)
+                    Orders.Where(x => x.HeldBy == session).ToList().ForEach(x => x.HeldBy = null);
+            }
+        }
+
         public void ChangeOrderComment(string comment, IOrder order, ICredentials credentials) => Change(order, x => x.Comment = comment);
-        public void ChangeReserveGuestsCount(int guestsCount, IReserve reserve, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no reserves");
-        public void ChangeEstimatedOrderGuestsCount(int guestsCount, IOrder order, ICredentials credentials) => Change(order, x => x.EstimatedGuestsCount = guestsCount);
-        public void StopService(IOrder order, IOrderServiceItem serviceItem, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no service items");
-        public void PrintOrderItems(IOrder order, IReadOnlyList<IOrderCookingItem> items, ICredentials credentials) => throw new NotSupportedException("The stand-in keeps no cooking items");
+
+        public void ChangeReserveGuestsCount(int guestsCount, IReserve reserve, ICredentials credentials)
+        {
+            Order order;
+            lock (Orders) order = Orders.FirstOrDefault(x => x.Reserve?.Id == reserve.Id) ?? throw new ArgumentException($"Reserve {reserve.Id} not found");
+            Change(order, x => ((Reserve)x.Reserve).GuestsCount = guestsCount);
+        }
+
+        /// <summary>Sets the order's guest count and adds guests to the order up to it.</summary>
+        public void ChangeEstimatedOrderGuestsCount(int guestsCount, IOrder order, ICredentials credentials) => Change(order, x =>
+        {
+            x.EstimatedGuestsCount = guestsCount;
+            while (x.Guests.Count < guestsCount)
+                x.Guests.Add(new Guest { Name = $"Guest {x.Guests.Count + 1}" });
+        });
+
+        public void StopService(IOrder order, IOrderServiceItem serviceItem, ICredentials credentials) => Change(order, x =>
+            ((OrderServiceItem)x.Items.Single(i => i.Id == serviceItem.Id)).IsStarted = false);
+
+        /// <summary>Sends the items to the kitchen: they are printed now.</summary>
+        public void PrintOrderItems(IOrder order, IReadOnlyList<IOrderCookingItem> items, ICredentials credentials) => Change(order, x =>
+        {
+            foreach (var item in x.Items.Where(i => items.Any(p => p.Id == i.Id)))
+            {
+                if (item.PrintTime != null)
+                    throw new ConstraintViolationException($"Item {item.Id} is already printed");
+                if (item is OrderProductItem product) product.PrintTime = DateTime.Now;
+                if (item is OrderCompoundItem compound) compound.PrintTime = DateTime.Now;
+            }
+        });
+
         public void BillOrder(IOrder order, int? guestsCount, ICredentials credentials) => Change(order, x => x.Status = OrderStatus.Bill);
-        public SplitCheck NeedToSplitOrderBeforePayment(IOrder order) => new SplitCheck { CheckSplitRequiredResult = CheckSplitRequiredResult.NotRequired, PointOfSale = PointsOfSale.FirstOrDefault() };
-        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials) => new[] { GetOrderById(order.Id) };
+
+        /// <summary>A split is required when the order's items are sold at more than one point of sale (cash register).</summary>
+        public SplitCheck NeedToSplitOrderBeforePayment(IOrder order)
+        {
+            var points = order.Items.Where(x => !x.Deleted).Select(PointOfSaleOf).Distinct().ToList();
+            return new SplitCheck
+            {
+                CheckSplitRequiredResult = points.Count > 1 ? CheckSplitRequiredResult.Required : CheckSplitRequiredResult.NotRequired,
+                PointOfSale = points.FirstOrDefault() ?? PointsOfSale.FirstOrDefault(),
+            };
+        }
+
+        /// <summary>Leaves on the order the items of its first point of sale and moves the others' items to a new order each.</summary>
+        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials)
+        {
+            var parts = new List<Order>();
+            Change(order, x =>
+            {
+                foreach (var group in x.Items.GroupBy(PointOfSaleOf).Skip(1).ToList())
+                {
+                    var part = new Order { Number = ++OrderCounter, Tables = x.Tables.ToList(), Waiter = x.Waiter, Items = group.ToList(), HeldBy = x.HeldBy };
+                    part.FullSum = part.ResultSum = part.Items.Where(i => !i.Deleted).Sum(SumOf);
+                    x.Items.RemoveAll(group.Contains);
+                    parts.Add(part);
+                }
+                x.FullSum = x.ResultSum = x.Items.Where(i => !i.Deleted).Sum(SumOf);
+                Orders.AddRange(parts);
+            });
+            parts.ForEach(x => orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(x, EntityEventType.Created)));
+            return new[] { GetOrderById(order.Id) }.Concat(parts).ToList();
+        }
+
+        private IPointOfSale PointOfSaleOf(IOrderRootItem item)
+        {
+            var product = (item as IOrderProductItem)?.Product ?? (item as IOrderCompoundItem)?.PrimaryComponent?.Product;
+            var id = (product as NamedItem)?.PointOfSaleId;
+            return id == null ? PointsOfSale.FirstOrDefault() : PointsOfSale.Single(x => x.Id == id);
+        }
+
+        private static decimal SumOf(IOrderRootItem item) => item switch
+        {
+            IOrderProductItem product => product.ResultSum,
+            IOrderCompoundItem compound => (compound.PrimaryComponent?.ResultSum ?? 0) + (compound.SecondaryComponent?.ResultSum ?? 0),
+            IOrderServiceItem service => service.ResultSum,
+            _ => 0,
+        };
+
+        /// <summary>Adds an item to the order (a product, compound or service item); its sum adds to the order's.</summary>
+        public void AddItem(IOrder order, IOrderRootItem item) => Change(order, x =>
+        {
+            x.Items.Add(item);
+            x.FullSum += SumOf(item);
+            x.ResultSum += SumOf(item);
+        });
+
+        /// <summary>Adds a payment the cashier enters on the pay screen: new until the order is paid.</summary>
+        public IPaymentItem AddPaymentItem(decimal sum, ExternalPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, ICredentials credentials, IGuest guest = null)
+        {
+            var item = new PaymentItem { Type = paymentType, Sum = sum, Status = PaymentStatus.New, AdditionalData = additionalData };
+            Change(order, x => x.Payments.Add(item));
+            return item;
+        }
 
         public IPaymentItem AddExternalPaymentItem(decimal sum, bool isProcessed, ExternalPaymentItemAdditionalData additionalData,
             IPaymentDataContext context, IPaymentType paymentType, IOrder order, ICredentials credentials, IPointOfSale pointOfSale)
@@ -195,8 +368,18 @@ namespace Brarovo.Front.Api.Stub
             return item;
         }
 
-        public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => Change(order, x => x.Payments.RemoveAll(p => p.Id == paymentItem.Id));
-        public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => DeletePaymentItem(paymentItem, order, credentials);
+        public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => DeletePayment(paymentItem, order, false);
+        public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials) => DeletePayment(paymentItem, order, true);
+
+        private void DeletePayment(IPaymentItem paymentItem, IOrder order, bool external) => Change(order, x =>
+        {
+            var item = x.Payments.Single(p => p.Id == paymentItem.Id);
+            if (item.IsProcessedExternally != external)
+                throw new ConstraintViolationException($"Payment {item.Type.Name} is {(external ? "not " : "")}an external payment");
+            if (item.Status != PaymentStatus.New)
+                throw new ConstraintViolationException($"Payment {item.Type.Name} is {item.Status}");
+            x.Payments.Remove(item);
+        });
 
         public void PayOrder(IOrder order, bool isProcessed, ICredentials credentials, IPointOfSale pointOfSale) => Change(order, x =>
         {
@@ -206,6 +389,12 @@ namespace Brarovo.Front.Api.Stub
             x.Status = OrderStatus.Closed;
             x.CloseTime = DateTime.Now;
         });
+
+        /// <summary>Deletes the order: it leaves the operative orders and the plug-ins are told it is removed.</summary>
+        public void DeleteOrder(IOrder order)
+        {
+            Change(order, x => x.Status = OrderStatus.Deleted, EntityEventType.Removed);
+        }
 
         /// <summary>Adds an order and tells the plug-ins.</summary>
         public Order AddOrder(Order order)
@@ -219,16 +408,56 @@ namespace Brarovo.Front.Api.Stub
             return order;
         }
 
-        private void Change(IOrder order, Action<Order> change)
+        private void Change(IOrder order, Action<Order> change, EntityEventType eventType = EntityEventType.Updated)
         {
             var stored = (Order)GetOrderById(order.Id);
             lock (Orders)
             {
+                if (stored.HeldBy != null && stored.HeldBy != OperationSession.Current)
+                    throw new EntityAlreadyInUseException($"Order {stored.Number} is being edited in another operation");
                 if (stored.Status == OrderStatus.Closed || stored.Status == OrderStatus.Deleted)
                     throw new ConstraintViolationException($"Order {stored.Number} is {stored.Status}");
                 change(stored);
+                stored.HeldBy = OperationSession.Current;
             }
-            orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(stored, EntityEventType.Updated));
+            orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(stored, eventType));
+        }
+
+        /// <summary>
+        /// The operation service a continuous operation hands its callback: the restaurant's own calls, made in the
+        /// name of the operation. Once the operation has ended its service answers RemotingException, as a
+        /// disconnected remote service does.
+        /// </summary>
+        private sealed class OperationSession : RealProxy
+        {
+            [ThreadStatic] private static OperationSession current;
+            private readonly Restaurant restaurant;
+
+            public OperationSession(Restaurant restaurant) : base(typeof(IOperationService)) => this.restaurant = restaurant;
+
+            public static OperationSession Current => current;
+            public bool Ended { get; set; }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                if (Ended)
+                    return new ReturnMessage(new RemotingException("The continuous operation has ended"), call);
+                var previous = current;
+                current = this;
+                try
+                {
+                    return new ReturnMessage(call.MethodBase.Invoke(restaurant, call.Args), null, 0, call.LogicalCallContext, call);
+                }
+                catch (TargetInvocationException ex)
+                {
+                    return new ReturnMessage(ex.InnerException, call);
+                }
+                finally
+                {
+                    current = previous;
+                }
+            }
         }
 
         // screens and notifications

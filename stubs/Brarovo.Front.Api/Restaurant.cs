@@ -163,6 +163,7 @@ namespace Brarovo.Front.Api.Stub
             Check(credentials, "CafeSession");
             if (IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already open");
+            cafeSessionOpening.OnNext((null, null));
             IsCafeSessionOpen = true;
         }
 
@@ -171,6 +172,7 @@ namespace Brarovo.Front.Api.Stub
             Check(credentials, "CafeSession");
             if (!IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already closed");
+            cafeSessionClosing.OnNext((null, null));
             IsCafeSessionOpen = false;
         }
 

@@ -134,6 +134,32 @@ namespace FrontHost
                 case "cheque":
                     PrintCheque(args);
                     break;
+                case "table":
+                    CreateTableOrder(rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+                    break;
+                case "item":
+                case "compound":
+                case "timed":
+                    AddItem(words[0], args);
+                    break;
+                case "reserve":
+                    FindOrder(args[0]).Reserve = new Reserve { GuestsCount = int.Parse(args[1]) };
+                    break;
+                case "payment":
+                    AddPayment(args);
+                    break;
+                case "comment":
+                    Restaurant.ChangeOrderComment(args.Length > 1 ? rest.Substring(args[0].Length + 1) : "", FindOrder(args[0]), null);
+                    break;
+                case "delete":
+                    Restaurant.DeleteOrder(FindOrder(args[0]));
+                    break;
+                case "payscreen":
+                    Restaurant.ShowScreen(rest == "none" ? null : new OrderPayScreen { Order = FindOrder(args[0]) });
+                    break;
+                case "orders":
+                    PrintOrders();
+                    break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
             }

@@ -76,7 +76,7 @@ namespace Brarovo.Front.Api.SolbeTia.Orders
                         _logger.Info($"Handle delete of order: {orderAction.OrderId}", nameof(HandleOrderActionsProcess));
                         
                         foreach (var a in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
-                            tableOrders.TryRemove(a.Key, out _);
+                            a.Value.Remove(orderAction.OrderId);
                     }
                     else if (!tableOrders.Any(a => a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))
                     {
