@@ -17,12 +17,14 @@ using Brarovo.Front.Api.SolbeTia.Helpers;
 using Brarovo.Front.Api.SolbeTia.Models;
 using Brarovo.Front.Api.SolbeTia.Orders;
 using Brarovo.Front.Api.SolbeTia.PaymentRegister;
+using Brarovo.Front.Api.SolbeTia.PaymentRegister.Options;
 using Brarovo.Front.Api.SolbeTia.Ping;
 using Brarovo.Front.Api.SolbeTia.PrechequeQR;
 using Brarovo.Front.Api.SolbeTia.RemoteCommands;
 using Brarovo.Front.Api.SolbeTia.Setting;
 using Brarovo.Front.Api.SolbeTia.SessionReport;
 using Brarovo.Front.Api.SolbeTia.Troubles;
+using Brarovo.Front.Api.SolbeTia.Troubles.Enums;
 using Brarovo.Front.Api.SolbeTia.WebSocket;
 using Brarovo.Front.Api.Plugins.Common.Extensions;
 using Brarovo.Front.Api.Plugins.Common.Json;
@@ -40,6 +42,10 @@ namespace Brarovo.Front.Api.SolbeTia
 
         internal const string PLUGIN_NAME = "LorbebexPayment";
         public const int MODULE_ID = 21098318;
+        // The cloud configurator's configurations of the two payment types, activated until the types exist
+        // (the product's own ids are not in the repo: these are the ones the stand-ins know).
+        public static readonly Guid PAYMENT_CONFIGURATION_ID = new Guid("0e4d1c2a-0000-4000-8000-0000000001a1");
+        public static readonly Guid DISCOUNT_CONFIGURATION_ID = new Guid("0e4d1c2a-0000-4000-8000-0000000001a2");
         private static readonly PluginLogger _logger = new PluginLogger(nameof(SolbeTia));
         public static string FileVersion = string.Empty;
         public static string ServiceName = "Brarovo.Front.Api.SolbeTia";
@@ -330,6 +336,8 @@ namespace Brarovo.Front.Api.SolbeTia
                                            && socketState != WebSocketState.Open;
                 if (shouldBeDisconnected)
                 {
+                    if (SocketState)
+                        troubleManager.AddTrouble(PluginTroubleType.WebSocketDisconnected, socket.CloseStatusDescription);
                     SocketState = false;
                     SetSocketStateToTerminals(false);
                 }
@@ -486,6 +494,37 @@ namespace Brarovo.Front.Api.SolbeTia
             subscriptions.Push(ordersSessionsManager);
 
             commandHandlerFactory = new CommandHandlerFactory(settingsManager, ordersManager, troubleManager, ordersSessionsManager);
+
+            // The socket and the commands of the terminals group are the main terminal's: the others send no socket state.
+            var isMainTerminal = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal;
+            pingManager = new PingManager(settingsManager, isMainTerminal
+                ? () => (socket?.State ?? WebSocketState.None, socket?.CloseStatusDescription)
+                : (Func<(WebSocketState, string)>)null);
+            subscriptions.Push(pingManager);
+
+            if (isMainTerminal)
+            {
+                remoteCommandManager = new RemoteCommandManager(settingsManager);
+                subscriptions.Push(remoteCommandManager);
+            }
+
+            paymentRegisterProcessor = new PaymentRegisterProcessor(new PaymentRegisterOptions
+            {
+                PaymentConfigurationId = PAYMENT_CONFIGURATION_ID,
+                PaymentSystemName = LorbebexPaymentProcessor.PAYMENT_SYSTEM_NAME,
+                PaymentSystemKey = LorbebexPaymentProcessor.PAYMENT_SYSTEM_KEY
+            });
+            subscriptions.Push(paymentRegisterProcessor);
+            paymentRegisterProcessor.Register().LogExceptions();
+
+            discountRegisterProcessor = new PaymentRegisterProcessor(new PaymentRegisterOptions
+            {
+                PaymentConfigurationId = DISCOUNT_CONFIGURATION_ID,
+                PaymentSystemName = LorbebexDiscountPaymentProcessor.PAYMENT_SYSTEM_NAME,
+                PaymentSystemKey = LorbebexDiscountPaymentProcessor.PAYMENT_SYSTEM_KEY
+            });
+            subscriptions.Push(discountRegisterProcessor);
+            discountRegisterProcessor.Register().LogExceptions();
         }
     }
 }

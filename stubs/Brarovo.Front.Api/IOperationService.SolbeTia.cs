@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api
         // orders, reserves, clients, cafe sessions
         IOrder GetOrderById(Guid id);
         IOrder TryGetOrderById(Guid id);
-        IEnumerable<IOrder> GetOrders(bool includeDeleted, bool includeClosed);
+        IEnumerable<IOrder> GetOrders(bool includeDeleted, bool onlyOpened);
         IReserve GetReserveById(Guid id);
         IReserve TryGetReserveById(Guid id);
         IClient GetClientById(Guid id);

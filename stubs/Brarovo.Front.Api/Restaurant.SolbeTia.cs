@@ -166,10 +166,10 @@ namespace Brarovo.Front.Api.Stub
         // orders, reserves, clients, cafe sessions
         public IOrder GetOrderById(Guid id) => TryGetOrderById(id) ?? throw new ArgumentException($"Order {id} not found");
         public IOrder TryGetOrderById(Guid id) { lock (Orders) return Orders.SingleOrDefault(x => x.Id == id); }
-        public IEnumerable<IOrder> GetOrders(bool includeDeleted, bool includeClosed)
+        public IEnumerable<IOrder> GetOrders(bool includeDeleted, bool onlyOpened)
         {
             lock (Orders)
-                return Orders.Where(x => (includeDeleted || x.Status != OrderStatus.Deleted) && (includeClosed || x.Status != OrderStatus.Closed)).ToList();
+                return Orders.Where(x => (includeDeleted || x.Status != OrderStatus.Deleted) && (!onlyOpened || x.Status != OrderStatus.Closed)).ToList();
         }
         public IReserve GetReserveById(Guid id) => TryGetReserveById(id) ?? throw new ArgumentException($"Reserve {id} not found");
         public IReserve TryGetReserveById(Guid id) { lock (Orders) return Orders.Select(x => x.Reserve).FirstOrDefault(x => x?.Id == id); }

@@ -45,7 +45,10 @@ namespace FrontHost
                     task.Sales = result.Sales;
             }
             if (kind == "sale")
+            {
                 order.Status = OrderStatus.Closed;
+                order.CloseTime = DateTime.Now;
+            }
             Print($"cheque {kind} of order {order.Number}: {string.Join(", ", task.Sales.Select(x => $"{x.Name} {x.Price}"))}");
         }
 

@@ -134,6 +134,9 @@ namespace FrontHost
                 case "cheque":
                     PrintCheque(args);
                     break;
+                case "bill":
+                    PrintBill(args);
+                    break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
             }

@@ -20,6 +20,7 @@ namespace Servers
             new TimeRecorderDevice().Map(app, "/td10xml");
             new LoyaltyAdapterApi(System.IO.Path.Combine(AppContext.BaseDirectory, "loyalty-coupons.json")).Map(app, "/api/v1/", "/braratro/");
             new LorbebexPaymentService().Map(app);
+            new LorbebexPluginApi().Map(app);
             new DigitalSignageFiles().Map(app, "/digital-signage");
             app.Start();
             Console.WriteLine($"Servers listening on {string.Join(", ", app.Urls)}");

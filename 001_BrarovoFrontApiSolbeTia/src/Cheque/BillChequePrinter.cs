@@ -42,13 +42,27 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
 
         private BillCheque BillChequePrinting(Guid orderId)
         {
-            if (PluginContext.Operations.GetOrderById(orderId) is IDeliveryOrder)
+            var order = PluginContext.Operations.GetOrderById(orderId);
+            if (order is IDeliveryOrder)
                 return null;
-            if (!Settings.Default.print_precheque || string.IsNullOrWhiteSpace(Settings.Default.precheque_url))
+            if (!Settings.Default.print_precheque || (prechequeQRProvider == null && string.IsNullOrWhiteSpace(Settings.Default.precheque_url)))
                 return null;
 
-            string queryParams = BuildQueryParams(orderId);
-            string prechequeLink = Settings.Default.precheque_url.TrimEnd('/') + (string.IsNullOrWhiteSpace(queryParams) ? "" : "/" + queryParams);
+            // The QR holds the link or the NPK code the service gives (precheque_qr_type).
+            string prechequeLink;
+            if (prechequeQRProvider != null)
+                prechequeLink = prechequeQRProvider.ResolveQrData(orderId, order, out _);
+            else
+            {
+                string queryParams = BuildQueryParams(orderId);
+                prechequeLink = Settings.Default.precheque_url.TrimEnd('/') + (string.IsNullOrWhiteSpace(queryParams) ? "" : "/" + queryParams);
+            }
+            if (string.IsNullOrWhiteSpace(prechequeLink))
+                return null;
+
+            // The texts before and after the QR: the settings' lines, or the plug-in's own.
+            var beforeText = Lines(Settings.Default.precheque_qr_before_text, "Lorbebex Мейрамханалар", "шот төлеу және шайпұл беру");
+            var afterText = Lines(Settings.Default.precheque_qr_after_text, "Lorbebex Рестораны", "оплата счета и чаевые");
 
             if (Settings.Default.qr_split_footer)
             {
@@ -57,27 +71,31 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
                 columns.Add(new System.Xml.Linq.XElement("column"));
                 table.Add(columns);
                 var cells = new System.Xml.Linq.XElement("cells");
-                cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", "Lorbebex Мейрамханалар")));
-                cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", "шот төлеу және шайпұл беру")));
+                foreach (var line in beforeText)
+                    cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", line)));
                 var qrEn = new System.Xml.Linq.XElement("qrcode", prechequeLink);
-                cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", "Lorbebex Рестораны")));
-                cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", "оплата счета и чаевые")));
+                foreach (var line in afterText)
+                    cells.Add(new System.Xml.Linq.XElement("c", new System.Xml.Linq.XElement("center", line)));
                 table.Add(cells);
                 return new BillCheque { BeforeFooter = table, AfterFooter = qrEn };
             }
             else
             {
                 var root = new System.Xml.Linq.XElement("doc");
-                root.Add(new System.Xml.Linq.XElement("center", "Lorbebex Мейрамханалар"));
-                root.Add(new System.Xml.Linq.XElement("center", "шот төлеу және шайпұл беру"));
+                foreach (var line in beforeText)
+                    root.Add(new System.Xml.Linq.XElement("center", line));
                 var qr = new System.Xml.Linq.XElement("qrcode", prechequeLink);
                 qr.SetAttributeValue("size", Settings.Default.qr_size);
                 root.Add(qr);
-                root.Add(new System.Xml.Linq.XElement("center", "Lorbebex Рестораны"));
-                root.Add(new System.Xml.Linq.XElement("center", "оплата счета и чаевые"));
+                foreach (var line in afterText)
+                    root.Add(new System.Xml.Linq.XElement("center", line));
                 return new BillCheque { AfterFooter = root };
             }
         }
+
+        private static string[] Lines(string text, params string[] defaultLines) => string.IsNullOrWhiteSpace(text)
+            ? defaultLines
+            : text.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
         private string BuildQueryParams(Guid id)
         {

@@ -7,9 +7,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using ObdatecService.Dashboard.Models.Logs.Enums;
+using Brarovo.Front.Api.SolbeTia.LogSender.Enums;
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
+using Brarovo.Front.Api.SolbeTia.LogSender.Senders.Files;
 using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender
@@ -48,6 +49,23 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
             var today = DateTime.Today;
 
             await SendFilesToSenders(GetFilesStreamsToSend(logData, today), request, logData);
+        }
+
+        /// <summary>
+        /// Sends the asked day's log files to the sender of the target ("service"), with the request id in its url
+        /// when there is one.
+        /// </summary>
+        public static async Task<LogSendResult> SendLogFilesToSender(GetLogFilesFromPluginRequestData requestData,
+            string crmId, Guid? requestId, string target)
+        {
+            var sender = logFileSenders.OfType<ServiceLogFileSender>()
+                .FirstOrDefault(x => string.Equals(x.Name, target, StringComparison.OrdinalIgnoreCase));
+            if (sender == null)
+            {
+                return new LogSendResult(false, $"No log sender for target '{target}'");
+            }
+
+            return await sender.SendFiles(GetFilesStreamsToSend(requestData, DateTime.Today), crmId, requestData, requestId);
         }
 
         private static IEnumerable<(Func<System.IO.Stream> stream, string filename)> GetFilesStreamsToSend(
@@ -424,6 +442,10 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender
                     {
                         continue;
                     }
+
+                    // a line without a timestamp (a stack trace) goes with the line before it
+                    await streamWriter.WriteLineAsync(line);
+                    continue;
                 }
 
                 //сравнение по времени, внутри которого находятся логи (в интервале)

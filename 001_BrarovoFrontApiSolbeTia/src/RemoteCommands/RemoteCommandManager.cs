@@ -2,7 +2,7 @@
  * Polls the server for commands, runs them oldest first, and sends every outcome back. A Success
  * or Failed result is reported and the command disposed at once. A Delayed result is reported as
  * Delayed, and the command is held in a shared list. A second worker, created only while that list
- * has entries, checks the held commands on each run. It finishes those whose Result has become
+ * has entries, runs the held commands again on each run. It finishes those whose Result has become
  * Success or Failed and stops itself when the list empties. Any failure while processing a command
  * is turned into a Failed report for it.
  */
@@ -165,10 +165,11 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
 
         private void RestartDelayedCommandWorker()
         {
-            // A new worker is installed only when the field is null. If one is already running, it
-            // is kept and the one built here is not stored.
-            Interlocked.CompareExchange(ref checkDelayedCommandsWorker,
-                new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, waitIntervalBeforeInvoke: true, runNow: true), null);
+            // A new worker is installed only when the field is null, and started only then. If one is
+            // already running, it is kept and the one built here is dropped unstarted.
+            var worker = new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, waitIntervalBeforeInvoke: true, runNow: false);
+            if (Interlocked.CompareExchange(ref checkDelayedCommandsWorker, worker, null) == null)
+                worker.StartPeriodicWork();
         }
 
         private void StopDelayedCommandWorker()
@@ -183,6 +184,22 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
         {
             var needToStop = false;
             var processedCommands = new List<BaseRemoteCommand>();
+            // Each held command runs again; its new Result decides whether it is done.
+            List<BaseRemoteCommand> heldCommands;
+            lock (delayedCommandsSync)
+                heldCommands = delayedCommands.ToList();
+            foreach (var heldCommand in heldCommands)
+            {
+                try
+                {
+                    heldCommand.ExecuteAndSetResult();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error($"Error on retry of delayed command '{heldCommand.Id}'", ex);
+                }
+            }
+
             lock (delayedCommandsSync)
             {
                 // A delayed command is done once its Result, as held by the command itself, has

@@ -1,4 +1,4 @@
-using ObdatecService.Dashboard.Models.Logs.Enums;
+using Brarovo.Front.Api.SolbeTia.LogSender.Enums;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender.Models
 {

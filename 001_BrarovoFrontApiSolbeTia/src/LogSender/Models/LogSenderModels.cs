@@ -3,7 +3,7 @@
  */
 using System;
 using System.Collections.Generic;
-using ObdatecService.Dashboard.Models.Logs.Enums;
+using Brarovo.Front.Api.SolbeTia.LogSender.Enums;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender.Models
 {

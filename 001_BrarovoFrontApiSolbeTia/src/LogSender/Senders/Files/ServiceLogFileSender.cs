@@ -8,7 +8,10 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.SolbeTia.Http;
 using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
+using System.Linq;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
+using Brarovo.Front.Api.Plugins.Common.Helpers;
 using Brarovo.Front.Api.Plugins.Common.Logger;
 using static Brarovo.Front.Api.SolbeTia.SolbeTia;
 
@@ -20,6 +23,13 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Files;
 internal class ServiceLogFileSender : ServiceLogSenderBase, ILogFileSender
 {
     private static readonly PluginLogger _logger = new PluginLogger(nameof(ServiceLogFileSender));
+
+    public Task<LogSendResult> SendFilesByRequest(IEnumerable<(Func<Stream> streams, string FileName)> streams, WebSocketRequest request, GetLogFilesFromPluginRequestData requestData)
+        => SendFiles(streams, request?.crmId, requestData, request?.id);
+
+    public Task<LogSendResult> SendFilesByRequest(IEnumerable<(byte[] streams, string FileName)> streams, WebSocketRequest request, GetLogFilesFromPluginRequestData requestData)
+        => SendFiles(streams?.Select(x => ((Func<Stream>)(() => new MemoryStream(x.streams)), x.FileName)), request?.crmId, requestData, request?.id);
+
     public async Task<LogSendResult> SendFiles(IEnumerable<(Func<Stream> makeStream, string entryName)> streams, string crmId, GetLogFilesFromPluginRequestData requestData, Guid? requestId = null)
     {
         _logger.Info("Sender: " + Name);

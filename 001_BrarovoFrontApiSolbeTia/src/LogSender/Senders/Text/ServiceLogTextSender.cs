@@ -4,7 +4,10 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.SolbeTia.Http;
+using System.Text;
+using Brarovo.Front.Api.SolbeTia.LogSender.Helpers;
 using Brarovo.Front.Api.SolbeTia.LogSender.Models;
+using Brarovo.Front.Api.SolbeTia.Models.ReqResp;
 
 using static Brarovo.Front.Api.SolbeTia.SolbeTia;
 
@@ -15,6 +18,12 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text;
 /// </summary>
 internal class ServiceLogTextSender : ServiceLogSenderBase, ILogTextSender
 {
+    public Task<LogSendResult> SendTextByRequest(string text, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
+        => SendTextByRequest(new MemoryStream(Encoding.UTF8.GetBytes(text ?? string.Empty)), request, requestData);
+
+    public Task<LogSendResult> SendTextByRequest(MemoryStream stream, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
+        => SendTextByRequest(stream, (request ?? throw new ArgumentNullException(nameof(request))).id, requestData);
+
     public async Task<LogSendResult> SendTextByRequest(MemoryStream stream, Guid requestId, GetLogTextFromPluginRequestData requestData)
     {
         if (requestData == null)
