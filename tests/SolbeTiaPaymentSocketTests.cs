@@ -119,11 +119,11 @@ namespace Brarovo.Tests
                 });
                 x.Restaurant.AddItem(open, new OrderServiceItem { Service = Product(x, "Billiards"), Cost = 1500 });
                 closed = OnTable(x, 1, "Espresso");
-                PayInCash(x, closed);
                 billed = OnTable(x, 2, "Wine");
                 x.Restaurant.BillOrder(billed, null, null);
             }))
             {
+                PayInCash(run, closed);
                 var table1 = run.Restaurant.Sections[0].Tables[0];
                 var orders = Request(run, "getOrders", new { tableId = table1.Id, includeItems = true, status = new[] { "new" } });
                 var order = orders["data"]["orders"].Single();

@@ -238,15 +238,14 @@ namespace Brarovo.Front.Api.Stub
         // orders, reserves, clients, cafe sessions
         public IOrder GetOrderById(Guid id) => TryGetOrderById(id) ?? throw new ArgumentException($"Order {id} not found");
         public IOrder TryGetOrderById(Guid id) { lock (Orders) return Orders.SingleOrDefault(x => x.Id == id); }
-        public IEnumerable<IOrder> GetOrders(bool includeDeleted, bool includeClosed)
+        public IEnumerable<IOrder> GetOrders(bool includeDeleted, bool onlyOpened)
         {
             lock (Orders)
-                return Orders.Where(x => (includeDeleted || x.Status != OrderStatus.Deleted) && (includeClosed || x.Status != OrderStatus.Closed)).ToList();
+                return Orders.Where(x => (includeDeleted || x.Status != OrderStatus.Deleted) && (!onlyOpened || x.Status != OrderStatus.Closed)).ToList();
         }
         public IReserve GetReserveById(Guid id) => TryGetReserveById(id) ?? throw new ArgumentException($"Reserve {id} not found");
         public IReserve TryGetReserveById(Guid id) { lock (Orders) return Orders.Select(x => x.Reserve).FirstOrDefault(x => x?.Id == id); }
         public IClient GetClientById(Guid id) => throw new ArgumentException($"Client {id} not found");
-        public IEnumerable<ICafeSession> GetCafeSessions() => new ICafeSession[0];
 
         // order editing: a continuous operation holds each order it changes until it ends
         public void ExecuteContinuousOperation(Action<IOperationService> operation)

@@ -163,8 +163,8 @@ namespace Brarovo.Front.Api.Stub
             Check(credentials, "CafeSession");
             if (IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already open");
-            cafeSessionOpening.OnNext((null, null));
             IsCafeSessionOpen = true;
+            OnCafeSessionOpened();
         }
 
         public void CloseCafeSession(ICredentials credentials)
@@ -172,9 +172,12 @@ namespace Brarovo.Front.Api.Stub
             Check(credentials, "CafeSession");
             if (!IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already closed");
-            cafeSessionClosing.OnNext((null, null));
+            OnCafeSessionClosing();
             IsCafeSessionOpen = false;
         }
+
+        partial void OnCafeSessionOpened();
+        partial void OnCafeSessionClosing();
 
         public void ResetOrderCounter()
         {

@@ -160,6 +160,9 @@ namespace FrontHost
                 case "orders":
                     PrintOrders();
                     break;
+                case "bill":
+                    PrintBill(args);
+                    break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
             }
