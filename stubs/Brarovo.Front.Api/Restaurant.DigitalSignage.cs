@@ -59,7 +59,7 @@ namespace Brarovo.Front.Api.Stub
         public bool UseBalanceForSell { get; set; }
         public List<string> BarcodeContainers { get; set; } = new List<string>();
         IReadOnlyList<string> IProduct.BarcodeContainers => BarcodeContainers;
-        IDiscountType IPaymentType.DiscountType => null;
+        IDiscountType IPaymentType.DiscountType => DiscountType;
         IProductCategory IProduct.Category => null;
         IProductItemCategory IProduct.ItemCategory => null;
         object IProduct.Template => null;
@@ -69,8 +69,8 @@ namespace Brarovo.Front.Api.Stub
         ITaxCategory IProduct.TaxCategory => null;
         IOuterEconomicActivityNomenclatureCode IProduct.OuterEconomicActivityNomenclatureCode => null;
         ICookingPlaceType IProduct.CookingPlaceType => null;
-        IProductScale IProduct.Scale => null;
-        IReadOnlyList<IFixedGroupModifier> IProduct.GetGroupModifiers(IProductSize size) => new IFixedGroupModifier[0];
+        IProductScale IProduct.Scale => Sizes.Count == 0 ? null : new ProductScale { Id = Id, Sizes = Sizes };
+        IReadOnlyList<IFixedGroupModifier> IProduct.GetGroupModifiers(IProductSize size) => GroupModifiers;
     }
 
     public sealed partial class Restaurant : IRestaurant, IIntegrationService, INotificationService
@@ -96,14 +96,16 @@ namespace Brarovo.Front.Api.Stub
 
 
         public IProduct GetProductById(Guid id) => TryGetProductById(id) ?? throw new EntityNotFoundException($"Product {id} not found");
-        public IProduct TryGetProductById(Guid id) => null;
-        public IEnumerable<IProductSize> GetProductScaleSizes(IProductScale scale) => Enumerable.Empty<IProductSize>();
-        public bool IsStopListProductSellingRestricted(IProduct product, IProductSize size) => false;
-        public IReadOnlyList<IAllergenGroup> GetAllergenGroupsByProductIds(Guid[] productIds) => new List<IAllergenGroup>();
+        public IProduct TryGetProductById(Guid id) => Products.FirstOrDefault(x => x.Id == id);
+        public IEnumerable<IProductSize> GetProductScaleSizes(IProductScale scale) => ((ProductScale)scale).Sizes;
+        public bool IsStopListProductSellingRestricted(IProduct product, IProductSize size) => StopList.Contains(product.Id);
+        public IReadOnlyList<IAllergenGroup> GetAllergenGroupsByProductIds(Guid[] productIds)
+            => Products.Where(x => productIds.Contains(x.Id)).SelectMany(x => x.Allergens).Distinct().Select(x => new AllergenGroup { Name = x }).ToList();
 
-        public IEnumerable<IKitchenOrder> GetKitchenOrders() => Enumerable.Empty<IKitchenOrder>();
-        public IKitchenOrder TryGetKitchenOrderByOrder(IOrder order) => null;
-        public void AddOrUpdateKitchenOrderExternalData(IKitchenOrder kitchenOrder, string key, ExternalDataItem item) { }
+        /// <summary>The kitchen order of each order that isn't deleted.</summary>
+        public IEnumerable<IKitchenOrder> GetKitchenOrders() => GetOrders(false, true).Select(KitchenOrderOf).ToList();
+        public IKitchenOrder TryGetKitchenOrderByOrder(IOrder order) => TryGetOrderById(order.Id) == null ? null : KitchenOrderOf(order);
+        public void AddOrUpdateKitchenOrderExternalData(IKitchenOrder kitchenOrder, string key, ExternalDataItem item) => ((KitchenOrder)kitchenOrder).ExternalData[key] = item.Value;
 
         public void AddOrderExternalData(string key, string value, bool isPublic, IOrder order, ICredentials credentials)
         {
@@ -111,11 +113,19 @@ namespace Brarovo.Front.Api.Stub
             ((Order)order).ExternalData[key] = value;
         }
 
-        /// <summary>Edits the order open on the host's screen; with none open there is nothing to edit.</summary>
-        public bool TryEditCurrentOrder(Action<(IOrder order, IOperationServiceEditor editor, IViewManager vm)> edit) => false;
+        /// <summary>Edits the order open on the host's screen; with none open (or one closed) there is nothing to edit.</summary>
+        public bool TryEditCurrentOrder(Action<(IOrder order, IOperationServiceEditor editor, IViewManager vm)> edit)
+        {
+            var order = CurrentOrder;
+            if (order == null || order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted)
+                return false;
+            edit((order, new OrderEditor(this), null));
+            return true;
+        }
 
         public bool IsAllCafeSessionsClosed() => !IsCafeSessionOpen;
-        public ICafeSession TryGetCafeSessionByCashRegister(ICashRegister cashRegister) => null;
+        public ICafeSession TryGetCafeSessionByCashRegister(ICashRegister cashRegister)
+            => IsCafeSessionOpen ? new CafeSession { Number = CafeSessionNumber, CashRegister = cashRegister } : null;
 
         [JsonIgnore] public Subject<(IPaymentScreenUpdatedContext context, IViewManager vm)> PaymentScreenSubject { get; } = new Subject<(IPaymentScreenUpdatedContext, IViewManager)>();
         [JsonIgnore] public Subject<decimal> ChangeSumSubject { get; } = new Subject<decimal>();

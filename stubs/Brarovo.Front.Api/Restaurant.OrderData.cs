@@ -30,9 +30,10 @@ namespace Brarovo.Front.Api.Stub
         public decimal ResultSum => Amount * Price;
         public IComment Comment { get; set; }
         public IDeletionMethod DeletionMethod { get; set; }
-        public IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; } = new IOrderModifierItem[0];
+        public List<IOrderModifierItem> Modifiers { get; } = new List<IOrderModifierItem>();
+        public IReadOnlyList<IOrderModifierItem> AssignedModifiers => Modifiers;
         public IReadOnlyList<IFixedSimpleModifier> AvailableSimpleModifiers { get; } = new IFixedSimpleModifier[0];
-        public IReadOnlyList<IFixedGroupModifier> AvailableGroupModifiers { get; } = new IFixedGroupModifier[0];
+        public IReadOnlyList<IFixedGroupModifier> AvailableGroupModifiers { get; set; } = new IFixedGroupModifier[0];
     }
 
     public sealed partial class Restaurant
@@ -57,7 +58,7 @@ namespace Brarovo.Front.Api.Stub
             ((Order)order).ExternalData[key] = item.Value;
         }
 
-        public IEditSession CreateEditSession() => new EditSession();
+        public IEditSession CreateEditSession() => new EditSession(this);
 
         public IReadOnlyDictionary<string, string> GetAllCustomData() => new Dictionary<string, string>(customData);
 
@@ -74,19 +75,44 @@ namespace Brarovo.Front.Api.Stub
         }
 
         /// <summary>
-        /// Changes orders at once: the stand-in has no other session that could conflict with it. It keeps external
-        /// data; items and discounts are not kept yet.
+        /// Keeps external data on the order at once: the stand-in has no other session that could conflict with it.
+        /// Items and discounts wait for SubmitChanges, which makes them on each order in one change.
         /// </summary>
         private sealed class EditSession : IEditSession
         {
-            public bool HasChanges => false;
+            private readonly Restaurant restaurant;
+            private readonly List<(IOrder Order, Action<Order> Change)> changes = new List<(IOrder, Action<Order>)>();
+
+            public EditSession(Restaurant restaurant) => this.restaurant = restaurant;
+
+            public bool HasChanges => changes.Count > 0;
             public void AddOrderExternalData(string key, ExternalDataItem item, IOrder order) => ((Order)order).ExternalData[key] = item.Value;
-            public IOrderProductItem AddOrderProductItem(decimal amount, IProduct product, IOrder order, IGuest guest) => throw new NotSupportedException();
-            public IOrderModifierItem AddOrderModifierItem(decimal amount, IProduct product, IProductGroup productGroup, IOrder order, IOrderProductItem productItem) => throw new NotSupportedException();
-            public void ChangeSelectiveDiscount(List<(Guid, decimal)> items, IOrder order, IDiscountType discountType) => throw new NotSupportedException();
-            public void ChangeSelectiveDiscount(IOrder order, IDiscountType discountType, List<IOrderProductItem> productItems, List<IOrderProductItem> removedItems, object details) => throw new NotSupportedException();
-            public void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order) => throw new NotSupportedException();
-            public void AddDiscount(IDiscountType discountType, IOrder order) => throw new NotSupportedException();
+
+            public IOrderProductItem AddOrderProductItem(decimal amount, IProduct product, IOrder order, IGuest guest)
+            {
+                var item = restaurant.NewProductItem(amount, product, guest);
+                changes.Add((order, x => x.Items.Add(item)));
+                return item;
+            }
+
+            public IOrderModifierItem AddOrderModifierItem(decimal amount, IProduct product, IProductGroup productGroup, IOrder order, IOrderProductItem productItem)
+            {
+                var modifier = NewModifierItem(amount, product, productGroup, (OrderProductItem)productItem);
+                changes.Add((order, x => ((OrderProductItem)productItem).Modifiers.Add(modifier)));
+                return modifier;
+            }
+
+            public void ChangeSelectiveDiscount(List<(Guid, decimal)> items, IOrder order, IDiscountType discountType) => changes.Add((order, x => Restaurant.ChangeSelectiveDiscount(x, discountType, items.ToList())));
+            public void ChangeSelectiveDiscount(IOrder order, IDiscountType discountType, List<IOrderProductItem> productItems, List<IOrderProductItem> removedItems, object details) => changes.Add((order, x => Restaurant.ChangeSelectiveDiscount(x, discountType, productItems.ToList())));
+            public void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order) => changes.Add((order, x => Restaurant.AddFlexibleSumDiscount(x, discountType, sum)));
+            public void AddDiscount(IDiscountType discountType, IOrder order) => changes.Add((order, x => Restaurant.AddDiscount(x, discountType)));
+
+            public void Submit()
+            {
+                foreach (var order in changes.GroupBy(x => x.Order.Id))
+                    restaurant.EditOrder(order.First().Order, x => { foreach (var change in order) change.Change(x); });
+                changes.Clear();
+            }
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Brarovo.Front.Api.Stub
         public bool IsPrepay { get; set; }
     }
 
-    public sealed class Order : IOrder
+    public class Order : IOrder
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public int Number { get; set; }

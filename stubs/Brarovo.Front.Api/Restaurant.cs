@@ -164,6 +164,7 @@ namespace Brarovo.Front.Api.Stub
             if (IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already open");
             IsCafeSessionOpen = true;
+            OnCafeSessionOpened();
         }
 
         public void CloseCafeSession(ICredentials credentials)
@@ -171,7 +172,9 @@ namespace Brarovo.Front.Api.Stub
             Check(credentials, "CafeSession");
             if (!IsCafeSessionOpen)
                 throw new ConstraintViolationException("Cafe session is already closed");
+            OnCafeSessionClosing();
             IsCafeSessionOpen = false;
+            OnCafeSessionClosed();
         }
 
         public void ResetOrderCounter()

@@ -134,6 +134,54 @@ namespace FrontHost
                 case "cheque":
                     PrintCheque(args);
                     break;
+                case "table":
+                    OpenTable(args);
+                    break;
+                case "delivery":
+                    OpenDelivery(args);
+                    break;
+                case "add":
+                    AddProduct(args);
+                    break;
+                case "modifier":
+                    AddModifier(args);
+                    break;
+                case "compound":
+                    AddCompound(args);
+                    break;
+                case "serviceitem":
+                    AddService(args);
+                    break;
+                case "remove":
+                    RemoveItem(rest);
+                    break;
+                case "note":
+                    NoteItem(rest);
+                    break;
+                case "comment":
+                    CommentOrder(rest);
+                    break;
+                case "discount":
+                    ChangeDiscount(args);
+                    break;
+                case "screen":
+                    ShowScreen(rest);
+                    break;
+                case "pay":
+                    Pay(args);
+                    break;
+                case "close":
+                    Restaurant.CloseOrder(Current);
+                    break;
+                case "terminal":
+                    ChangeTerminal(rest);
+                    break;
+                case "stoplist":
+                    ChangeStopList(args);
+                    break;
+                case "currency":
+                    Restaurant.ChangeCurrency(rest);
+                    break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
             }
