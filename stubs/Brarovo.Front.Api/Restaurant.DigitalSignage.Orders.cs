@@ -20,7 +20,6 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Editors;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.OperationContexts;
-using Brarovo.Front.Api.UI;
 using Newtonsoft.Json;
 
 namespace Brarovo.Front.Api.Stub
