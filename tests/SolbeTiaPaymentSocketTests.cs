@@ -57,7 +57,7 @@ namespace Brarovo.Tests
 
         private static void PayInCash(SolbeTiaRun run, Order order)
         {
-            run.Restaurant.AddPaymentItem(order.ResultSum, null, run.Restaurant.PaymentTypes.Single(x => x.Name == "Cash"), order, null);
+            run.Restaurant.AddPayment(order, run.Restaurant.PaymentTypes.Single(x => x.Name == "Cash"), order.ResultSum, prepay: false);
             run.Restaurant.PayOrder(order, true, null, null);
         }
 

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brarovo.Front.Api.Data.Cheques;
+using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Device;
 using Brarovo.Front.Api.Data.Organization;
@@ -32,14 +33,16 @@ namespace Brarovo.Front.Api.Stub
         private List<CafeSession> SessionsWithOpenOne()
         {
             if (IsCafeSessionOpen && (CafeSessions.Count == 0 || CafeSessions.Last().CloseTime != null))
-                CafeSessions.Add(new CafeSession { Number = CafeSessions.Count + 1, OpenTime = DateTime.Today, CashRegister = CashRegisters.FirstOrDefault() });
+                CafeSessions.Add(new CafeSession { Number = CafeSessionNumber = Math.Max(CafeSessionNumber, 1), OpenTime = DateTime.Today, CashRegister = CashRegisters.FirstOrDefault() });
             return CafeSessions;
         }
 
         partial void OnCafeSessionOpened()
         {
+            var session = new CafeSession { Number = ++CafeSessionNumber, OpenTime = DateTime.Now, CashRegister = CashRegisters.FirstOrDefault() };
             lock (CafeSessions)
-                CafeSessions.Add(new CafeSession { Number = CafeSessions.Count + 1, OpenTime = DateTime.Now, CashRegister = CashRegisters.FirstOrDefault() });
+                CafeSessions.Add(session);
+            CafeSessionSubject.OnNext(new EntityChangedEventArgs<ICafeSession>(session, EntityEventType.Created));
             cafeSessionOpening.OnNext((null, null));
         }
 
@@ -50,6 +53,12 @@ namespace Brarovo.Front.Api.Stub
             {
                 SessionsWithOpenOne().Last().CloseTime = DateTime.Now;
             }
+        }
+
+        partial void OnCafeSessionClosed()
+        {
+            lock (CafeSessions)
+                CafeSessionSubject.OnNext(new EntityChangedEventArgs<ICafeSession>(CafeSessions.Last(), EntityEventType.Removed));
         }
 
         /// <summary>Prints the order's bill: the parts each plug-in's BillChequePrinting handler adds to it.</summary>

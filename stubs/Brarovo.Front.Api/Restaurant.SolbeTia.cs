@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.Stub
         public bool IsPrepay { get; set; }
     }
 
-    public sealed class Order : IOrder
+    public class Order : IOrder
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public int Number { get; set; }
@@ -133,43 +133,6 @@ namespace Brarovo.Front.Api.Stub
         IReadOnlyList<Guid> IOrder.CustomerIds => CustomerIds;
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
         IReadOnlyList<IGuest> IOrder.Guests => Guests;
-    }
-
-    /// <summary>A compound item: two halves of products (a pizza of two kinds), each at half its product's price.</summary>
-    public sealed class OrderCompoundItem : IOrderCompoundItem
-    {
-        public Guid Id { get; } = Guid.NewGuid();
-        public bool Deleted { get; set; }
-        public DateTime? PrintTime { get; set; }
-        public IGuest Guest { get; set; }
-        public decimal Amount { get; set; } = 1;
-        public IComment Comment { get; set; }
-        public IOrderCompoundItemTemplate Template { get; set; }
-        public Data.Assortment.IProductSize Size { get; set; }
-        public IOrderCompoundItemComponent PrimaryComponent { get; set; }
-        public IOrderCompoundItemComponent SecondaryComponent { get; set; }
-        public IReadOnlyList<IOrderModifierItem> CommonModifiers { get; } = new IOrderModifierItem[0];
-        public IReadOnlyList<IFixedSimpleModifier> AvailableCommonSimpleModifiers { get; } = new IFixedSimpleModifier[0];
-        public IReadOnlyList<IFixedGroupModifier> AvailableCommonGroupModifiers { get; } = new IFixedGroupModifier[0];
-        public IReadOnlyList<IFixedSimpleModifier> AvailableComponentSimpleModifiers { get; } = new IFixedSimpleModifier[0];
-        public IReadOnlyList<IFixedGroupModifier> AvailableComponentGroupModifiers { get; } = new IFixedGroupModifier[0];
-    }
-
-    public sealed class OrderCompoundItemComponent : IOrderCompoundItemComponent
-    {
-        public OrderCompoundItemComponent(NamedItem product, decimal amount)
-        {
-            Product = product;
-            Price = product.Price / 2;
-            ResultSum = Price * amount;
-        }
-
-        public Guid Id { get; } = Guid.NewGuid();
-        public Data.Assortment.IProduct Product { get; }
-        public string ProductCustomName { get; set; }
-        public decimal Price { get; }
-        public decimal ResultSum { get; }
-        public IReadOnlyList<IOrderModifierItem> Modifiers { get; } = new IOrderModifierItem[0];
     }
 
     /// <summary>A service item (a paid time, a room), started when it is added.</summary>
@@ -317,11 +280,11 @@ namespace Brarovo.Front.Api.Stub
                 foreach (var group in x.Items.GroupBy(PointOfSaleOf).Skip(1).ToList())
                 {
                     var part = new Order { Number = ++OrderCounter, Tables = x.Tables.ToList(), Waiter = x.Waiter, Items = group.ToList(), HeldBy = x.HeldBy };
-                    part.FullSum = part.ResultSum = part.Items.Where(i => !i.Deleted).Sum(SumOf);
+                    Recount(part);
                     x.Items.RemoveAll(group.Contains);
                     parts.Add(part);
                 }
-                x.FullSum = x.ResultSum = x.Items.Where(i => !i.Deleted).Sum(SumOf);
+                Recount(x);
                 Orders.AddRange(parts);
             });
             parts.ForEach(x => orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(x, EntityEventType.Created)));
@@ -335,29 +298,12 @@ namespace Brarovo.Front.Api.Stub
             return id == null ? PointsOfSale.FirstOrDefault() : PointsOfSale.Single(x => x.Id == id);
         }
 
-        private static decimal SumOf(IOrderRootItem item) => item switch
-        {
-            IOrderProductItem product => product.ResultSum,
-            IOrderCompoundItem compound => (compound.PrimaryComponent?.ResultSum ?? 0) + (compound.SecondaryComponent?.ResultSum ?? 0),
-            IOrderServiceItem service => service.ResultSum,
-            _ => 0,
-        };
-
-        /// <summary>Adds an item to the order (a product, compound or service item); its sum adds to the order's.</summary>
+        /// <summary>Adds an item to the order (a product, compound or service item) and recounts its sums.</summary>
         public void AddItem(IOrder order, IOrderRootItem item) => Change(order, x =>
         {
             x.Items.Add(item);
-            x.FullSum += SumOf(item);
-            x.ResultSum += SumOf(item);
+            Recount(x);
         });
-
-        /// <summary>Adds a payment the cashier enters on the pay screen: new until the order is paid.</summary>
-        public IPaymentItem AddPaymentItem(decimal sum, ExternalPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order, ICredentials credentials, IGuest guest = null)
-        {
-            var item = new PaymentItem { Type = paymentType, Sum = sum, Status = PaymentStatus.New, AdditionalData = additionalData };
-            Change(order, x => x.Payments.Add(item));
-            return item;
-        }
 
         public IPaymentItem AddExternalPaymentItem(decimal sum, bool isProcessed, ExternalPaymentItemAdditionalData additionalData,
             IPaymentDataContext context, IPaymentType paymentType, IOrder order, ICredentials credentials, IPointOfSale pointOfSale)

@@ -174,10 +174,12 @@ namespace Brarovo.Front.Api.Stub
                 throw new ConstraintViolationException("Cafe session is already closed");
             OnCafeSessionClosing();
             IsCafeSessionOpen = false;
+            OnCafeSessionClosed();
         }
 
         partial void OnCafeSessionOpened();
         partial void OnCafeSessionClosing();
+        partial void OnCafeSessionClosed();
 
         public void ResetOrderCounter()
         {

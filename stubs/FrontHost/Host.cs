@@ -135,33 +135,64 @@ namespace FrontHost
                     PrintCheque(args);
                     break;
                 case "table":
-                    CreateTableOrder(rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-                    break;
-                case "item":
-                case "compound":
-                case "timed":
-                    AddItem(words[0], args);
+                    OpenTable(rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
                     break;
                 case "reserve":
-                    FindOrder(args[0]).Reserve = new Reserve { GuestsCount = int.Parse(args[1]) };
-                    break;
-                case "payment":
-                    AddPayment(args);
-                    break;
-                case "comment":
-                    Restaurant.ChangeOrderComment(args.Length > 1 ? rest.Substring(args[0].Length + 1) : "", FindOrder(args[0]), null);
+                    Current.Reserve = new Reserve { GuestsCount = int.Parse(args[0]) };
                     break;
                 case "delete":
-                    Restaurant.DeleteOrder(FindOrder(args[0]));
-                    break;
-                case "payscreen":
-                    Restaurant.ShowScreen(rest == "none" ? null : new OrderPayScreen { Order = FindOrder(args[0]) });
+                    Restaurant.DeleteOrder(Current);
                     break;
                 case "orders":
                     PrintOrders();
                     break;
                 case "bill":
                     PrintBill(args);
+                    break;
+                case "delivery":
+                    OpenDelivery(args);
+                    break;
+                case "add":
+                    AddProduct(args);
+                    break;
+                case "modifier":
+                    AddModifier(args);
+                    break;
+                case "compound":
+                    AddCompound(args);
+                    break;
+                case "serviceitem":
+                    AddService(args);
+                    break;
+                case "remove":
+                    RemoveItem(rest);
+                    break;
+                case "note":
+                    NoteItem(rest);
+                    break;
+                case "comment":
+                    CommentOrder(rest);
+                    break;
+                case "discount":
+                    ChangeDiscount(args);
+                    break;
+                case "screen":
+                    ShowScreen(args);
+                    break;
+                case "pay":
+                    Pay(args);
+                    break;
+                case "close":
+                    Restaurant.CloseOrder(Current);
+                    break;
+                case "terminal":
+                    ChangeTerminal(rest);
+                    break;
+                case "stoplist":
+                    ChangeStopList(args);
+                    break;
+                case "currency":
+                    Restaurant.ChangeCurrency(rest);
                     break;
                 default:
                     throw new ArgumentException($"Unknown command {words[0]}");
