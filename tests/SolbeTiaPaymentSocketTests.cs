@@ -42,7 +42,12 @@ namespace Brarovo.Tests
             return JObject.Parse(run.Send("POST", "/stand-in/lorbebex/requests" + (drop ? "?drop=true" : ""), request.ToString()));
         }
 
-        private static void Wait(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 15000));
+        // The order cache's lists are read here while its worker changes them (as written): a read that meets a change is tried again.
+        private static void Wait(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(() =>
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
+        }, 15000));
 
         private static NamedItem Product(SolbeTiaRun run, string name) => run.Restaurant.Products.Single(x => x.Name == name);
 
