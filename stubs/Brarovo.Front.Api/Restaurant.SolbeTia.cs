@@ -298,12 +298,8 @@ namespace Brarovo.Front.Api.Stub
             return id == null ? PointsOfSale.FirstOrDefault() : PointsOfSale.Single(x => x.Id == id);
         }
 
-        /// <summary>Adds an item to the order (a product, compound or service item) and recounts its sums.</summary>
-        public void AddItem(IOrder order, IOrderRootItem item) => Change(order, x =>
-        {
-            x.Items.Add(item);
-            Recount(x);
-        });
+        /// <summary>Adds an item to the order (a product, compound or service item), as the terminal's edits do.</summary>
+        public void AddItem(IOrder order, IOrderRootItem item) => EditOrder(order, x => x.Items.Add(item));
 
         public IPaymentItem AddExternalPaymentItem(decimal sum, bool isProcessed, ExternalPaymentItemAdditionalData additionalData,
             IPaymentDataContext context, IPaymentType paymentType, IOrder order, ICredentials credentials, IPointOfSale pointOfSale)
