@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reactive.Disposables;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Organization;
@@ -102,7 +103,7 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
             string amount = null;
             var order = PluginContext.Operations.TryGetOrderById(id);
             if (order != null)
-                amount = (order.ResultSum - order.ProcessedPaymentsSum).ToString();
+                amount = (order.ResultSum - order.ProcessedPaymentsSum).ToString(CultureInfo.InvariantCulture);
             var queryParams = new Dictionary<string, string>();
             if (!string.IsNullOrWhiteSpace(restarauntId))
                 queryParams.Add("restarauntId", restarauntId);
