@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Brarovo.Front.Api.SolbeTia
 {
-    public static class Extensions
+    public static class TaskExtensions
     {
         /// <summary>
         /// Logs the message of each inner exception after flattening; nothing is logged for success
