@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
                     }
                     : null,
                 tables = a.Tables.Select(x => x.Id),
-                tableNumber = a.Tables.First().Number.ToString() ?? "",
+                tableNumber = a.Tables.FirstOrDefault()?.Number.ToString() ?? "",
                 total = a.FullSum,
                 sum = Math.Truncate(a.ResultSum),
                 items = includeItems ? GetOrderItems(a, a.Items, pos) : null,
