@@ -58,6 +58,8 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
             }
 
             this.token = tokenSource.Token;
+            var cts = this.tokenSource;
+            var runToken = this.token;
 
             Task.Run(async () =>
             {
@@ -73,11 +75,11 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
                     _logger.Warn("Action: " + actionName + " exception", ex);
                 }
 
-                while (!token.IsCancellationRequested)
+                while (!runToken.IsCancellationRequested)
                 {
                     try
                     {
-                        await Task.Delay(this.CheckInterval, token);
+                        await Task.Delay(this.CheckInterval, runToken);
                     }
                     catch (Exception)
                     {
@@ -94,12 +96,14 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
                         _logger.Warn("Action: " + actionName + " exception", ex);
                     }
                 }
-            }, token).ContinueWith((_x) =>
+            }, runToken).ContinueWith((_x) =>
             {
-                tokenSource?.Dispose();
+                cts.Dispose();
                 _logger.Info("Action: " + actionName + " completed");
-                tokenSource = null;
-                Interlocked.CompareExchange(ref this.running, 0, 1);
+                if (Interlocked.CompareExchange(ref tokenSource, null, cts) == cts)
+                {
+                    Interlocked.CompareExchange(ref this.running, 0, 1);
+                }
             });
         }
 
@@ -112,7 +116,12 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
         public void StopPeriodicWork()
         {
             _logger.Info("Action: " + actionName);
-            tokenSource?.Cancel();
+            var cts = Interlocked.Exchange(ref tokenSource, null);
+            if (cts != null)
+            {
+                cts.Cancel();
+                Interlocked.Exchange(ref this.running, 0);
+            }
         }
 
         public void Dispose()
