@@ -135,7 +135,14 @@ public class OrdersSessionsManager : IDisposable
 
             var waitChunk = remaining > TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : remaining;
 
-            if (sm.WaitOne(waitChunk)) return true; // Semaphore was released before the timeout expired
+            try
+            {
+                if (sm.WaitOne(waitChunk)) return true; // Semaphore was released before the timeout expired
+            }
+            catch (ObjectDisposedException)
+            {
+                return true; // Semaphore was released and disposed by UnblockOrderInternal
+            }
         }
     }
     
