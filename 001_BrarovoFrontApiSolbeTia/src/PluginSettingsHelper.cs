@@ -37,6 +37,7 @@ namespace Brarovo.Front.Api.SolbeTia
                 var folder = PluginContext.Integration.GetConfigsDirectoryPath();
                 foreach (var file in Directory.GetFiles(folder))
                 {
+                    File.Delete(file + ".bac");
                     File.Move(file, file + ".bac");
                 }
 
@@ -97,7 +98,7 @@ namespace Brarovo.Front.Api.SolbeTia
             PluginContext.Log.Info(string.Join(";", terminals.ConvertAll(t => t.Name + t.Id.ToString())) ?? "");
             var MainHostTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
 
-            PluginContext.Log.Info("Sending to terminal " + MainHostTerminal.Name);
+            PluginContext.Log.Info("Sending to terminal " + MainHostTerminal?.Name);
 
             try
             {
