@@ -133,9 +133,10 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands.Commands
         }
         
         /// <summary>
-        /// Every "0x" is removed and leading zeros are trimmed before Enum.TryParse, which accepts
-        /// a member name, a comma-separated list of names or a number. For example, "0x0004"
-        /// becomes "4". An all-zero value trims to empty and is rejected.
+        /// Every "0x" is removed and leading zeros are trimmed; a value that started with "0x" is
+        /// then read as hexadecimal, otherwise Enum.TryParse is used, which accepts a member name,
+        /// a comma-separated list of names or a number. For example, "0x0004" becomes "4". An
+        /// all-zero value trims to empty and is rejected.
         /// </summary>
         private bool TryGetLogTypes(string logTypeString, out LogRequestTypes logTypes)
         {
@@ -144,8 +145,15 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands.Commands
             if (string.IsNullOrEmpty(logTypeString))
                 return false;
             
+            var isHex = logTypeString.StartsWith("0x");
             logTypeString = logTypeString.Replace("0x", "");
             logTypeString = logTypeString.TrimStart('0');
+
+            if (isHex && int.TryParse(logTypeString, System.Globalization.NumberStyles.HexNumber, null, out var hexValue))
+            {
+                logTypes = (LogRequestTypes)hexValue;
+                return true;
+            }
 
             return Enum.TryParse(logTypeString, out logTypes);
         }
