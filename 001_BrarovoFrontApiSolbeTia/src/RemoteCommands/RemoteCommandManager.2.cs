@@ -72,6 +72,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
                 {
                     _logger.Info($"Command '{commandResponse.CommandId}' with type {commandResponse.Type} can not be execute ({notExecuteDescription})");
                     SendCommandResult(command.Id, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, notExecuteDescription));
+                    command.Dispose();
                     return;
                 }
 
@@ -160,14 +161,15 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
         /// </summary>
         private void RestartDelayedCommandWorker()
         {
-            Interlocked.CompareExchange(
-                ref checkDelayedCommandsWorker,
-                new PeriodicWorker(
+            var worker = new PeriodicWorker(
                     CheckDelayedCommands,
                     CHECK_DELAYED_COMMANDS_INTERVAL,
                     true,
-                    true),
-                null);
+                    true);
+            if (Interlocked.CompareExchange(ref checkDelayedCommandsWorker, worker, null) != null)
+            {
+                worker.Dispose();
+            }
         }
 
         /// <summary>
