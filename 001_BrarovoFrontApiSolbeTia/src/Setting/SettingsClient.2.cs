@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
                             {
                                 var errResp = reader.ReadToEnd();
                                 _logger.Error($"WebException response: {errResp}", wex, nameof(PostViaWebClient));
-                                error = errResp;
+                                error = string.IsNullOrEmpty(errResp) ? wex.Message : errResp;
                                 return null;
                             }
                         }
