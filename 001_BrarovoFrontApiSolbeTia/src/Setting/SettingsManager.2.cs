@@ -109,16 +109,16 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
         /// </summary>
         public string GetAndUpdateWebSocketServerAddress()
         {
-            string websocket_server = Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.saved_websocket_server ??
-                      Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.websocket_server;
+            string websocket_server = string.IsNullOrWhiteSpace(Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.saved_websocket_server) ?
+                      Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.websocket_server :
+                      Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.saved_websocket_server;
             try
             {
                 var cloudSettings = cloudSettingsClient.GetCloudSettings();
 
-                websocket_server = cloudSettings?.websocket_server ??
-                                      Brarovo.Front.Api.SolbeTia.Properties.Settings.Default
-                                          .saved_websocket_server ??
-                                      Brarovo.Front.Api.SolbeTia.Properties.Settings.Default.websocket_server;
+                websocket_server = string.IsNullOrWhiteSpace(cloudSettings?.websocket_server) ?
+                                      websocket_server :
+                                      cloudSettings.websocket_server;
 
                 if (!string.IsNullOrEmpty(websocket_server) &&
                     websocket_server != Brarovo.Front.Api.SolbeTia.Properties.Settings.Default
