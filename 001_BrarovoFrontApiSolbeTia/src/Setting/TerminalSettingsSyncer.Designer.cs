@@ -124,7 +124,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                         continue;
                     }
 
-                    var settingsJson = JsonConvert.SerializeObject(settings);
+                    var settingsJson = JsonConvert.SerializeObject(settings.Where(s => syncSettingsNames.Contains(s.Key)).ToDictionary(s => s.Key, s => s.Value));
                     _logger.Info($"Sending settings (JSON) to {terminal.Name}: {settingsJson}");
                     PluginContext.Operations.CallExternalOperation<string, string>(ModuleId, ServiceName, sendSettingsOperationName, settingsJson, terminal);
                 }
