@@ -104,8 +104,8 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
                     ApplySettings(initSettings);
                     SendSettingsToSecondaryTerminals(initSettings);
                 }
-                PluginContext.Operations.RegisterExternalOperation<string, string>(
-                    ServiceName, getSettingsOperationName, ctx => GetSettings());
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(
+                    ServiceName, getSettingsOperationName, ctx => GetSettings()));
             }
             else
             {
@@ -116,7 +116,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
 
                 // The push handler is registered before the pull, so the main terminal can reach
                 // this terminal even if the pull below fails.
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1));
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1)));
 				
                 GetAndApplySettingsFromMainTerminal();
             }
@@ -378,7 +378,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
             // The pull goes to the main terminal of the host's own group. The other groups' main
             // terminals above are only logged.
             var mainTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
-            _logger.Info($"Get settings from terminal: {mainTerminal.Name}");
+            _logger.Info($"Get settings from terminal: {mainTerminal?.Name}");
             try
             {
                 // GetSettings takes no input, so null is sent. The reply is the JSON built by
