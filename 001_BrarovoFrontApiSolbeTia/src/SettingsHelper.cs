@@ -69,7 +69,9 @@ namespace Brarovo.Front.Api.SolbeTia
                 var stream = we.Response?.GetResponseStream();
                 if (stream != null)
                 {
-                    string errorResposne = new StreamReader(stream).ReadToEnd();
+                    string errorResposne;
+                    using (var reader = new StreamReader(stream)) errorResposne = reader.ReadToEnd();
+                    we.Response.Close();
                     error = (errorResposne);
                     return null;
                 }
@@ -111,7 +113,9 @@ namespace Brarovo.Front.Api.SolbeTia
                 var stream = we.Response?.GetResponseStream();
                 if (stream != null)
                 {
-                    string errorResposne = new StreamReader(stream).ReadToEnd();
+                    string errorResposne;
+                    using (var reader = new StreamReader(stream)) errorResposne = reader.ReadToEnd();
+                    we.Response.Close();
                     error = (errorResposne);
                     return null;
                 }
