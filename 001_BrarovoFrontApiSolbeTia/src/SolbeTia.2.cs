@@ -58,6 +58,8 @@ namespace Brarovo.Front.Api.SolbeTia
             // Pops until empty, so a second call finds nothing left to release.
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
+            handleOrders.CompleteAdding();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
         }
 
         private Websocket socket;
@@ -184,9 +186,13 @@ namespace Brarovo.Front.Api.SolbeTia
                 if (message.Contains("{"))
                 {
                     message = message.Substring(message.IndexOf('{'));
-                    var js = JsonConvert.DeserializeObject<JObject>(message);
+                    try
+                    {
+                        var js = JsonConvert.DeserializeObject<JObject>(message);
 
-                    message = js.GetValue("message")?.ToString() ?? message;
+                        message = js?.GetValue("message")?.ToString() ?? message;
+                    }
+                    catch (JsonException) { }
                 }
                 ctx.viewManager.ShowErrorPopup(message, null);
                 return;
@@ -302,8 +308,7 @@ namespace Brarovo.Front.Api.SolbeTia
                 {
                     try
                     {
-                        // A deletion removes the whole entry of every table whose list holds the
-                        // order, including any other order ids on that table.
+                        // A deletion removes the order id from every table list that holds it.
                         if (orderAction.IsDeleted)
                         {
                             PluginContext.Log.Info($"Обрабатываем удаление {orderAction.OrderId}");
@@ -311,7 +316,8 @@ namespace Brarovo.Front.Api.SolbeTia
                             // processed; repeated edits of an order already on its table are
                             // skipped.
                             foreach (var old in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
-                                tableOrders.TryRemove(old.Key, out _);
+                                lock (old.Value)
+                                    old.Value.Remove(orderAction.OrderId);
                         }
                         else if (!tableOrders.Any(a => a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))
                         {
@@ -338,14 +344,16 @@ namespace Brarovo.Front.Api.SolbeTia
                                 if (old.Key != Guid.Empty && !order.Tables.ToList().Exists(a => a.Id == old.Key))
                                 {
                                     PluginContext.Log.Info($"Удаляем: {order.Id} со стола {old.Key}");
-                                    tableOrders[old.Key].Remove(order.Id);
+                                    lock (old.Value)
+                                        old.Value.Remove(order.Id);
                                 }
                             }
 
                             // Appends to the list of the first table, or creates the list when the
                             // table has no entry yet.
                             if (tableOrders.TryGetValue(order.Tables[0].Id, out var orders))
-                                orders.Add(order.Id);
+                                lock (orders)
+                                    orders.Add(order.Id);
                             else
                                 tableOrders[order.Tables[0].Id] = new List<Guid> { order.Id };
                         }
@@ -364,6 +372,7 @@ namespace Brarovo.Front.Api.SolbeTia
         {
             PluginContext.Log.Info($"Запрашиваем заказы с кеша");
             var groups = PluginContext.Operations.GetOrders(false, true).ToList()
+                .Where(x => x.Tables.Any())
                 .GroupBy(x => x.Tables[0].Id)
                 .Where(g => tables.Contains(g.Key));
 
@@ -401,8 +410,11 @@ namespace Brarovo.Front.Api.SolbeTia
         /// </summary>
         internal static List<IOrder> GetAllOrders(Guid table_id)
         {
-            if (tableOrders.TryGetValue(table_id, out var ordersIds))
+            if (tableOrders.TryGetValue(table_id, out var storedIds))
             {
+                List<Guid> ordersIds;
+                lock (storedIds)
+                    ordersIds = storedIds.ToList();
                 PluginContext.Log.Info($"Получили по ключу идентификатора стола {table_id} ordersIds: {String.Join(",", ordersIds)}");
 
                 // Duplicate ids are collapsed, and orders that can no longer be found are dropped,
