@@ -74,6 +74,8 @@ namespace Brarovo.Front.Api.SolbeTia
 
         private OrdersSessionsManager ordersSessionsManager;
 
+        private static bool ownsUiDispatcher;
+
         private static void InitializeUiDispatcher()
         {
             if (Application.Current != null)
@@ -98,11 +100,14 @@ namespace Brarovo.Front.Api.SolbeTia
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
         private static void ShutdownUiDispatcher()
         {
+            if (!ownsUiDispatcher || Application.Current == null)
+                return;
             Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }
 
@@ -156,6 +161,10 @@ namespace Brarovo.Front.Api.SolbeTia
                 if (Properties.Settings.Default.connect_to_socket)
                 {
                     ConnectToWebsocket();
+                }
+                else
+                {
+                    subscriptions.Push(socket);
                 }
 
                 subscriptions.Push(
@@ -388,8 +397,15 @@ namespace Brarovo.Front.Api.SolbeTia
             {
                 if (error.Contains("{"))
                 {
-                    error = error.Substring(error.IndexOf('{'));
-                    error = (JsonConvert.DeserializeObject<JObject>(error).GetValue("message"))?.ToString() ?? error;
+                    var jsonPart = error.Substring(error.IndexOf('{'));
+                    try
+                    {
+                        error = (JsonConvert.DeserializeObject<JObject>(jsonPart)?.GetValue("message"))?.ToString() ?? jsonPart;
+                    }
+                    catch (JsonException)
+                    {
+                        error = jsonPart;
+                    }
                 }
                 ctx.viewManager.ShowErrorPopup(error);
                 return;
