@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                 _logger.Info($"Checking values");
 
                 Guid orderId = Guid.Empty;
-                if (!string.IsNullOrEmpty(strOrderId) && !Guid.TryParse(strOrderId, out orderId))
+                if (string.IsNullOrEmpty(strOrderId) || !Guid.TryParse(strOrderId, out orderId))
                 {
                     respData.success = false;
                     respData.errorCode = "INVALID_INPUT";
