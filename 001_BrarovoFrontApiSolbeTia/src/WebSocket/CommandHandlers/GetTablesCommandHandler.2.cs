@@ -47,10 +47,19 @@ public class GetTablesCommandHandler : BaseWebSocketCommandHandler
             var terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
             var rest = PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminalsGroup);
             var section = rest.FirstOrDefault(x => x.Id.ToString() == sectionId);
+            if (section == null)
+            {
+                return new CommandHandleResult
+                {
+                    success = false,
+                    description = "CrmId: " + crmId + ". Section not found",
+                    errorCode = "INVALID_INPUT", needAnswer = true
+                };
+            }
 
             result.data = new
             {
-                tables = section.Tables.OrderBy(t => t.Number).Where(x => !onlyFree || ordersManager.GetAllOrdersForTable(x.Id).Count == 0).Select(y => new
+                tables = section.Tables.OrderBy(t => t.Number).Where(x => !onlyFree || ordersManager.GetAllOrdersForTable(x.Id).Count(o => o.Status != Data.Orders.OrderStatus.Closed) == 0).Select(y => new
                 {
                     tableId = y.Number,
                     name = y.Name,
