@@ -48,13 +48,13 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
             var filteredOrders = tablesOrders.Where(x => !x.IsDeleted);
 
             bool isAll = request.filter.orderIdentityNumber == "0";
-            var searchedOrder = filteredOrders
-                .FirstOrDefault(x => isAll || x.Number == request.filter.orderIdentityNumber);
+            var searchedOrders = filteredOrders
+                .Where(x => isAll || x.Number == request.filter.orderIdentityNumber);
 
             var tables = new List<object>();
 
-            if (searchedOrder != null &&
-                searchedOrder.OrderType.OrderServiceType == OrderServiceType.DINE_IN)
+            foreach (var searchedOrder in searchedOrders)
+            if (searchedOrder.OrderType.OrderServiceType == OrderServiceType.DINE_IN)
             {
                 var guestBillsInfo = new[]
                 {
@@ -99,7 +99,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                     tableId = searchedOrder.Table.Id,
                     tableName = searchedOrder.Table.Name,
                     placeId = searchedOrder.Table.PlaceId,
-                    placeName = searchedOrder.Table.Place.Name,
+                    placeName = searchedOrder.Table.Place?.Name,
                     sectionId = searchedOrder.Table.Place?.Section?.Id,
                     sectionName = searchedOrder.Table.Place?.Section?.Name,
                     billsInfo = new[] { billInfo }
