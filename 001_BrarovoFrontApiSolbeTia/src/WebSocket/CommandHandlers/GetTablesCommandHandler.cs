@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                 {
                     tables = sections.FirstOrDefault(x => x.Id.ToString() == sectionId).Tables
                         .OrderBy(t => t.Number)
-                        .Where(x => (!onlyFree || ordersManager.GetAllOrdersForTable(x.Id).Count == 0))
+                        .Where(x => (!onlyFree || ordersManager.GetAllOrdersForTable(x.Id).Where(o => o.Status != Data.Orders.OrderStatus.Closed).Count() == 0))
                         .Select(y => new
                         {
                             number = y.Number,
