@@ -49,6 +49,13 @@ public class PayCurrentOrderCommandHandler : BaseWebSocketCommandHandler
                     return result;
                 }
                 var currentOrderId = ((IOrderPayScreen)SolbeTia.CurrentScreen).Order.Id;
+                if (!LorbebexPaymentProcessor.OrderPayInfo.wait_for_payment)
+                {
+                    result.success = false;
+                    result.errorCode = "NOT_WAIT_FOR_PAYMENT";
+                    result.description = "CrmId: " + crmId + ". Order is not waiting for payment";
+                    return result;
+                }
                 LorbebexPaymentProcessor.OrderPayInfo.paid = paymentRequest.amount;
                     
                 while (LorbebexPaymentProcessor.OrderPayInfo.wait_for_payment) 
@@ -66,14 +73,16 @@ public class PayCurrentOrderCommandHandler : BaseWebSocketCommandHandler
                     return result;
                 }
 
-                result.success = true;
-                result.description = "Success";
+                var unPaid = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum);
+                result.success = unPaid == 0;
+                result.description = result.success ? "Success" : "Payment failed";
+                result.errorCode = result.success ? null : "PAYMENT_ERROR";
                 result.data = new PaymentResponse
                 {
                     orderId = order.Id,
                     status = order.Status.ToString(),
                     paidAmount = paymentRequest.amount,
-                    unPaid = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum),
+                    unPaid = unPaid,
                     crmId = crmId
                 };
                 return result;
