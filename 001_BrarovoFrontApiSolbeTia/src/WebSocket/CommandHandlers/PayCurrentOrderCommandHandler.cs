@@ -120,7 +120,8 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                         // left gives 1 and failure, with unPaid reported as 1.
                         delta = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum);
                         result.success = delta == 0;
-                        result.description = "Success";
+                        result.description = result.success ? "Success" : "Payment failed";
+                        result.errorCode = result.success ? null : "PAYMENT_ERROR";
                         result.data = new PaymentResponse
                         {
                             orderId = order.Id,
