@@ -156,6 +156,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers {
                     });
 
                     var res = new List<Order>();
+                    var discount_left = data.discount;
                     for ( int i = 0; i < new_orders.Count; i++ ) {
                         var new_order = new_orders[i];
                         var new_order_with_payment = PluginContext.Operations.GetOrderById(new_order.Id);
@@ -176,6 +177,16 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers {
                         }
 
                         data.amount -= paid_sum;
+
+                        var discount_sum = Math.Min(discount_left, new_order.ResultSum - new_order.Payments.Sum(a => a.Sum) - paid_sum);
+                        if ( discount_sum > 0 ) {
+                            TryExecuteOperationWithIOperationServiceFallback(order_id, operationService, (operService) => {
+                                return operService.AddExternalPaymentItem(discount_sum, false, new ExternalPaymentItemAdditionalData { CustomData = JsonConvert.SerializeObject(PaymentDataHelper.Create(request.id, check_result?.PointOfSale?.Name, data.bankPaymentId)) }, null, discount_type, PluginContext.Operations.GetOrderById(new_order.Id), CredentialsHelper.GetCredentials());
+                            });
+
+                            new_order_with_payment = PluginContext.Operations.GetOrderById(new_order.Id);
+                            discount_left -= discount_sum;
+                        }
 
                         res.Add(OrderConverter.ConvertToOrder(new_order_with_payment, check_result.PointOfSale));
 
