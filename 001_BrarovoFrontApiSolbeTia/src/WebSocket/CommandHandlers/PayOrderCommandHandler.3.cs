@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Orders;
@@ -39,7 +40,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
             var action = new Action(() => PayWebSocketOrder(new IdentBillOpenRequest()
             {
                 orderIdentityNumber = request.pluginRequest.orderIdentityNumber,
-                amount = decimal.Parse(request.pluginRequest.amount),
+                amount = decimal.Parse(request.pluginRequest.amount, CultureInfo.InvariantCulture),
                 phone = request.pluginRequest.phone,
                 transactionId = request.transactionId,
                 transactionType = "COMPLETE_PAYMENT",                
