@@ -191,6 +191,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
             _logger.Info("Start listen socket", nameof(ListenSocketAsync));
 
             string sb = "";
+            var decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -229,7 +230,10 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
                         }
                         else if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Text)
                         {
-                            sb += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            var bytes = buffer.Take(result.Count).ToArray();
+                            var chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length, result.EndOfMessage)];
+                            decoder.GetChars(bytes, 0, bytes.Length, chars, 0, result.EndOfMessage);
+                            sb += new string(chars);
 
                             _logger.Info($"Receive: ({result.EndOfMessage}): {sb}", nameof(ListenSocketAsync));
 
@@ -272,7 +276,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
                 var request_obj = JsonConvert.DeserializeObject<WebSocketRequest>(text);
                 bool needAnswer = true;
 
-                var response = new WebSocketResponse
+                var response = request_obj == null ? new WebSocketResponse() : new WebSocketResponse
                 {
                     id = request_obj.id,
                     pluginMethod = request_obj.pluginMethod,
