@@ -31,6 +31,7 @@ namespace Brarovo.Front.Api.SolbeTia
         public static Dictionary<Guid, ConnnectRequest> hash = new Dictionary<Guid, ConnnectRequest>();
         public static Dictionary<Guid, Semaphore> semaphors = new Dictionary<Guid, Semaphore>();
         public static Dictionary<Guid, IOperationService> sessions = new Dictionary<Guid, IOperationService>();
+        private static readonly object _sessionsLock = new object();
 
         private string _callbackUrl;
         private string _lastSentData;
@@ -42,6 +43,7 @@ namespace Brarovo.Front.Api.SolbeTia
         CancellationTokenSource source = new CancellationTokenSource();
 
         Dictionary<Guid, Request> data = new Dictionary<Guid, Request>();
+        private readonly HashSet<Guid> _pendingRequests = new HashSet<Guid>();
         public static string organization_id, crmId, terminal_id, license_id;
 
         private ClientWebSocket ws_native;
@@ -78,10 +80,12 @@ namespace Brarovo.Front.Api.SolbeTia
                 PluginContext.Operations.AddNotificationMessage("SolbeTia: Соединение установлено", "SolbeTia");
                 PluginContext.Log.Info("State: " + ws_native.State.ToString());
             }
-            catch (WebSocketException)
+            catch (WebSocketException ex)
             {
+                PluginContext.Log.Error(ex.ToString());
                 _isWebSocketConnected = false;
                 CheckForCallbackSend(null);
+                return false;
             }
             catch (Exception ex)
             {
@@ -179,6 +183,15 @@ namespace Brarovo.Front.Api.SolbeTia
                 PluginContext.Log.Info("Handle message: " + text);
 
                 Request request = JsonConvert.DeserializeObject<Request>(text);
+
+                lock (data)
+                {
+                    if (_pendingRequests.Remove(request.id))
+                    {
+                        data[request.id] = request;
+                        return;
+                    }
+                }
 
                 var response = new ConnnectRequest() { id = request.id, pluginMethod = request.pluginMethod, pluginModuleId = request.pluginModuleId, organizationId = request.organizationId, crmId = request.crmId, terminalId = request.terminalId, pluginName = request.pluginName };
 
@@ -291,9 +304,12 @@ namespace Brarovo.Front.Api.SolbeTia
 
                             IOperationService operations = PluginContext.Operations;
 
-                            if (sessions.ContainsKey(paymentRequest.orderId))
+                            lock (_sessionsLock)
                             {
-                                operations = sessions[paymentRequest.orderId];
+                                if (sessions.ContainsKey(paymentRequest.orderId))
+                                {
+                                    operations = sessions[paymentRequest.orderId];
+                                }
                             }
 
                             try
@@ -387,6 +403,7 @@ namespace Brarovo.Front.Api.SolbeTia
                                         var splitted = operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.GetOrderById(id), GetCredentials());
 
                                         var order_pos = new List<Order>();
+                                        var paidAmount = paymentRequest.amount;
 
                                         for (int i = 0; i < splitted.Count; i++)
                                         {
@@ -460,7 +477,7 @@ namespace Brarovo.Front.Api.SolbeTia
                                         {
                                             id = order.Id,
                                             status = order.Status.ToString(),
-                                            cost = paymentRequest.amount
+                                            cost = paidAmount
                                         };
                                     }
                                     else
@@ -669,7 +686,7 @@ namespace Brarovo.Front.Api.SolbeTia
                                     break;
                                 }
 
-                                if (sessions.ContainsKey(id_GUID))
+                                if (HasSession(id_GUID))
                                 {
                                     response.success = false;
                                     response.errorCode = "ORDER_ALREADY_HOLDED";
@@ -683,7 +700,7 @@ namespace Brarovo.Front.Api.SolbeTia
 
                                 order = PluginContext.Operations.GetOrderById(order.Id);
 
-                                Task.Run(() =>
+                                var blockTask = Task.Run(() =>
                                 {
                                     try
                                     {
@@ -698,6 +715,16 @@ namespace Brarovo.Front.Api.SolbeTia
                                         response.description = $"crmId: {crmId} " + ex.Message;
                                     }
                                 });
+
+                                while (!blockTask.IsCompleted && !HasSession(order.Id))
+                                {
+                                    Thread.Sleep(100);
+                                }
+
+                                if (blockTask.IsCompleted && response.success == false)
+                                {
+                                    break;
+                                }
 
                                 response.success = true;
                                 response.description = "Заказ успешно заблокирован";
@@ -742,7 +769,7 @@ namespace Brarovo.Front.Api.SolbeTia
                                     response.description = $"crmId: {crmId} No such order {id_p_GUID}";
                                     break;
                                 }
-                                else if (!sessions.ContainsKey(id_p_GUID))
+                                else if (!HasSession(id_p_GUID))
                                 {
                                     response.success = true;
                                     response.description = $"crmId: {crmId} Заказ уже разблокирован";
@@ -778,7 +805,7 @@ namespace Brarovo.Front.Api.SolbeTia
                                     name = y.Name,
                                     id = y.Id,
                                     seatingCapacity = y.SeatingCapacity,
-                                    busy = GetAllOrders(y.Id).Where(o => o.Status != OrderStatus.Closed).Count() == 0
+                                    busy = GetAllOrders(y.Id).Where(o => o.Status != OrderStatus.Closed).Count() > 0
                                 }) : null
                             });
 
@@ -802,9 +829,19 @@ namespace Brarovo.Front.Api.SolbeTia
                             var rootnode3 = PluginContext.Operations.GetHostTerminalsGroup();
                             var sections3 = PluginContext.Operations.GetTerminalsGroupRestaurantSections(rootnode3);
 
+                            var section3 = sections3.FirstOrDefault(x => x.Id.ToString() == sectionId);
+
+                            if (section3 == null)
+                            {
+                                response.success = false;
+                                response.errorCode = "INVALID_INPUT";
+                                response.description = $"crmId: {crmId} The section with ID={sectionId} does not exist.";
+                                break;
+                            }
+
                             response.data = new
                             {
-                                tables = sections3.FirstOrDefault(x => x.Id.ToString() == sectionId)
+                                tables = section3
                                                    .Tables
                                                    .OrderBy(t => t.Number)
                                                    .Where(x => onlyFree == false || GetAllOrders(x.Id).Count == 0)
@@ -932,30 +969,42 @@ namespace Brarovo.Front.Api.SolbeTia
 
         private void BlockOrder(IOrder order, int seconds)
         {
-            UnblockOrder(order.Id);
-
             var sm = new Semaphore(0, 1);
-            semaphors.Add(order.Id, sm);
+
+            lock (_sessionsLock)
+            {
+                UnblockOrder(order.Id);
+                semaphors[order.Id] = sm;
+            }
 
             PluginContext.Operations.ExecuteContinuousOperation(os =>
             {
                 os.ChangeOrderComment("Order editing by Lorbebex...", order, GetCredentials());
 
-                if (!sessions.ContainsKey(order.Id))
+                lock (_sessionsLock)
                 {
-                    sessions.Add(order.Id, os);
-                }
-                else
-                {
-                    sessions[order.Id] = os;
+                    if (semaphors.TryGetValue(order.Id, out var active) && active == sm)
+                    {
+                        if (!sessions.ContainsKey(order.Id))
+                        {
+                            sessions.Add(order.Id, os);
+                        }
+                        else
+                        {
+                            sessions[order.Id] = os;
+                        }
+                    }
                 }
 
                 sm.WaitOne(TimeSpan.FromSeconds(seconds));
 
-                if (semaphors.ContainsKey(order.Id))
+                lock (_sessionsLock)
                 {
-                    semaphors.Remove(order.Id);
-                    sessions.Remove(order.Id);
+                    if (semaphors.TryGetValue(order.Id, out var current) && current == sm)
+                    {
+                        semaphors.Remove(order.Id);
+                        sessions.Remove(order.Id);
+                    }
                 }
             });
         }
@@ -986,21 +1035,32 @@ namespace Brarovo.Front.Api.SolbeTia
 
         public static void UnblockOrder(Guid id)
         {
-            if (semaphors.ContainsKey(id))
+            lock (_sessionsLock)
             {
-                try
+                if (semaphors.ContainsKey(id))
                 {
-                    semaphors[id].Release();
+                    try
+                    {
+                        semaphors[id].Release();
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
+                    finally
+                    {
+                        semaphors.Remove(id);
+                        sessions.Remove(id);
+                    }
                 }
-                catch (Exception ex)
-                {
-                    PluginContext.Log.Error(ex.ToString());
-                }
-                finally
-                {
-                    semaphors.Remove(id);
-                    sessions.Remove(id);
-                }
+            }
+        }
+
+        private static bool HasSession(Guid id)
+        {
+            lock (_sessionsLock)
+            {
+                return sessions.ContainsKey(id);
             }
         }
 
@@ -1019,7 +1079,7 @@ namespace Brarovo.Front.Api.SolbeTia
                 closeTime = a.CloseTime?.ToString("yyyy-MM-ddTHH:mm:ss"),
                 waiter = a.Waiter == null ? null : new { id = a.Waiter.Id, name = a.Waiter.Name, cellPhone = a.Waiter.CellPhone },
                 tables = a.Tables.Select(x => x.Id),
-                tableNumber = a.Tables.First().Number.ToString() ?? "",
+                tableNumber = a.Tables.FirstOrDefault()?.Number.ToString() ?? "",
                 total = a.FullSum,
                 sum = Math.Truncate(a.ResultSum),
                 items = include_items ? GetOrderItems(a, a.Items, pos) : null,
@@ -1196,6 +1256,11 @@ namespace Brarovo.Front.Api.SolbeTia
             {
                 var r = new ConnnectRequest() { organizationId = organization_id, terminalId = terminal_id, crmId = crmId, id = Guid.NewGuid(), pluginMethod = "get_settings", data = new { } };
 
+                lock (data)
+                {
+                    _pendingRequests.Add(r.id);
+                }
+
                 var json = JsonConvert.SerializeObject(r, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
@@ -1227,9 +1292,12 @@ namespace Brarovo.Front.Api.SolbeTia
                 while (sw.Elapsed < TimeSpan.FromMinutes(1))
                 {
                     Thread.Sleep(100);
-                    if (data.ContainsKey(r.id))
+                    lock (data)
                     {
-                        break;
+                        if (data.ContainsKey(r.id))
+                        {
+                            break;
+                        }
                     }
                 }
 
