@@ -122,7 +122,7 @@ namespace Brarovo.Front.Api.CloudApi.Client
 
 				var requestType = parametersInfo.SingleOrDefault()?.ParameterType;
 
-				RegisterOperation(operationName, requestType, request => operation.Invoke(service, requestType != null ? new[] { request } : null));
+				RegisterOperation(operationName, requestType, request => (operation.Invoke(service, requestType != null ? new[] { request } : null) as System.Threading.Tasks.Task)?.GetAwaiter().GetResult());
 			}
 		}
 
