@@ -36,6 +36,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                 if(!Settings.Default.is_enabled)
                 {
                     PluginContext.Shutdown("Плагин не настроен для запуска");
+                    return;
                 }
 
 
