@@ -105,6 +105,19 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                                             "/api/internal/business-day/front-terminal/set-status", state);
                                         break;
                                     }
+                                    PluginContext.Log.Info(ex.ToString());
+                                    if (i == Settings.Default.tries - 1)
+                                    {
+                                        PluginContext.Log.Error(ex.ToString());
+                                        state.status = "error";
+                                        state.errorMessage = ex.Message;
+                                        cloudClient.CallWeb<StateRequest>(
+                                            "/api/internal/business-day/front-terminal/set-status", state);
+                                    }
+                                    else
+                                    {
+                                        Thread.Sleep(Settings.Default.tries_interval);
+                                    }
                                 }
                                 catch (PermissionDeniedException)
                                 {
@@ -144,8 +157,15 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                             errorMessage = ex.Message,
                             status = "error"
                         };
-                        cloudClient.CallWeb<StateRequest>("/api/internal/business-day/front-terminal/set-status",
-                            state);
+                        try
+                        {
+                            cloudClient.CallWeb<StateRequest>("/api/internal/business-day/front-terminal/set-status",
+                                state);
+                        }
+                        catch (Exception callEx)
+                        {
+                            PluginContext.Log.Error(callEx.ToString());
+                        }
 
                         SendState(state);
                     }
@@ -210,6 +230,19 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                                         cloudClient.CallWeb<StateRequest>(
                                             "/api/internal/business-day/front-terminal/set-status", state);
                                         break;
+                                    }
+                                    PluginContext.Log.Info(ex.ToString());
+                                    if (i == Settings.Default.tries - 1)
+                                    {
+                                        PluginContext.Log.Error(ex.ToString());
+                                        state.status = "error";
+                                        state.errorMessage = ex.Message;
+                                        cloudClient.CallWeb<StateRequest>(
+                                            "/api/internal/business-day/front-terminal/set-status", state);
+                                    }
+                                    else
+                                    {
+                                        Thread.Sleep(Settings.Default.tries_interval);
                                     }
                                 }
                                 catch (PermissionDeniedException)
