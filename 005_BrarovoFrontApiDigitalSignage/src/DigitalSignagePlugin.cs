@@ -16,6 +16,8 @@ namespace Brarovo.Front.Api.DigitalSignage
     {
         private readonly IWebHost webHost;
 
+        private static bool ownsUiDispatcher;
+
         public DigitalSignagePlugin()
         {
             // Both handlers are attached before anything else runs, so dependencies loaded during
@@ -27,11 +29,21 @@ namespace Brarovo.Front.Api.DigitalSignage
             var configDirectory = PluginContext.Integration.GetConfigsDirectoryPath();
 
             AppSettingsProvider.CreateIfNotExists(configDirectory);
-            webHost = CreateWebHost(configDirectory);
 
             // Start returns once Kestrel is listening, and Startup.Configure has run by then, so a
             // failure there throws out of this constructor.
-            webHost.Start();
+            try
+            {
+                webHost = CreateWebHost(configDirectory);
+                webHost.Start();
+            }
+            catch
+            {
+                webHost?.Dispose();
+                AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
+                AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+                throw;
+            }
 
             // Runs after the host starts, so anything Configure opens on the UI thread must
             // tolerate the dispatcher not existing yet.
@@ -76,6 +88,8 @@ namespace Brarovo.Front.Api.DigitalSignage
             // away.
             webHost.Dispose();
             ShutdownUiDispatcher();
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
         }
         /// <summary>
         /// Only reports a generic error to the terminal, and the exception itself is not logged
@@ -149,6 +163,8 @@ namespace Brarovo.Front.Api.DigitalSignage
                 return;
             }
 
+            ownsUiDispatcher = true;
+
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var uiThread = new Thread(() =>
@@ -179,13 +195,23 @@ namespace Brarovo.Front.Api.DigitalSignage
             }
         }
         /// <summary>
-        /// This also shuts down an Application the plugin did not create, and Join blocks until
-        /// that thread exits.
+        /// Only shuts down an Application the plugin created, and Join blocks until that thread
+        /// exits unless it is the calling thread.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.InvokeShutdown();
-            Application.Current.Dispatcher.Thread.Join();
+            if (!ownsUiDispatcher)
+            {
+                return;
+            }
+
+            ownsUiDispatcher = false;
+            var dispatcher = Application.Current.Dispatcher;
+            dispatcher.InvokeShutdown();
+            if (dispatcher.Thread != Thread.CurrentThread)
+            {
+                dispatcher.Thread.Join();
+            }
         }
     }
 }
