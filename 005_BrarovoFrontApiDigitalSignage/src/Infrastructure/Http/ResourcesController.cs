@@ -115,6 +115,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Http
                 return StatusCode(404, "Unable to find resource by specified id.");
             }
 
+            fileStream.Dispose();
+
             PluginContext.Log.Warn("ResourceError for resourceId " + resourceId);
             var itemAdded = Storage.ResourceDataStorage.GetData(resourceId);
             // Added only once per id, so repeated failures do not duplicate entries.
