@@ -111,6 +111,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 {
                     PluginContext.Log.Warn("Unable to verify CustomerScreenApp process state: " + ex.Message);
                 }
+                finally
+                {
+                    customerScreenProcess.Dispose();
+                }
             });
         }
 
@@ -279,7 +283,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 // throws, the remaining processes are skipped.
                 foreach (var process in Process.GetProcessesByName(ProcessName))
                 {
-                    process.Kill();
+                    using (process)
+                    {
+                        process.Kill();
+                    }
                 }
             }
             catch (Exception ex)
