@@ -85,7 +85,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             decimal markupSum = totalDiscountSum < 0 ? -totalDiscountSum : 0;
             decimal fullSum = order.FullSum;
             decimal resultAmount = resultSum;
-            decimal prepaymentSum = order.Payments.Where(payment => payment.IsPrepay)?.Sum(payment => payment.Sum) ?? 0m;
+            decimal prepaymentSum = order.Payments?.Where(payment => payment.IsPrepay).Sum(payment => payment.Sum) ?? 0m;
 
             OrderItem[] orderItems = MakeOrderItems(order.Items, currencySettings, order);
             return new Models.Order(order.Id, order.Number, MakePrice(discountSum, currencySettings),
