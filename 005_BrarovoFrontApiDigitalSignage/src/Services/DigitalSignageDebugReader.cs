@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 {
     public static class DigitalSignageDebugReader
     {
-        public static bool IsDebug => Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "false";
+        public static bool IsDebug => Environment.GetEnvironmentVariable("DEBUG_PLUGIN") == "true";
 
 
         public static TerminalSettings ReadSettings(string path = @"C:/test/data.txt")
