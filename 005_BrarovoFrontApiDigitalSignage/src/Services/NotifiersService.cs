@@ -111,10 +111,13 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             // from the same order.
             timeout = new Timeout(() =>
             {
-                var tmp = currentOrder;
-                currentOrder = null;
-                UpdateCustomerScreenOrder("UpdateTimeout");
-                currentOrder = tmp;
+                lock (_screenStateSync)
+                {
+                    var tmp = currentOrder;
+                    currentOrder = null;
+                    UpdateCustomerScreenOrder("UpdateTimeout");
+                    currentOrder = tmp;
+                }
             }, appSettings.InactivityChangeScreenTimeout.TotalMilliseconds);
             
             externalDataToHideOrderSettings = appSettings.UseExternalDataToHideOrder;
@@ -188,7 +191,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 {
                     DiscountStorage.RemoveAllData();
                     _activeRecommendationStorage.Clear();
-                    paymentOrders.Clear();
+                    lock (_screenStateSync)
+                    {
+                        paymentOrders.Clear();
+                    }
                     InvalidateCashSessionCache();
                     PluginContext.Log.Info("CafeSessionClosing: all order state collections cleared.");
                 }));
@@ -209,6 +215,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// </summary>
         private void OnPaymentScreenUpdated((IPaymentScreenUpdatedContext, IViewManager) tuple)
         {
+            lock (_screenStateSync)
+            {
             var orderId = tuple.Item1?.OrderId;
             var payments = tuple.Item1?.Payments;
             customResultSum = null;
@@ -315,6 +323,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 PluginContext.Log.Error($"OnPaymentScreenUpdated {orderId}: {ex}");
                 // Ignore error.
                 // User's trying to pay for an order that has been deleted.
+            }
             }
         }
 
@@ -648,7 +657,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (isApiMode && isOtherTerminal)
                         return;
                     
-                    if (isApiMode && order.LastChangedTerminalId != currentTerminal)
+                    if (isApiMode && !_terminalIds.Any() && order.LastChangedTerminalId != currentTerminal)
                         return;
                     
                     if (isApiMode && isDelivery)
@@ -1061,8 +1070,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 {
                     PluginContext.Log.Info($"{eventName}: {newState}");
                 }
-                // The image is dropped before the JSON is logged, to keep the log line small.
-                if (customerScreen.LastAddedItem?.Image != null)
+                // Once the screen has been sent, the image is dropped before the JSON is logged, to keep the log line small.
+                if (sendMessage && customerScreen.LastAddedItem?.Image != null)
                 {
                     customerScreen.LastAddedItem.Image = null;
                 }
@@ -1111,7 +1120,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             var availableRecommendations = appliedRecomendations;
             if (_logPerformance)
             {
-                PluginContext.Log.Info($"Added {addedItem.Name} triggerId {addedItem.ProductId} recommendation to show: ");
+                PluginContext.Log.Info($"Added {addedItem?.Name} triggerId {addedItem?.ProductId} recommendation to show: ");
                 foreach (var recommendation in availableRecommendations)
                 {
                     PluginContext.Log.Info($"{recommendation.Slogan} {recommendation.Title} {string.Join(",",recommendation.Products.Select(p => p.Name))}");
