@@ -169,7 +169,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Observers
                         if (isApiMode && !changedByThisTerminal)
                             return;
 
-                        if (isApiMode && changedOrder.LastChangedTerminalId != hostTerminalId)
+                        if (isApiMode && !hasConfiguredTerminals && changedOrder.LastChangedTerminalId != hostTerminalId)
                             return;
 
                         if (isApiMode && isDelivery)
