@@ -233,10 +233,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Payment
 		{
 			_logger.Info($"Start for {systemType} system (Key: '{systemKey}', ConfigurationId: '{configurationId}'). Url: {url}");
 
+			var token = _cts?.Token ?? new CancellationToken(true);
 			int retryCount = 0;
 			// Polls until success, failure, the retry limit, or cancellation by Dispose or a new
 			// run. Cancellation returns false.
-			while (_cts?.IsCancellationRequested == false)
+			while (!token.IsCancellationRequested)
 			{
 				try
 				{
@@ -285,7 +286,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Payment
 					await Task.Delay(string.IsNullOrEmpty(response) || response == ERROR_STATE
 							? _options.RepeatRequestIntervalMs
 							: _options.IntervalMs,
-						_cts.Token);
+						token);
 				}
 				catch (Exception ex)
 				{
