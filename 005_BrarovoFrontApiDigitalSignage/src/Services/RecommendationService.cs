@@ -865,6 +865,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     // Gratitude records are skipped here; they are stamped when the gratitude is
                     // shown.
                     if (completedConfigIds.Contains(record.RecommendationId) && record.AppliedAt == null && record.RecProductId != null
+                        && record.RecOrderItemId != null
                         && record.TriggerItemId != null && record.ActiveRecommendation?.ActiveGratitude != true)
                     {
                         PluginContext.Log.Info($"recId {record.RecommendationId} trigger {record.TriggerProductId}  rec {record.RecProductId} is gratitude {record.IsGratitude} active {record.ActiveRecommendation?.ActiveGratitude}");
@@ -961,6 +962,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                             r.RecommendationId == rec.Id &&
                             r.AppliedAt == null &&
                             r.TriggerProductId.Value == addedItem.ProductId &&
+                            r.RecOrderItemId != null &&
                             rec.RecommendedProductIds.Contains(r.RecProductId.Value));
                         PluginContext.Log.Info($"Recommendation '{rec.Title}': partially filled record found in appliedRecords (trigger set, recProduct='{addedItem.Name}' pending) — skipping new trigger slot, FillUnmatchedRecommendationPairs will close the pair.");
                         FillUnmatchedGreetings(orderId, addedItem, unfilledRec2);
@@ -1041,6 +1043,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     // Runs for every matched recommendation, so an added recommended product can
                     // close pairs that were opened by earlier triggers.
                     FillUnmatchedRecommendationPairs(orderId, addedItem, productsInOrder, rec);
+                    appliedRecords = _activeRecommendationStorage.GetData(orderId);
                 }
             }
             catch (Exception ex)
@@ -1093,8 +1096,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             else if (CheckIfExist(addedItem, appliedRecords))
             {
                 // Throws if the matching record lacks an ActiveRecommendation. CheckIfExist
-                // matches any open record, not only gratitudes, so this may also pick a
-                // non-gratitude record.
+                // matches only open gratitude records, so a matching record is found here.
                 var unfilledGratitudeRecord = appliedRecords.FirstOrDefault(x =>
                     !x.AppliedAt.HasValue && x.IsGratitude &&
                     x.ActiveRecommendation.Products.Any(p => p.Id == addedItem.ProductId));
@@ -1161,14 +1163,14 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         }
 
         /// <summary>
-        /// Checks whether an open applied record offers the added product
+        /// Checks whether an open gratitude record offers the added product
         /// as one of its recommended products.
         /// </summary>
         private static bool CheckIfExist(OrderItem addedItem,
             List<AppliedRecommendationRecord> appliedRecords)
         {
             return appliedRecords.Any(x =>
-                !x.AppliedAt.HasValue && x.ActiveRecommendation.Products.Any(p => p.Id == addedItem.ProductId));
+                !x.AppliedAt.HasValue && x.IsGratitude && x.ActiveRecommendation.Products.Any(p => p.Id == addedItem.ProductId));
         }
 
         /// <summary>
