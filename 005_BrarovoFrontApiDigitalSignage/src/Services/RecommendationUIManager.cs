@@ -80,15 +80,17 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             if (recommendations?.Where(x => x.ShowOnTerminal == true).Any() != true) return;
             pauseTimeout();
             bool localSkipCustomerRecs = false;
+            bool editCallbackRan = false;
 
             var shapshot = _screenState.customerScreen.Recommendations ?? Array.Empty<ActiveRecommendation>();
             PluginContext.Operations.TryEditCurrentOrder(tuple =>
             {
+                editCallbackRan = true;
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     try
                     {
-                        foreach (var rec in recommendations)
+                        foreach (var rec in recommendations.Where(x => x.ShowOnTerminal == true))
                         {
                             foreach (var targetProduct in rec.Products)
                             {
@@ -200,6 +202,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 });
             });
 
+            if (!editCallbackRan)
+            {
+                resumeTimeout();
+            }
+
             skipCustomerRecs = localSkipCustomerRecs;
         }
 
@@ -253,6 +260,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (!product.InStopList)
                     {
                         filtered.Add(recommendation);
+                        break;
                     }
                 }
             }
