@@ -337,6 +337,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 PluginContext.Log.Info(eventName + ": " + newJson);
             }
 
+            var lastAddedImage = customerScreen.LastAddedItem?.Image;
             if (customerScreen.LastAddedItem?.Image != null)
             {
                 customerScreen.LastAddedItem.Image = null; //Убираем поле из лога
@@ -344,6 +345,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             var serializedObject = JsonConvert.SerializeObject(customerScreen, Formatting.None);
             PluginContext.Log.Info($"{eventName}: " + serializedObject);
+
+            if (lastAddedImage != null)
+            {
+                customerScreen.LastAddedItem.Image = lastAddedImage;
+            }
 
             if (!sentImmediately)
             {
