@@ -112,18 +112,13 @@ namespace Brarovo.Front.Api.DigitalSignage
                 }
             });
 
-            // The assignment only replaces the local parameter, so the options object the
-            // framework passes in keeps its default buffer sizes.
+            // The options object the framework passes in is given unlimited buffer sizes.
             app.UseSignalR(routes =>
             {
                 routes.MapHub<CustomerScreenHub>("/api/hubs/customerScreen", conf =>
                 {
-                    // ReSharper disable once RedundantAssignment
-                    conf = new HttpConnectionDispatcherOptions
-                    {
-                        ApplicationMaxBufferSize = long.MaxValue,
-                        TransportMaxBufferSize = long.MaxValue
-                    };
+                    conf.ApplicationMaxBufferSize = long.MaxValue;
+                    conf.TransportMaxBufferSize = long.MaxValue;
                 });
             });
 
