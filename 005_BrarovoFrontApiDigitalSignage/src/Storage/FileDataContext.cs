@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         /// </param>
         public void SaveSettings(Contracts.Entities.TerminalSetting settings)
         {
-            // Write errors are logged and swallowed, so callers get no sign that settings were not
+            // Write errors are logged and rethrown, so callers learn that settings were not
             // saved.
             try
             {
@@ -80,6 +80,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
             catch (Exception ex)
             {
                 PluginContext.Log.Error("Error during FileDataContext.SaveSettings(): " + ex.Message + ".", ex);
+                throw;
             }
             finally
             {
@@ -126,6 +127,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         /// </summary>
         public void Dispose()
         {
+            fileLock.Dispose();
         }
     }
 }
