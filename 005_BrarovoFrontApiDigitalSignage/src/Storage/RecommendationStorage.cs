@@ -52,7 +52,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
 
         public List<Recommendation> FindByRecProductsIds(List<Guid> productIds) =>
             _items
-                .Where(r => r.TriggerIds != null && productIds.Any(productId => r.RecommendedProductIds.Contains(productId)))
+                .Where(r => r.RecommendedProductIds != null && productIds.Any(productId => r.RecommendedProductIds.Contains(productId)))
                 .Where(IsActive)
                 .ToList();
 
@@ -137,6 +137,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         {
             return _items
                 .Where(IsActive)
+                .Where(x => x.TriggerIds != null)
                 .SelectMany(x => x.TriggerIds)
                 .ToList()!;
         }
