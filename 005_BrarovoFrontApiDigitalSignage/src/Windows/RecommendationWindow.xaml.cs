@@ -89,6 +89,14 @@ namespace Brarovo.Front.Api.DigitalSignage.Windows
                 {
                     var screen = System.Windows.Forms.Screen.FromHandle(handle);
                     var workingArea = screen.WorkingArea;
+                    var source = PresentationSource.FromVisual(windowToUse);
+                    if (source != null && source.CompositionTarget != null)
+                    {
+                        var fromDevice = source.CompositionTarget.TransformFromDevice;
+                        var topLeft = fromDevice.Transform(new Point(workingArea.Left, workingArea.Top));
+                        var bottomRight = fromDevice.Transform(new Point(workingArea.Right, workingArea.Bottom));
+                        return new Rect(topLeft, bottomRight);
+                    }
                     return new Rect(workingArea.Left, workingArea.Top, workingArea.Width, workingArea.Height);
                 }
             }
