@@ -13,6 +13,8 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
     {
         static string id = "Brarovo.Front.Api.SelnoviaPlugin.OfferList";
 
+        private static readonly object offerListLock = new object();
+
         public static void AddData(Guid id, TransactionRequest request)
         {
             int max_count = 1020;
@@ -45,7 +47,7 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
 
         public static void ClearOfferList()
         {
-            foreach(var k in PluginContext.Operations.GetAllCustomData().Keys.ToList())
+            foreach(var k in PluginContext.Operations.GetAllCustomData().Keys.Where(k => k == id).ToList())
             {
                 PluginContext.Operations.TryRemoveCustomData(k);
             }
@@ -67,13 +69,16 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         public static void AddOfferToList(string qr, Guid orderId)
         {
             PluginContext.Log.Info("Add offer " + qr);
-            var list = GetOfferList();
-            list.Add(qr);
-            list = list.Distinct().ToList();
+            lock (offerListLock)
+            {
+                var list = GetOfferList();
+                list.Add(qr);
+                list = list.Distinct().ToList();
 
-            var raw = JsonConvert.SerializeObject(list);
-            PluginContext.Log.Info("Set offer list " + raw );
-            PluginContext.Operations.AddOrUpdateCustomData(id, raw);
+                var raw = JsonConvert.SerializeObject(list);
+                PluginContext.Log.Info("Set offer list " + raw );
+                PluginContext.Operations.AddOrUpdateCustomData(id, raw);
+            }
 
             Task.Run(() =>
             {
@@ -95,12 +100,15 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
                 return;
 
             PluginContext.Log.Info("Remove offer " + qr);
-            var list = GetOfferList();
-            list.RemoveAll(a => a == qr);
+            lock (offerListLock)
+            {
+                var list = GetOfferList();
+                list.RemoveAll(a => a == qr);
 
-            var raw = JsonConvert.SerializeObject(list);
-            PluginContext.Log.Info("Set offer list " + raw);
-            PluginContext.Operations.AddOrUpdateCustomData(id, raw);
+                var raw = JsonConvert.SerializeObject(list);
+                PluginContext.Log.Info("Set offer list " + raw);
+                PluginContext.Operations.AddOrUpdateCustomData(id, raw);
+            }
         }
 
         public static List<string> GetOfferList()
