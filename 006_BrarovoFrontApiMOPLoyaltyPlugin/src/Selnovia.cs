@@ -35,6 +35,10 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         {
             var response = Send(request, "POST", Properties.Settings.Default.redeem_url + "offers/" +
                 customer + "/" + offer + "/redeem", out var error);
+            if (!string.IsNullOrEmpty(error))
+            {
+                throw new InvalidOperationException(error);
+            }
         }
 
         internal static void SendTransaction(TransactionRequest request)
@@ -60,7 +64,11 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
                 var r = ex.Response?.GetResponseStream();
                 if (r != null)
                 {
-                    var respStr = new StreamReader(r).ReadToEnd();
+                    string respStr;
+                    using (var reader = new StreamReader(r))
+                    {
+                        respStr = reader.ReadToEnd();
+                    }
                     PluginContext.Log.Info(respStr);
                     var resp = JsonConvert.DeserializeObject<Response>(respStr);
                     if (!string.IsNullOrEmpty(resp?.ErrorMessage))
