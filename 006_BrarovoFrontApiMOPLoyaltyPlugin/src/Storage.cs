@@ -194,6 +194,7 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         {
             try
             {
+                if (data.data != null)
                 foreach (var a in data.data)
                 {
                     if (a.offer != null)
@@ -225,13 +226,14 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         {
             try
             {
+                var tmp = transaction_str;
                 int i = 0;
                 do
                 {
-                    var l = Math.Min(transaction_str.Length, 31999);
+                    var l = Math.Min(tmp.Length, 31999);
 
-                    var a = transaction_str.Substring(0, l);
-                    transaction_str = l == transaction_str.Length ? null : transaction_str.Substring(l);
+                    var a = tmp.Substring(0, l);
+                    tmp = l == tmp.Length ? null : tmp.Substring(l);
 
                     editSession.AddOrderExternalData($"Brarovo.Front.Api.MOPTransactionData" + (i == 0 ? "" : i.ToString()),
                         new ExternalDataItem(a, true),
@@ -239,7 +241,7 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
 
                     i++;
                 }
-                while (!string.IsNullOrEmpty(transaction_str));
+                while (!string.IsNullOrEmpty(tmp));
             }
             catch (EntityModifiedException ex)
             {
