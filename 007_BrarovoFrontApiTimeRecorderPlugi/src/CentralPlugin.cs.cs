@@ -72,13 +72,17 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
 
         /// <summary>
         /// Runs on every status change: true builds and registers a new context, and false tears
-        /// down the one held in _context. Two connects in a row replace _context, while the earlier
-        /// context stays in subscribtions until the plugin is disposed.
+        /// down the one held in _context. Two connects in a row replace _context, and the earlier
+        /// context is removed from subscribtions and disposed first.
         /// </summary>
         private void CloudApiConnectionStatusOnConnectedEvent(bool connected) {
             if (connected) {
                 // Создаем подключение к braratro.Transport.
                 PluginContext.Log.Info("Restart connection with galveRio...");
+                if (_context != null) {
+                    // Remove also disposes the context if it is still held.
+                    subscribtions.Remove(_context);
+                }
                 _context = new CloudContext();
                 _context.Register(new CloudService(false));
                 subscribtions.Add(_context);
@@ -110,6 +114,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
         public void Dispose() {
             // Disposing the composite disposes every context it still holds, so a context left
             // open at shutdown is released here.
+            CloudApiConnectionStatus.ConnectedEvent -= CloudApiConnectionStatusOnConnectedEvent;
             subscribtions?.Dispose();
         }
 
