@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Cloud
         {
         }
 
-        public TimeRecorderException(string status, string msg, string requestId = null)
+        public TimeRecorderException(string status, string msg, string requestId = null) : base(status + " " + msg)
         {
             StatusResponseCloud = new StatusResponseCloud
             {
