@@ -144,7 +144,7 @@ namespace Brarovo.Tests
                 "{'requestId':'x2','command':'setdate','data':{'date':{'year':'2024','month':'13','day':'1'},'time':{'hour':'9','minute':'0'}}}",
                 "{'requestId':'x3','command':'addpunches','data':[{'subRequestId':'c1','uniqueId':'0','cardNo':'1000','state':'StampIn','in':'2024-05-17T09:00:00'}]}",
                 "{'requestId':'x4','command':'addemployees','data':[{'subRequestId':'c2','cardId':'0','name':'Zero'}]}");
-            Assert.Contains(Posted("{'requestId':'00000000-0000-0000-0000-000000000000','status':'Error on parsing','message':'Could not convert"), output);
+            Assert.Contains(Posted("{'requestId':'x1','status':'Error on parsing','message':'Could not convert"), output);
             Assert.Contains(Ascii(Posted("{'requestId':'x2','status':'ERROR','message':'Часы : 4 Неверные данные','data':null}")), Ascii(output));
             Assert.Contains("[error] Worker.AddPunches (x3) :: (c1)", output);
             Assert.Contains("[error] Worker.AddEmployees (x4) :: (c2)", output);

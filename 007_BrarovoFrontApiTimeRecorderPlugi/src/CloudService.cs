@@ -232,7 +232,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Cloud
                 SendStatus(new StatusResponseCloud
                 {
                     Message = ex.Message ?? "",
-                    RequestId = $"{Guid.Empty}",
+                    RequestId = string.IsNullOrEmpty(currentRequestId) ? $"{Guid.Empty}" : currentRequestId,
                     Status = "Error on parsing"
                 });
                 PluginContext.Log.Error($"ParseRequest (Exception) :: {ex.Message}", ex);
