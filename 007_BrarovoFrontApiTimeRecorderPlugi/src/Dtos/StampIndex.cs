@@ -42,7 +42,11 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
             set => _no = value;
         }
 
-        public bool LastUpdatedSpecified => _no != null || _no == -1000;
+        public bool LastUpdatedSpecified => _no != null && _no != -1000;
+
+        [XmlIgnore]
+        [JsonIgnore]
+        public bool NoSpecified => LastUpdatedSpecified;
 
         [XmlText]
         public string Text { get; set; }
