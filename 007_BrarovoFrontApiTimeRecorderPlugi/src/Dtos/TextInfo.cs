@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
                 string result = string.Empty;
                 if (!string.IsNullOrEmpty(Line3))
                 {
-                    result = Line3.Length > 13 ? Line3.Substring(0, 12) : Line3;
+                    result = Line3.Length > 12 ? Line3.Substring(0, 12) : Line3;
                 }
                 return result;
             }
