@@ -144,8 +144,8 @@ Pos :{3}", sender, args.Name, args.LineNumber, args.LinePosition);
                 // blocks the caller until the send is finished.
                 using (var response = client.SendAsync(request).ContinueWith((res) =>
                 {
-                    if (res.IsCanceled) throw new Exception($"Запрос прерван по таймауту. {res?.Exception?.Message}", res?.Exception);
-                    if (res.IsFaulted) throw new Exception($"Запрос не выполнен. {res?.Exception?.Message}", res?.Exception);
+                    if (res.IsCanceled) throw new System.Net.WebException($"Запрос прерван по таймауту. {res?.Exception?.Message}", res?.Exception);
+                    if (res.IsFaulted) throw new System.Net.WebException($"Запрос не выполнен. {res?.Exception?.Message}", res?.Exception);
                     return res.Result;
                 }).GetAwaiter().GetResult()) {
                     if (!response.IsSuccessStatusCode) {
