@@ -88,7 +88,7 @@ namespace Brarovo.Front.Api.galveRio.Client
                 if (operation.ReturnType != typeof(void) && operation.ReturnType != typeof(System.Threading.Tasks.Task)) throw new InvalidOperationException($"Cloud operation cannot have return values [cloudOperationName: \"{operationName}\"]");
 
                 var requestType = parameters.SingleOrDefault()?.ParameterType;
-                RegisterOperation(operationName, requestType, request => operation.Invoke(service, requestType != null ? new[] { request } : null));
+                RegisterOperation(operationName, requestType, request => (operation.Invoke(service, requestType != null ? new[] { request } : null) as System.Threading.Tasks.Task)?.GetAwaiter().GetResult());
             }
         }
 
