@@ -121,8 +121,14 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands.Commands
             logTypes = LogRequestTypes.None;
             if (string.IsNullOrEmpty(logTypeString)) return false;
 
+            var isHex = logTypeString.StartsWith("0x");
             logTypeString = logTypeString.Replace("0x", "");
             logTypeString = logTypeString.TrimStart('0');
+            if (isHex && int.TryParse(logTypeString, System.Globalization.NumberStyles.HexNumber, null, out var hexValue))
+            {
+                logTypes = (LogRequestTypes)hexValue;
+                return true;
+            }
             return Enum.TryParse(logTypeString, out logTypes);
         }
     }
