@@ -87,6 +87,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
                     // The refused command is reported as Failed with the reason from CanBeExecute,
                     // and it is never executed.
                     SendCommandResult(command.Id, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, description));
+                    command.Dispose();
                     return;
                 }
 
