@@ -142,7 +142,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
                             {
                                 var errorResponse = reader.ReadToEnd();
                                 _logger.Error($"WebException response: {MaskSecretsInJson(errorResponse)}", webex);
-                                error = errorResponse;
+                                error = string.IsNullOrEmpty(errorResponse) ? webex.Message : errorResponse;
                                 return null;
                             }
                         }
