@@ -116,7 +116,7 @@ namespace Brarovo.Front.Api.SolbeTia
                     string errorResposne;
                     using (var reader = new StreamReader(stream)) errorResposne = reader.ReadToEnd();
                     we.Response.Close();
-                    error = (errorResposne);
+                    error = string.IsNullOrEmpty(errorResposne) ? we.Message : errorResposne;
                     return null;
                 }
                 else
