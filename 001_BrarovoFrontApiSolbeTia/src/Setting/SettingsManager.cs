@@ -117,13 +117,13 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
         {
             // Fallback order is the cloud value, then the saved address, then the default. If the
             // cloud call throws, the address stays the saved or default one chosen here.
-            string wsAddress = Settings.Default.saved_websocket_server ?? Settings.Default.websocket_server;
+            string wsAddress = string.IsNullOrWhiteSpace(Settings.Default.saved_websocket_server)
+                ? Settings.Default.websocket_server
+                : Settings.Default.saved_websocket_server;
             try
             {
-                var ws = cloudSettingsClient.GetCloudSettings()?.websocket_server
-                    ?? Settings.Default.saved_websocket_server
-                    ?? Settings.Default.websocket_server;
-                wsAddress = ws;
+                var ws = cloudSettingsClient.GetCloudSettings()?.websocket_server;
+                wsAddress = string.IsNullOrWhiteSpace(ws) ? wsAddress : ws;
                 // Only a new non-empty address is written back, so repeated calls that return the
                 // same address don't save again.
                 if (!string.IsNullOrEmpty(wsAddress) && wsAddress != Settings.Default.saved_websocket_server)
