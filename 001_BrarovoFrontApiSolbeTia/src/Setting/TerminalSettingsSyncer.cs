@@ -97,8 +97,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
 
             if (IsMainTerminal)
             {
-                // The main terminal pushes the whole init dictionary, not only the names in
-                // syncSettingsNames.
+                // The main terminal pushes only the names in syncSettingsNames.
                 if (initSettings != null && initSettings.Count() > 0)
                 {
                     ApplySettings(initSettings);
@@ -148,7 +147,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
             string lastErrorType = null;
             try
             {
-                var settingsString = JsonConvert.SerializeObject(settings);
+                var settingsString = JsonConvert.SerializeObject(settings.Where(s => syncSettingsNames.Contains(s.Key)).ToDictionary(s => s.Key, s => s.Value));
 
                 foreach (var terminal in PluginContext.Operations.GetTerminalsGroupTerminals(PluginContext.Operations.GetHostTerminalsGroup()))
                 {
