@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                     SendSettingsToSecondaryTerminals(initSettings);
                 }
 
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, getSettingsOperationName, ctx => GetSettings());
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, getSettingsOperationName, ctx => GetSettings()));
             }
             else
             {
@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                     ApplySettings(initSettings);
                 }
 
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1));
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1)));
 
                 GetAndApplySettingsFromMainTerminal();
             }
@@ -292,7 +292,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
 
             var hostTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
 
-            _logger.Info($"Get settings from terminal: {hostTerminal.Name}");
+            _logger.Info($"Get settings from terminal: {hostTerminal?.Name}");
             try
             {
                 var result = PluginContext.Operations.CallExternalOperation<string, string>(ModuleId, ServiceName, getSettingsOperationName, null, hostTerminal);
