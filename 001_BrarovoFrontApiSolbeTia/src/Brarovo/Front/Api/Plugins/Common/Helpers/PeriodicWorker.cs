@@ -72,6 +72,8 @@ namespace Brarovo.Front.Api.Plugins.Common.Helpers
                 this.tokenSource = new CancellationTokenSource();
 
             this.token = this.tokenSource.Token;
+            var cts = this.tokenSource;
+            var runToken = this.token;
 
             Task.Run(async () =>
             {
@@ -88,14 +90,14 @@ namespace Brarovo.Front.Api.Plugins.Common.Helpers
                     _logger.Warn($"Action: {this.actionName} exception", ex);
                 }
 
-                while (!this.token.IsCancellationRequested)
+                while (!runToken.IsCancellationRequested)
                 {
                     try
                     {
                         // The interval is read on every pass, so ChangeInterval takes effect from
                         // the next wait. Cancelling interrupts the wait with an exception, which
                         // ends the loop.
-                        await Task.Delay(CheckInterval, this.token);
+                        await Task.Delay(CheckInterval, runToken);
                     }
                     catch (Exception)
                     {
@@ -114,14 +116,16 @@ namespace Brarovo.Front.Api.Plugins.Common.Helpers
                         _logger.Warn($"Action: {this.actionName} exception", ex);
                     }
                 }
-            }, this.token).ContinueWith((x) =>
+            }, runToken).ContinueWith((x) =>
             {
                 // Runs however the loop ended. Clearing the source and then resetting the flag
                 // lets a later StartPeriodicWork build a new source and start again.
-                this.tokenSource?.Dispose();
+                cts.Dispose();
                 _logger.Info($"Action: {this.actionName} completed");
-                this.tokenSource = null;
-                Interlocked.CompareExchange(ref this.running, 0, 1);
+                if (Interlocked.CompareExchange(ref this.tokenSource, null, cts) == cts)
+                {
+                    Interlocked.CompareExchange(ref this.running, 0, 1);
+                }
             });
         }
 
@@ -137,7 +141,12 @@ namespace Brarovo.Front.Api.Plugins.Common.Helpers
 
             // Only requests cancellation; the loop stops at its next wait, and the continuation
             // does the cleanup.
-            this.tokenSource?.Cancel();
+            var cts = Interlocked.Exchange(ref this.tokenSource, null);
+            if (cts != null)
+            {
+                cts.Cancel();
+                Interlocked.Exchange(ref this.running, 0);
+            }
         }
 
         public void Dispose()
