@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.SolbeTia.Orders
         {
             _logger.Info("Fill orders cache", nameof(InitTablesOrders));
             
-            foreach (var orders in PluginContext.Operations.GetOrders(false, true).ToList().GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key)))
+            foreach (var orders in PluginContext.Operations.GetOrders(false, true).ToList().GroupBy(x => x.Tables.FirstOrDefault()?.Id ?? Guid.Empty).Where(g => tables.Contains(g.Key)))
                 tableOrders[orders.Key] = new List<Guid>(orders.Select(o => o.Id));
         }
 
