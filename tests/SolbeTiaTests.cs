@@ -292,6 +292,12 @@ namespace Brarovo.Tests
             SolbeTiaRun.Settings["saved_websocket_server"] = "";
             SolbeTiaRun.Settings["websocket_server"] = websocket;
             Assert.Equal(server, new SettingsManager(SolbeTia.MODULE_ID, SolbeTia.ServiceName).Server);
+
+            // No saved address and no answer from the cloud settings: the address in the settings stays.
+            SolbeTiaRun.Settings["cloudSettings_Url"] = "http://127.0.0.1:9";
+            var manager = new SettingsManager(SolbeTia.MODULE_ID, SolbeTia.ServiceName);
+            manager.GetAndUpdateWebSocketServerAddress();
+            Assert.Equal(server, manager.Server);
         }
     }
 }
