@@ -266,6 +266,20 @@ namespace Brarovo.Tests
         }
 
         [Fact]
+        public void CurrentOrderWithoutATableIsSent()
+        {
+            using (var run = new SolbeTiaRun(true))
+            {
+                run.Start();
+                var order = run.Restaurant.AddOrder(new Order { FullSum = 300, ResultSum = 300 });
+                run.Restaurant.ShowScreen(new OrderPayScreen { Order = order });
+                var current = JObject.Parse(run.Call("GetCurrentOrder", "{}"));
+                Assert.Equal(order.Id.ToString(), (string)current["orderId"]);
+                Assert.Equal("", (string)current["tableNumber"]);
+            }
+        }
+
+        [Fact]
         public void EachTickRefreshesAndSavesTheWebsocketAddress()
         {
             using (var run = new SolbeTiaRun(true))
