@@ -221,7 +221,7 @@ namespace Brarovo.Front.Api.SolbeTia
 
                             Guid order_id = Guid.Empty;
 
-                            if (!string.IsNullOrEmpty(orderId) && !Guid.TryParse(orderId, out order_id))
+                            if (string.IsNullOrEmpty(orderId) || !Guid.TryParse(orderId, out order_id))
                             {
                                 response.success = false;
                                 response.errorCode = "INVALID_INPUT";
