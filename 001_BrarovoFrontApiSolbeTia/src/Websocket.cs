@@ -109,6 +109,7 @@ namespace Brarovo.Front.Api.SolbeTia
         {
             PluginContext.Log.Info("Start ReveiveNativeTaskAsync");
             var text = "";
+            var decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -145,7 +146,10 @@ namespace Brarovo.Front.Api.SolbeTia
 
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            text += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            var bytes = buffer.Take(result.Count).ToArray();
+                            var chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length, result.EndOfMessage)];
+                            decoder.GetChars(bytes, 0, bytes.Length, chars, 0, result.EndOfMessage);
+                            text += new string(chars);
 
                             PluginContext.Log.Info("Receive: (" + result.EndOfMessage.ToString() + "): " + text);
 
