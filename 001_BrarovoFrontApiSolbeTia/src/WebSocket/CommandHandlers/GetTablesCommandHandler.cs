@@ -63,9 +63,18 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                 result.success = true;
                 var terminalGroup = PluginContext.Operations.GetHostTerminalsGroup();
 
-                // If no section's Id text equals sectionId, FirstOrDefault yields null and reading
-                // .Tables throws, which the catch turns into INTERNAL_ERROR.
+                // If no section's Id text equals sectionId, the request is refused as INVALID_INPUT.
                 var sections = PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminalGroup);
+                if (sections.FirstOrDefault(x => x.Id.ToString() == sectionId) == null)
+                {
+                    return new CommandHandleResult
+                    {
+                        success = false,
+                        description = "CrmId: " + crmId + ". " + "Section not found",
+                        errorCode = "INVALID_INPUT",
+                        needAnswer = true
+                    };
+                }
                 // The table query is deferred, so tables and orders are read when result.data is
                 // enumerated after Handle returns, not inside this try.
                 result.data = new
