@@ -143,6 +143,7 @@ namespace Brarovo.Tests
                 Assert.Equal(billed.Number, (int)Request(run, "getOrderInfo", new { orderId = billed.Id })["data"]["order"]["number"]);
                 Assert.Equal("Bill", (string)Request(run, "getOrderInfo", new { orderId = billed.Id })["data"]["order"]["status"]);
                 Assert.Equal("ORDER_NOT_FOUND", (string)Request(run, "getOrderInfo", new { orderId = Guid.NewGuid() })["errorCode"]);
+                Assert.Equal("INVALID_INPUT", (string)Request(run, "getOrderInfo", new { })["errorCode"]);
 
                 var tables = Request(run, "getTables", new { sectionId = run.Restaurant.Sections[0].Id, includeOrdersSummary = true })["data"]["tables"];
                 Assert.Equal(new[] { 1, 2 }, tables.Select(x => (int)x["number"]));
