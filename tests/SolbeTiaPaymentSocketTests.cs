@@ -150,6 +150,10 @@ namespace Brarovo.Tests
                 Assert.Equal(open.Id.ToString(), (string)tables[0]["ordersSummary"].Single()["orderId"]);
                 var hall = Request(run, "getHallPlan", new { includeTables = true })["data"]["sections"].Single();
                 Assert.Equal(new[] { false, false }, hall["tables"].Select(x => (bool)x["isFree"]));
+
+                PayInCash(run, billed);
+                var free = Request(run, "getTables", new { sectionId = run.Restaurant.Sections[0].Id, onlyFree = true })["data"]["tables"];
+                Assert.Equal(new[] { 2 }, free.Select(x => (int)x["number"]));
             }
         }
 
