@@ -300,8 +300,15 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                             errorMessage = ex.Message,
                             status = "error"
                         };
-                        cloudClient.CallWeb<StateRequest>("/api/internal/business-day/front-terminal/set-status",
-                            state);
+                        try
+                        {
+                            cloudClient.CallWeb<StateRequest>("/api/internal/business-day/front-terminal/set-status",
+                                state);
+                        }
+                        catch (Exception callEx)
+                        {
+                            PluginContext.Log.Error(callEx.ToString());
+                        }
 
                         SendState(state);
                     }
