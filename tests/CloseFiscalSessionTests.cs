@@ -43,6 +43,10 @@ namespace Brarovo.Tests
 
             // The messages are Russian; the output's encoding follows the locale, so only the shutdown is checked.
             Assert.Contains("[shutdown] ", Run("is_enabled=False", "quit"));
+            output = Run("is_enabled=False", "buttons", "sleep 500", "state");
+            Assert.DoesNotContain("plugins: ", output);
+            Assert.DoesNotContain("GetFiscalState", output);
+            Assert.DoesNotContain("handshake", output);
 
             var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             File.WriteAllText(Path.Combine(data, "restaurant.json"), "{}");
@@ -134,6 +138,14 @@ namespace Brarovo.Tests
             Assert.Equal(2, Count(output, SetStatus + "{\"type\":\"open\",\"status\":\"success\""));
             Assert.Equal(1, Count(output, "[info] OpenCafeSession"));
             Assert.Contains(SetStatus + "{\"type\":\"open\",\"status\":\"error\",\"errorMessage\":\"Session of Fiscal register 1 is already open\"", output);
+        }
+
+        [Fact]
+        public void FailuresReachThePlugInsWhileTheCloudIsDown()
+        {
+            var output = Run(null, L("answer BraratroWeb/api/internal/business-day/front-terminal/set-status 503 down", "press OpenSession", "1", "9999", "press CloseSession", "1", "9999", "sleep 500", "state"));
+            Assert.Contains("notification: Brarovo.Front.Api.CloseFiscalSessionPlugin.FiscalState {\"type\":\"open\",\"status\":\"error\",\"errorMessage\":\"Wrong PIN code\"", output);
+            Assert.Contains("notification: Brarovo.Front.Api.CloseFiscalSessionPlugin.FiscalState {\"type\":\"close\",\"status\":\"error\",\"errorMessage\":\"Wrong PIN code\"", output);
         }
     }
 }
