@@ -1195,9 +1195,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                         timeout!.Stop();
                     }
                     var localSkipCustomerRecs = false;
+                    var editCallbackRan = false;
                     var shapshot = customerScreen.Recommendations ?? [];
                     PluginContext.Operations.TryEditCurrentOrder(tuple =>
                     { 
+                        editCallbackRan = true;
                         // The WPF dialogs must run on the UI thread. Invoke is synchronous, so
                         // localSkipCustomerRecs is final once TryEditCurrentOrder returns.
                         Application.Current.Dispatcher.Invoke(() =>
@@ -1290,6 +1292,12 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                             }
                         });
                     });
+                    // Without an order to edit the callback does not run, so the timer is started
+                    // again here.
+                    if (!editCallbackRan)
+                    {
+                        UpdateTimeout();
+                    }
                     skipCustomerRecs = localSkipCustomerRecs;
         }
 
