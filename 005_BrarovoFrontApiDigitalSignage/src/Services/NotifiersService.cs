@@ -1129,8 +1129,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             var availableProducts = new List<ActiveRecommendation>();
                
-            // A recommendation is added once per product that is not in the stop list, so one with
-            // two available products appears twice.
+            // A recommendation is added once when any of its products is not in the stop list.
             foreach(var recommendation in availableRecommendations)
             {
                 foreach (var product in recommendation.Products)
@@ -1138,6 +1137,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (!product.InStopList)
                     {
                         availableProducts.Add(recommendation);
+                        break;
                     }
                 }
             }
