@@ -361,10 +361,13 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
         private void OnInactivityTimeout()
         {
-            var order = currentOrder;
-            currentOrder = null;
-            UpdateCustomerScreenOrder("UpdateTimeout");
-            currentOrder = order;
+            lock (_screenStateSync)
+            {
+                var order = currentOrder;
+                currentOrder = null;
+                UpdateCustomerScreenOrder("UpdateTimeout");
+                currentOrder = order;
+            }
         }
 
         private void UpdateTimeout()
