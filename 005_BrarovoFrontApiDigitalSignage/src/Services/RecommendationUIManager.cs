@@ -245,7 +245,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             if (_screenState._logPerformance)
             {
-                PluginContext.Log.Info($"Added {addedItem.Name} triggerId {addedItem.ProductId} recommendation to show: ");
+                PluginContext.Log.Info($"Added {addedItem?.Name} triggerId {addedItem?.ProductId} recommendation to show: ");
                 foreach (var rec in clientRecs)
                 {
                     PluginContext.Log.Info($"{rec.Slogan} {rec.Title} {string.Join(",", rec.Products.Select(p => p.Name))}");
