@@ -123,7 +123,11 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
                 var r = ex.Response?.GetResponseStream();
                 if (r != null)
                 {
-                    var respStr = new StreamReader(r).ReadToEnd();
+                    string respStr;
+                    using (var reader = new StreamReader(r))
+                    {
+                        respStr = reader.ReadToEnd();
+                    }
                     PluginContext.Log.Info(respStr);
                     var resp = JsonConvert.DeserializeObject<Response>(respStr);
                     if (!string.IsNullOrEmpty(resp?.ErrorMessage))
