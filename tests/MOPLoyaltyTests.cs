@@ -106,5 +106,26 @@ namespace Brarovo.Tests
             Assert.Equal(40000, SyncStorage.GetData(order.Id).View._taxMode.Length);
             Assert.Equal(new[] { "QR1" }, SyncStorage.GetOfferList());
         }
+
+        [Fact]
+        public void StorageKeepsTheTransactionOfAnOrderWithoutPromotions()
+        {
+            var order = host.Restaurant.CreateOrder(host.Restaurant.Products);
+            var transaction = new TransactionRequest { View = new View { _orderId = order.Id.ToString() } };
+            Storage.AddData(new SelnoviaData { orderId = order.Id }, PluginContext.Operations.CreateEditSession(), transaction);
+            Assert.Equal(JsonConvert.SerializeObject(transaction), order.ExternalData["Brarovo.Front.Api.MOPTransactionData"]);
+            Assert.NotNull(Storage.GetData(order.Id));
+        }
+
+        [Fact]
+        public void ClearingTheOfferListKeepsTheStoredTransactions()
+        {
+            var order = host.Restaurant.CreateOrder(host.Restaurant.Products);
+            SyncStorage.AddData(order.Id, new TransactionRequest { View = new View { _orderId = order.Id.ToString() } });
+            SyncStorage.AddOfferToList("QR1", order.Id);
+            SyncStorage.ClearOfferList();
+            Assert.Empty(SyncStorage.GetOfferList());
+            Assert.Equal(order.Id.ToString(), SyncStorage.GetData(order.Id).View._orderId);
+        }
     }
 }
