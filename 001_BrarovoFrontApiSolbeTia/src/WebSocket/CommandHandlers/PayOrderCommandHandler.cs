@@ -278,6 +278,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                     var operResult = TryExecuteOperationWithIOperationServiceFallback(order_id, operationService, operService => operService.SplitOrderBetweenCashRegisters(PluginContext.Operations.GetOrderById(order_id), CredentialsHelper.GetCredentials()));
                     
                     var orders = new List<Order>();
+                    var discount_left = data.discount;
                     
                     for (int i = 0; i < operResult.Count; i ++)
                     {
@@ -312,6 +313,20 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                         }
                         
                         data.amount -= paid_sum;
+
+                        // The discount goes to the parts that the payment leaves short.
+                        var discount_sum = Math.Min(discount_left, new_order_with_payment.ResultSum - new_order_with_payment.Payments.Sum(a => a.Sum));
+                        if (discount_sum > 0)
+                        {
+                            TryExecuteOperationWithIOperationServiceFallback(order_id, operationService, operService =>
+                                operService.AddExternalPaymentItem(discount_sum, false, new ExternalPaymentItemAdditionalData()
+                                {
+                                    CustomData = JsonConvert.SerializeObject(PaymentDataHelper.Create(request.id, check_result?.PointOfSale?.Name, data.bankPaymentId))
+                                }, null, discount_type, PluginContext.Operations.GetOrderById(new_order.Id), CredentialsHelper.GetCredentials(), null));
+
+                            new_order_with_payment = PluginContext.Operations.GetOrderById(new_order.Id);
+                            discount_left -= discount_sum;
+                        }
                         orders.Add(OrderConverter.ConvertToOrder(new_order_with_payment, check_result.PointOfSale, true));
                         // Only parts whose payments reach their total are closed; a part paid
                         // partly stays open and is logged as skipped.
