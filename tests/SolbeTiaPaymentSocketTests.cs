@@ -229,6 +229,12 @@ namespace Brarovo.Tests
                 var parts = run.Restaurant.Orders.Where(x => x.Tables.Contains(order.Tables[0])).ToList();
                 Assert.Equal(new[] { (OrderStatus.Closed, 150m, "Hall"), (OrderStatus.Closed, 2000m, "Bar") },
                     parts.Select(x => (x.Status, x.Payments.Single().Sum, (string)JObject.Parse(x.Payments.Single().AdditionalData.CustomData)["name"])));
+
+                // The discount goes to the part that the payment leaves short.
+                var discounted = OnTable(run, 1, "Espresso", "Wine");
+                Assert.True((bool)Request(run, "payOrder", new { orderId = discounted.Id, amount = 2050, discount = 100 })["success"]);
+                parts = run.Restaurant.Orders.Where(x => x.Tables.Contains(discounted.Tables[0])).ToList();
+                Assert.Equal(new[] { (OrderStatus.Closed, 150m), (OrderStatus.Closed, 2000m) }, parts.Select(x => (x.Status, x.Payments.Sum(p => p.Sum))));
             }
         }
 
