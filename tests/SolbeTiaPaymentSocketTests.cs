@@ -143,12 +143,17 @@ namespace Brarovo.Tests
                 Assert.Equal(billed.Number, (int)Request(run, "getOrderInfo", new { orderId = billed.Id })["data"]["order"]["number"]);
                 Assert.Equal("Bill", (string)Request(run, "getOrderInfo", new { orderId = billed.Id })["data"]["order"]["status"]);
                 Assert.Equal("ORDER_NOT_FOUND", (string)Request(run, "getOrderInfo", new { orderId = Guid.NewGuid() })["errorCode"]);
+                Assert.Equal("INVALID_INPUT", (string)Request(run, "getOrderInfo", new { })["errorCode"]);
 
                 var tables = Request(run, "getTables", new { sectionId = run.Restaurant.Sections[0].Id, includeOrdersSummary = true })["data"]["tables"];
                 Assert.Equal(new[] { 1, 2 }, tables.Select(x => (int)x["number"]));
                 Assert.Equal(open.Id.ToString(), (string)tables[0]["ordersSummary"].Single()["orderId"]);
                 var hall = Request(run, "getHallPlan", new { includeTables = true })["data"]["sections"].Single();
                 Assert.Equal(new[] { false, false }, hall["tables"].Select(x => (bool)x["isFree"]));
+
+                PayInCash(run, billed);
+                var free = Request(run, "getTables", new { sectionId = run.Restaurant.Sections[0].Id, onlyFree = true })["data"]["tables"];
+                Assert.Equal(new[] { 2 }, free.Select(x => (int)x["number"]));
             }
         }
 
@@ -224,6 +229,12 @@ namespace Brarovo.Tests
                 var parts = run.Restaurant.Orders.Where(x => x.Tables.Contains(order.Tables[0])).ToList();
                 Assert.Equal(new[] { (OrderStatus.Closed, 150m, "Hall"), (OrderStatus.Closed, 2000m, "Bar") },
                     parts.Select(x => (x.Status, x.Payments.Single().Sum, (string)JObject.Parse(x.Payments.Single().AdditionalData.CustomData)["name"])));
+
+                // The discount goes to the part that the payment leaves short.
+                var discounted = OnTable(run, 1, "Espresso", "Wine");
+                Assert.True((bool)Request(run, "payOrder", new { orderId = discounted.Id, amount = 2050, discount = 100 })["success"]);
+                parts = run.Restaurant.Orders.Where(x => x.Tables.Contains(discounted.Tables[0])).ToList();
+                Assert.Equal(new[] { (OrderStatus.Closed, 150m), (OrderStatus.Closed, 2000m) }, parts.Select(x => (x.Status, x.Payments.Sum(p => p.Sum))));
             }
         }
 

@@ -266,6 +266,20 @@ namespace Brarovo.Tests
         }
 
         [Fact]
+        public void CurrentOrderWithoutATableIsSent()
+        {
+            using (var run = new SolbeTiaRun(true))
+            {
+                run.Start();
+                var order = run.Restaurant.AddOrder(new Order { FullSum = 300, ResultSum = 300 });
+                run.Restaurant.ShowScreen(new OrderPayScreen { Order = order });
+                var current = JObject.Parse(run.Call("GetCurrentOrder", "{}"));
+                Assert.Equal(order.Id.ToString(), (string)current["orderId"]);
+                Assert.Equal("", (string)current["tableNumber"]);
+            }
+        }
+
+        [Fact]
         public void EachTickRefreshesAndSavesTheWebsocketAddress()
         {
             using (var run = new SolbeTiaRun(true))
@@ -292,6 +306,12 @@ namespace Brarovo.Tests
             SolbeTiaRun.Settings["saved_websocket_server"] = "";
             SolbeTiaRun.Settings["websocket_server"] = websocket;
             Assert.Equal(server, new SettingsManager(SolbeTia.MODULE_ID, SolbeTia.ServiceName).Server);
+
+            // No saved address and no answer from the cloud settings: the address in the settings stays.
+            SolbeTiaRun.Settings["cloudSettings_Url"] = "http://127.0.0.1:9";
+            var manager = new SettingsManager(SolbeTia.MODULE_ID, SolbeTia.ServiceName);
+            manager.GetAndUpdateWebSocketServerAddress();
+            Assert.Equal(server, manager.Server);
         }
     }
 }

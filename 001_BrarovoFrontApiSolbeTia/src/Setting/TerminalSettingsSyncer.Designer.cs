@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                     SendSettingsToSecondaryTerminals(initSettings);
                 }
 
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, getSettingsOperationName, ctx => GetSettings());
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, getSettingsOperationName, ctx => GetSettings()));
             }
             else
             {
@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                     ApplySettings(initSettings);
                 }
 
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1));
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1)));
 
                 GetAndApplySettingsFromMainTerminal();
             }
@@ -124,7 +124,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
                         continue;
                     }
 
-                    var settingsJson = JsonConvert.SerializeObject(settings);
+                    var settingsJson = JsonConvert.SerializeObject(settings.Where(s => syncSettingsNames.Contains(s.Key)).ToDictionary(s => s.Key, s => s.Value));
                     _logger.Info($"Sending settings (JSON) to {terminal.Name}: {settingsJson}");
                     PluginContext.Operations.CallExternalOperation<string, string>(ModuleId, ServiceName, sendSettingsOperationName, settingsJson, terminal);
                 }
@@ -292,7 +292,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting {
 
             var hostTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
 
-            _logger.Info($"Get settings from terminal: {hostTerminal.Name}");
+            _logger.Info($"Get settings from terminal: {hostTerminal?.Name}");
             try
             {
                 var result = PluginContext.Operations.CallExternalOperation<string, string>(ModuleId, ServiceName, getSettingsOperationName, null, hostTerminal);

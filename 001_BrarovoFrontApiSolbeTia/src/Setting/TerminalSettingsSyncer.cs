@@ -97,15 +97,14 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
 
             if (IsMainTerminal)
             {
-                // The main terminal pushes the whole init dictionary, not only the names in
-                // syncSettingsNames.
+                // The main terminal pushes only the names in syncSettingsNames.
                 if (initSettings != null && initSettings.Count() > 0)
                 {
                     ApplySettings(initSettings);
                     SendSettingsToSecondaryTerminals(initSettings);
                 }
-                PluginContext.Operations.RegisterExternalOperation<string, string>(
-                    ServiceName, getSettingsOperationName, ctx => GetSettings());
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(
+                    ServiceName, getSettingsOperationName, ctx => GetSettings()));
             }
             else
             {
@@ -116,7 +115,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
 
                 // The push handler is registered before the pull, so the main terminal can reach
                 // this terminal even if the pull below fails.
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1));
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, sendSettingsOperationName, ctx => ApplySettingsFromMainTerminal(ctx.Item1)));
 				
                 GetAndApplySettingsFromMainTerminal();
             }
@@ -148,7 +147,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
             string lastErrorType = null;
             try
             {
-                var settingsString = JsonConvert.SerializeObject(settings);
+                var settingsString = JsonConvert.SerializeObject(settings.Where(s => syncSettingsNames.Contains(s.Key)).ToDictionary(s => s.Key, s => s.Value));
 
                 foreach (var terminal in PluginContext.Operations.GetTerminalsGroupTerminals(PluginContext.Operations.GetHostTerminalsGroup()))
                 {
@@ -378,7 +377,7 @@ namespace Brarovo.Front.Api.SolbeTia.Setting
             // The pull goes to the main terminal of the host's own group. The other groups' main
             // terminals above are only logged.
             var mainTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
-            _logger.Info($"Get settings from terminal: {mainTerminal.Name}");
+            _logger.Info($"Get settings from terminal: {mainTerminal?.Name}");
             try
             {
                 // GetSettings takes no input, so null is sent. The reply is the JSON built by

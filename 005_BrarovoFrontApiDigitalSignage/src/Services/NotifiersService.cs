@@ -111,10 +111,13 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             // from the same order.
             timeout = new Timeout(() =>
             {
-                var tmp = currentOrder;
-                currentOrder = null;
-                UpdateCustomerScreenOrder("UpdateTimeout");
-                currentOrder = tmp;
+                lock (_screenStateSync)
+                {
+                    var tmp = currentOrder;
+                    currentOrder = null;
+                    UpdateCustomerScreenOrder("UpdateTimeout");
+                    currentOrder = tmp;
+                }
             }, appSettings.InactivityChangeScreenTimeout.TotalMilliseconds);
             
             externalDataToHideOrderSettings = appSettings.UseExternalDataToHideOrder;
@@ -188,7 +191,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 {
                     DiscountStorage.RemoveAllData();
                     _activeRecommendationStorage.Clear();
-                    paymentOrders.Clear();
+                    lock (_screenStateSync)
+                    {
+                        paymentOrders.Clear();
+                    }
                     InvalidateCashSessionCache();
                     PluginContext.Log.Info("CafeSessionClosing: all order state collections cleared.");
                 }));
@@ -209,6 +215,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// </summary>
         private void OnPaymentScreenUpdated((IPaymentScreenUpdatedContext, IViewManager) tuple)
         {
+            lock (_screenStateSync)
+            {
             var orderId = tuple.Item1?.OrderId;
             var payments = tuple.Item1?.Payments;
             customResultSum = null;
@@ -315,6 +323,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 PluginContext.Log.Error($"OnPaymentScreenUpdated {orderId}: {ex}");
                 // Ignore error.
                 // User's trying to pay for an order that has been deleted.
+            }
             }
         }
 
@@ -648,7 +657,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (isApiMode && isOtherTerminal)
                         return;
                     
-                    if (isApiMode && order.LastChangedTerminalId != currentTerminal)
+                    if (isApiMode && !_terminalIds.Any() && order.LastChangedTerminalId != currentTerminal)
                         return;
                     
                     if (isApiMode && isDelivery)
@@ -1061,8 +1070,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 {
                     PluginContext.Log.Info($"{eventName}: {newState}");
                 }
-                // The image is dropped before the JSON is logged, to keep the log line small.
-                if (customerScreen.LastAddedItem?.Image != null)
+                // Once the screen has been sent, the image is dropped before the JSON is logged, to keep the log line small.
+                if (sendMessage && customerScreen.LastAddedItem?.Image != null)
                 {
                     customerScreen.LastAddedItem.Image = null;
                 }
@@ -1111,7 +1120,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             var availableRecommendations = appliedRecomendations;
             if (_logPerformance)
             {
-                PluginContext.Log.Info($"Added {addedItem.Name} triggerId {addedItem.ProductId} recommendation to show: ");
+                PluginContext.Log.Info($"Added {addedItem?.Name} triggerId {addedItem?.ProductId} recommendation to show: ");
                 foreach (var recommendation in availableRecommendations)
                 {
                     PluginContext.Log.Info($"{recommendation.Slogan} {recommendation.Title} {string.Join(",",recommendation.Products.Select(p => p.Name))}");
@@ -1120,8 +1129,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             var availableProducts = new List<ActiveRecommendation>();
                
-            // A recommendation is added once per product that is not in the stop list, so one with
-            // two available products appears twice.
+            // A recommendation is added once when any of its products is not in the stop list.
             foreach(var recommendation in availableRecommendations)
             {
                 foreach (var product in recommendation.Products)
@@ -1129,6 +1137,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (!product.InStopList)
                     {
                         availableProducts.Add(recommendation);
+                        break;
                     }
                 }
             }
@@ -1186,9 +1195,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                         timeout!.Stop();
                     }
                     var localSkipCustomerRecs = false;
+                    var editCallbackRan = false;
                     var shapshot = customerScreen.Recommendations ?? [];
                     PluginContext.Operations.TryEditCurrentOrder(tuple =>
                     { 
+                        editCallbackRan = true;
                         // The WPF dialogs must run on the UI thread. Invoke is synchronous, so
                         // localSkipCustomerRecs is final once TryEditCurrentOrder returns.
                         Application.Current.Dispatcher.Invoke(() =>
@@ -1281,6 +1292,12 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                             }
                         });
                     });
+                    // Without an order to edit the callback does not run, so the timer is started
+                    // again here.
+                    if (!editCallbackRan)
+                    {
+                        UpdateTimeout();
+                    }
                     skipCustomerRecs = localSkipCustomerRecs;
         }
 

@@ -80,15 +80,17 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             if (recommendations?.Where(x => x.ShowOnTerminal == true).Any() != true) return;
             pauseTimeout();
             bool localSkipCustomerRecs = false;
+            bool editCallbackRan = false;
 
             var shapshot = _screenState.customerScreen.Recommendations ?? Array.Empty<ActiveRecommendation>();
             PluginContext.Operations.TryEditCurrentOrder(tuple =>
             {
+                editCallbackRan = true;
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     try
                     {
-                        foreach (var rec in recommendations)
+                        foreach (var rec in recommendations.Where(x => x.ShowOnTerminal == true))
                         {
                             foreach (var targetProduct in rec.Products)
                             {
@@ -200,6 +202,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 });
             });
 
+            if (!editCallbackRan)
+            {
+                resumeTimeout();
+            }
+
             skipCustomerRecs = localSkipCustomerRecs;
         }
 
@@ -238,7 +245,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
             if (_screenState._logPerformance)
             {
-                PluginContext.Log.Info($"Added {addedItem.Name} triggerId {addedItem.ProductId} recommendation to show: ");
+                PluginContext.Log.Info($"Added {addedItem?.Name} triggerId {addedItem?.ProductId} recommendation to show: ");
                 foreach (var rec in clientRecs)
                 {
                     PluginContext.Log.Info($"{rec.Slogan} {rec.Title} {string.Join(",", rec.Products.Select(p => p.Name))}");
@@ -253,6 +260,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     if (!product.InStopList)
                     {
                         filtered.Add(recommendation);
+                        break;
                     }
                 }
             }
