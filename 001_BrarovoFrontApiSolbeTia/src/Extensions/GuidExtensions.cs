@@ -2,7 +2,7 @@ using System;
 
 namespace Brarovo.Front.Api.SolbeTia.Extensions
 {
-    public static class GuidExtensionscs
+    public static class GuidExtensions
     {
         public static string ToTrimString(this Guid orderId, int showCharsCount = 4)
         {
