@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
         private readonly string organizationId;
         private readonly string terminalId;
         private readonly string crmId;
-        private readonly string restarauntId;
+        private readonly string restaurantId;
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
         private readonly PrechequeQRProvider prechequeQRProvider;
 
@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
             terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
             crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
 
-            restarauntId = RestarauntIdBuilder.Build(organizationId, terminalId, crmId);
+            restaurantId = RestaurantIdBuilder.Build(organizationId, terminalId, crmId);
         }
 
         public BillChequePrinter(PrechequeQRProvider prechequeQRProvider) : this()
@@ -105,8 +105,8 @@ namespace Brarovo.Front.Api.SolbeTia.Cheque
             if (order != null)
                 amount = (order.ResultSum - order.ProcessedPaymentsSum).ToString(CultureInfo.InvariantCulture);
             var queryParams = new Dictionary<string, string>();
-            if (!string.IsNullOrWhiteSpace(restarauntId))
-                queryParams.Add("restarauntId", restarauntId);
+            if (!string.IsNullOrWhiteSpace(restaurantId))
+                queryParams.Add("restarauntId", restaurantId);
             if (!string.IsNullOrWhiteSpace(amount))
                 queryParams.Add("amount", amount);
             queryParams.Add("orderId", id.ToString());

@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.SolbeTia.PrechequeQR
 {
     public static class PrechequeQRLinkBuilder
     {
-        public static string BuildLink(string prechequeUrl, string restarauntId, Guid orderId, IOrder order)
+        public static string BuildLink(string prechequeUrl, string restaurantId, Guid orderId, IOrder order)
         {
             string amount = null;
             if (order != null)
@@ -22,9 +22,9 @@ namespace Brarovo.Front.Api.SolbeTia.PrechequeQR
             }
             var query = new Dictionary<string, string>();
 
-            if (!string.IsNullOrWhiteSpace(restarauntId))
+            if (!string.IsNullOrWhiteSpace(restaurantId))
             {
-                query.Add("restarauntId", restarauntId);
+                query.Add("restarauntId", restaurantId);
             }
 
             if (!string.IsNullOrWhiteSpace(amount))

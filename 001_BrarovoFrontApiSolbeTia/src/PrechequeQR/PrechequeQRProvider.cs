@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.SolbeTia.PrechequeQR
         private readonly string organizationId;
         private readonly string terminalId;
         private readonly string crmId;
-        private readonly string restarauntId;
+        private readonly string restaurantId;
 
         public PrechequeQRProvider(IPaymentServiceAddressProvider serviceAddressProvider)
         {
@@ -42,7 +42,7 @@ namespace Brarovo.Front.Api.SolbeTia.PrechequeQR
             terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
             crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
             // The combined id is used only in the link query.
-            restarauntId = RestarauntIdBuilder.Build(organizationId, terminalId, crmId);
+            restaurantId = RestaurantIdBuilder.Build(organizationId, terminalId, crmId);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.SolbeTia.PrechequeQR
             }
 
             usedMode = PrechequeQrTypes.Link;
-            return PrechequeQRLinkBuilder.BuildLink(link, restarauntId, orderId, order);
+            return PrechequeQRLinkBuilder.BuildLink(link, restaurantId, orderId, order);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
         private readonly string organizationId;
         private readonly string terminalId;
         private readonly string crmId;
-        private readonly string restarauntId;
+        private readonly string restaurantId;
 
         public CommandHandlerFactory(SettingsManager settingsManager, OrdersManager ordersManager, TroubleManager troubleManager,
             OrdersSessionsManager ordersSessionsManager)
@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
             organizationId = PluginContext.Operations.GetHostRestaurant()?.DepartmentId.ToString();
             terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
             crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
-            restarauntId = Helpers.RestarauntIdBuilder.Build(organizationId, terminalId, crmId);
+            restaurantId = Helpers.RestaurantIdBuilder.Build(organizationId, terminalId, crmId);
 
             this.settingsManager = settingsManager;
             this.ordersManager = ordersManager;

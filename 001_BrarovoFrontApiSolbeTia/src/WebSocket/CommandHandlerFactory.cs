@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
         private readonly string organizationId;
         private readonly string terminalId;
         private readonly string crmId;
-        private readonly string restarauntId;
+        private readonly string restaurantId;
         
         public CommandHandlerFactory(SettingsManager settingsManager, OrdersManager ordersManager, TroubleManager troubleManager, OrdersSessionsManager ordersSessionsManager)
         {
@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket
             organizationId = PluginContext.Operations.GetHostRestaurant()?.DepartmentId.ToString();
             terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
             crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
-            restarauntId = RestarauntIdBuilder.Build(organizationId, terminalId, crmId);
+            restaurantId = RestaurantIdBuilder.Build(organizationId, terminalId, crmId);
 
             this.settingsManager = settingsManager;
             this.ordersManager = ordersManager;

@@ -2,7 +2,7 @@ using System;
 
 namespace Brarovo.Front.Api.SolbeTia.Helpers
 {
-    public static class RestarauntIdBuilder
+    public static class RestaurantIdBuilder
     {
         private static int GUID_LENGTH = 36;
 
@@ -16,9 +16,9 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
             return organizationId + terminalId + crmId;
         }
 
-        public static (string organizationId, string terminalId, string crmId) GetRestrauntInfoFromRestrauntId(string restarauntId, string delimitter = "")
+        public static (string organizationId, string terminalId, string crmId) GetRestaurantInfoFromRestaurantId(string restaurantId, string delimiter = "")
         {
-            if (string.IsNullOrEmpty(restarauntId))
+            if (string.IsNullOrEmpty(restaurantId))
             {
                 return (null, null, null);
             }
@@ -27,27 +27,27 @@ namespace Brarovo.Front.Api.SolbeTia.Helpers
             string terminalId = null;
             string crmId = null;
             
-            if (string.IsNullOrEmpty(delimitter))
+            if (string.IsNullOrEmpty(delimiter))
             {
-                if (restarauntId.Length < GUID_LENGTH)
+                if (restaurantId.Length < GUID_LENGTH)
                 {
-                    return (restarauntId, null, null);
+                    return (restaurantId, null, null);
                 }
 
-                organizationId = restarauntId.Substring(0, GUID_LENGTH);
-                if (restarauntId.Length >= 2 * GUID_LENGTH)
+                organizationId = restaurantId.Substring(0, GUID_LENGTH);
+                if (restaurantId.Length >= 2 * GUID_LENGTH)
                 {
-                    terminalId = restarauntId.Substring(GUID_LENGTH, GUID_LENGTH);
+                    terminalId = restaurantId.Substring(GUID_LENGTH, GUID_LENGTH);
                 }
 
-                if (restarauntId.Length > 2 * GUID_LENGTH)
+                if (restaurantId.Length > 2 * GUID_LENGTH)
                 {
-                    crmId = restarauntId.Substring(2 * GUID_LENGTH);
+                    crmId = restaurantId.Substring(2 * GUID_LENGTH);
                 }
             }
             else
             {
-                string[] ids = restarauntId.Split(new string[] { delimitter }, StringSplitOptions.RemoveEmptyEntries);
+                string[] ids = restaurantId.Split(new string[] { delimiter }, StringSplitOptions.RemoveEmptyEntries);
                 if (ids.Length >= 1)
                 {
                     organizationId = ids[0];
