@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text
 {
-    internal class DashboarServiceLogTextSender : DashboardServiceLogSenderBase, ILogTextSender
+    internal class DashboardServiceLogTextSender : DashboardServiceLogSenderBase, ILogTextSender
     {
         public async Task<LogSendResult> SendTextByRequest(string text, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
         {
