@@ -29,16 +29,16 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text
                 return new LogSendResult(success: false, "No data to send");
             }
 
-            string text2 = requestData.url;
-            if (string.IsNullOrEmpty(text2))
+            string url = requestData.url;
+            if (string.IsNullOrEmpty(url))
             {
                 throw new ArgumentException("Url to download log is not defined");
             }
 
-            Uri uploadUri = UriHelper.CombineUri(text2, request.id.ToString());
+            Uri uploadUri = UriHelper.CombineUri(url, request.id.ToString());
             HttpResponseMessage response = await UploadTextToUriAsync(text, uploadUri);
-            string text3 = await response.Content.ReadAsStringAsync();
-            return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, text3);
+            string responseText = await response.Content.ReadAsStringAsync();
+            return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, responseText);
         }
 
         public async Task<LogSendResult> SendTextByRequest(MemoryStream stream, WebSocketRequest request, GetLogTextFromPluginRequestData requestData)
@@ -58,16 +58,16 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Senders.Text
                 return new LogSendResult(success: false, "No data to send");
             }
 
-            string text2 = requestData.url;
-            if (string.IsNullOrEmpty(text2))
+            string url = requestData.url;
+            if (string.IsNullOrEmpty(url))
             {
                 throw new ArgumentException("Url to download log is not defined");
             }
 
-            Uri uploadUri = UriHelper.CombineUri(text2, request.id.ToString());
+            Uri uploadUri = UriHelper.CombineUri(url, request.id.ToString());
             HttpResponseMessage response = await UploadTextToUriAsync(stream, uploadUri);
-            string text3 = await response.Content.ReadAsStringAsync();
-            return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, text3);
+            string responseText = await response.Content.ReadAsStringAsync();
+            return new LogSendResult(response.StatusCode == System.Net.HttpStatusCode.OK, responseText);
         }
 
         private async Task<HttpResponseMessage> UploadTextToUriAsync(string text, Uri uploadUri)
