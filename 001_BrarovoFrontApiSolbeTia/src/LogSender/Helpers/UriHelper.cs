@@ -11,9 +11,9 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Helpers
                 throw new ArgumentNullException(nameof(baseUrl));
             }
 
-            string text = baseUrl.TrimEnd('/');
-            string text2 = realativePath.TrimStart('/');
-            return new Uri(text + "/" + text2);
+            string trimmedBase = baseUrl.TrimEnd('/');
+            string trimmedPath = realativePath.TrimStart('/');
+            return new Uri(trimmedBase + "/" + trimmedPath);
         }
     }
 }
