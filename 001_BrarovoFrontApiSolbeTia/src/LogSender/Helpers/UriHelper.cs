@@ -4,7 +4,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Helpers
 {
     internal static class UriHelper
     {
-        public static Uri CombineUri(string baseUrl, string realativePath)
+        public static Uri CombineUri(string baseUrl, string relativePath)
         {
             if (baseUrl == null)
             {
@@ -12,7 +12,7 @@ namespace Brarovo.Front.Api.SolbeTia.LogSender.Helpers
             }
 
             string trimmedBase = baseUrl.TrimEnd('/');
-            string trimmedPath = realativePath.TrimStart('/');
+            string trimmedPath = relativePath.TrimStart('/');
             return new Uri(trimmedBase + "/" + trimmedPath);
         }
     }

@@ -4,11 +4,11 @@ namespace Brarovo.Front.Api.Plugins.Common.Http
 {
     public static class UrlHelper
     {
-        public static string CombineUrl(string baseUrl, string realativePath)
+        public static string CombineUrl(string baseUrl, string relativePath)
         {
             if (baseUrl == null) throw new ArgumentNullException(nameof(baseUrl));
             var correctBaseUrl = baseUrl.TrimEnd('/');
-            var correctPath = realativePath.TrimStart('/');
+            var correctPath = relativePath.TrimStart('/');
             return correctBaseUrl + "/" + correctPath;
         }
     }
