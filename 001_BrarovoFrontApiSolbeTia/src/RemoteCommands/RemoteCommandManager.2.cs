@@ -47,7 +47,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
             {
                 foreach (var commandResponse in result.Commands.OrderBy(c => c.CreatedUtcDateTime))
                 {
-                    ProcessComand(commandResponse);
+                    ProcessCommand(commandResponse);
                 }
             }
         }
@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
         /// Обработка одной команды
         /// </summary>
         /// <param name="commandResponse">Информация о команде</param>
-        private void ProcessComand(RemoteCommandResponse commandResponse)
+        private void ProcessCommand(RemoteCommandResponse commandResponse)
         {
             _logger.Info($"Command '{commandResponse.CommandId}' with type '{commandResponse.Type}'");
 

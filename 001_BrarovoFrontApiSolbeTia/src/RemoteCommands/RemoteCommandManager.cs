@@ -58,7 +58,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
                 // creation order.
                 foreach (var command in result.Commands.OrderBy(c => c.CreatedUtcDateTime))
                 {
-                    ProcessComand(command);
+                    ProcessCommand(command);
                 }
             }
         }
@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.SolbeTia.RemoteCommands
         /// Выполнить пришедшую от сервера команду
         /// </summary>
         /// <param name="commandResponse">Ответ сервера с командой</param>
-        private void ProcessComand(RemoteCommandResponse commandResponse)
+        private void ProcessCommand(RemoteCommandResponse commandResponse)
         {
             _logger.Info($"Command '{commandResponse.CommandId}' with type '{commandResponse.Type}'");
             try
