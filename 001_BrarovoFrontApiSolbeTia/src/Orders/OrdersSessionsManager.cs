@@ -59,7 +59,7 @@ public class OrdersSessionsManager : IDisposable
             return true;
 
         var terminal = PluginContext.Operations.GetTerminalById(terminalId);
-        var error = PluginContext.Operations.CallExternalOperation<string, string>(21098318,
+        var error = PluginContext.Operations.CallExternalOperation<string, string>(SolbeTia.MODULE_ID,
             SolbeTia.ServiceName, "BeginPayment", null, terminal);
         if (string.IsNullOrEmpty(error))
         {

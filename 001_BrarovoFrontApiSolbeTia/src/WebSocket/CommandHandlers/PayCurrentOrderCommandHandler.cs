@@ -140,7 +140,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                     // the terminal whose Id is the station. The string reply is read as a
                     // PaymentResponse.
                     var response = PluginContext.Operations.CallExternalOperation<string, string>
-                        (21098318, SolbeTia.ServiceName, "Pay",
+                        (SolbeTia.MODULE_ID, SolbeTia.ServiceName, "Pay",
                         JsonConvert.SerializeObject(paymentReq), PluginContext.Operations.GetTerminalById(paymentReq.station.Value));
                     _logger.Info("CallExternalOperation response: " + response, nameof(Handle));
                     var paymentResp = JsonConvert.DeserializeObject<PaymentResponse>(response);
