@@ -17,8 +17,8 @@ using Xunit;
 namespace Brarovo.Tests
 {
     /// <summary>
-    /// 001 (SolbeTia) part 2: the plug-in (SolbeTiaRun, main terminal) connected to the payment service's websocket
-    /// stand-in, which sends it the requests the tests post and answers its replies.
+    /// 001 (SolbeTia), the payment websocket: the plug-in (SolbeTiaRun, main terminal) connected to the payment
+    /// service's websocket stand-in, which sends it the requests the tests post and answers its replies.
     /// </summary>
     public class SolbeTiaPaymentSocketTests
     {

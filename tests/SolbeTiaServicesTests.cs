@@ -24,7 +24,7 @@ using Xunit;
 
 namespace Brarovo.Tests
 {
-    /// <summary>001 (SolbeTia) part 3: the processors, the bill QR, the reports, the ping, remote commands and logs.</summary>
+    /// <summary>001 (SolbeTia), its services: the processors, the bill QR, the reports, the ping, remote commands and logs.</summary>
     public class SolbeTiaServicesTests
     {
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -324,7 +324,7 @@ namespace Brarovo.Tests
             public SolbeTiaWpfFactAttribute()
             {
                 if (Type.GetType("System.Windows.Window, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null)
-                    Skip = "WPF (PresentationFramework) can't be loaded here (README, 001 part 3)";
+                    Skip = "WPF (PresentationFramework) can't be loaded here (README, 001)";
             }
         }
 

@@ -249,7 +249,7 @@ namespace Brarovo.Tests
                 Assert.Equal(order.Id.ToString(), (string)current["orderId"]);
                 Assert.Equal(500m, (decimal)current["unPaid"]);
 
-                // What the LorbebexPayment processor sets while the cashier's payment waits (part 3 runs it).
+                // What the LorbebexPayment processor sets while the cashier's payment waits (SolbeTiaServicesTests runs the processor).
                 LorbebexPaymentProcessor.OrderPayInfo.wait_for_payment = true;
                 Assert.Null(run.Call("BeginPayment", (string)null));
                 Assert.True(LorbebexPaymentProcessor.OrderPayInfo.payment_started);
