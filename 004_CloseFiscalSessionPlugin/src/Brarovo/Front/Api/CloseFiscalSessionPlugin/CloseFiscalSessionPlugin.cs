@@ -19,13 +19,13 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
     {
         public void Dispose()
         {
-            foreach (var s in subsciptions)
+            foreach (var s in subscriptions)
             {
                 s.Dispose();
             }
         }
 
-        public List<IDisposable> subsciptions = new List<IDisposable>();
+        public List<IDisposable> subscriptions = new List<IDisposable>();
 
         private readonly CloudApiClient cloudClient = new CloudApiClient();
 
@@ -40,20 +40,20 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                 }
 
 
-                subsciptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "OpenSession",
                     ((ctx) => OpenSessioButtonClick(ctx))));
-                subsciptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "ResetOrderCounter",
                     ((ctx) => ResetOrderCounter(ctx))));
-                subsciptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
+                subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "CloseSession",
                     ((ctx) => CloseSessioButtonClick(ctx))));
                 
-                subsciptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
+                subscriptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
                     "OpenSession",
                     ((ctx) => OpenSessioButtonClick((ctx, null)))));
-                subsciptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
+                subscriptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
                     "CloseSession",
                     ((ctx) => CloseSessioButtonClick((ctx, null)))));
 
@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                 var cloudContext = new CloudContext();
                 cloudContext.Register(null);
 
-                subsciptions.Add(cloudContext);
+                subscriptions.Add(cloudContext);
 
                 Task.Run((Action) (() =>
                 {
