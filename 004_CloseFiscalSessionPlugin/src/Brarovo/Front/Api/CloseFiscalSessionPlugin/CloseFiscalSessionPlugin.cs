@@ -42,20 +42,20 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
 
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "OpenSession",
-                    ((ctx) => OpenSessioButtonClick(ctx))));
+                    ((ctx) => OpenSessionButtonClick(ctx))));
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "ResetOrderCounter",
                     ((ctx) => ResetOrderCounter(ctx))));
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                     "CloseSession",
-                    ((ctx) => CloseSessioButtonClick(ctx))));
+                    ((ctx) => CloseSessionButtonClick(ctx))));
                 
                 subscriptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
                     "OpenSession",
-                    ((ctx) => OpenSessioButtonClick((ctx, null)))));
+                    ((ctx) => OpenSessionButtonClick((ctx, null)))));
                 subscriptions.Add(PluginContext.Operations.AddButtonToWindowsServiceMenu(
                     "CloseSession",
-                    ((ctx) => CloseSessioButtonClick((ctx, null)))));
+                    ((ctx) => CloseSessionButtonClick((ctx, null)))));
 
 
                 var pos = PluginContext.Operations.GetHostTerminalPointsOfSale();
@@ -124,7 +124,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
             return Settings.Default.last_state;
         }
 
-        private void CloseSessioButtonClick((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
+        private void CloseSessionButtonClick((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
         {
             var user = ctx.ViewManager.ShowChooserPopup(
                 $"Choose user",
@@ -147,7 +147,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
 
 
         }
-        private void OpenSessioButtonClick((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
+        private void OpenSessionButtonClick((IViewManager ViewManager, IReceiptPrinter ReceiptPrinter) ctx)
         {
             var user = ctx.ViewManager.ShowChooserPopup(
                 $"Choose user",
