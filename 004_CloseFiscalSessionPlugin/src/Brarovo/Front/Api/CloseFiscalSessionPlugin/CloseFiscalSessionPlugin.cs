@@ -75,7 +75,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
 
                 subscriptions.Add(cloudContext);
 
-                Task.Run((Action) (() =>
+                Task.Run(() =>
                 {
                     {
                         CloudApiConnectionStatus.Connected.WaitOne();
@@ -94,7 +94,7 @@ namespace Brarovo.Front.Api.CloseFiscalSessionPlugin
                             PluginContext.Log.Error(ex.ToString());
                         }
                     }
-                }));  
+                });  
 
 
             }
