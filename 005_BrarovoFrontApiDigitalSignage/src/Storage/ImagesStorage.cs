@@ -58,7 +58,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
             storage.Save();
         }
 
-        public void RemoveAllata()
+        public void RemoveAllData()
         {
             storage.RemoveAllData();
         }
