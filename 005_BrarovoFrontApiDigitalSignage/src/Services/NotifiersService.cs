@@ -688,12 +688,12 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                     {
                         string key = externalDataToHideOrderSettings.Key;
                     
-                        var extrnalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, key);
+                        var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, key);
 
                         bool changed = false;
                         
-                        PluginContext.Log.Info(extrnalData ?? "extrnalData is empty");
-                        if (!string.IsNullOrWhiteSpace(extrnalData))
+                        PluginContext.Log.Info(externalData ?? "extrnalData is empty");
+                        if (!string.IsNullOrWhiteSpace(externalData))
                         {
                             var terminalLastSaveTime = PluginContext.Operations.TryGetOrderExternalDataByKey(order, TERMINAL_ID_SAVE_KEY);
                             if (string.IsNullOrWhiteSpace(terminalLastSaveTime))

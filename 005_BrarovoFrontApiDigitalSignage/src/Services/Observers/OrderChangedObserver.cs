@@ -191,13 +191,13 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Observers
                         if (hideSettings != null && hideSettings.IsActive)
                         {
                             var key = hideSettings.Key;
-                            var extrnalData = PluginContext.Operations.TryGetOrderExternalDataByKey(changedOrder, key);
+                            var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(changedOrder, key);
 
                             var isHideScreen = false;
 
-                            PluginContext.Log.Info(extrnalData ?? "extrnalData is empty");
+                            PluginContext.Log.Info(externalData ?? "extrnalData is empty");
 
-                            if (!string.IsNullOrWhiteSpace(extrnalData))
+                            if (!string.IsNullOrWhiteSpace(externalData))
                             {
                                 var lastSaveTime =
                                     PluginContext.Operations.TryGetOrderExternalDataByKey(changedOrder,
