@@ -144,11 +144,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
             var timerDueTime = startTime - currentTime;
             PluginContext.Log.Info($"Next archive: {startTime:dd.MM-HH:mm} ({timerDueTime})");
 
-            _archiveTimer = new Timer(OnArchiveTimerALarm, null, timerDueTime, TimeSpan.FromDays(1));
+            _archiveTimer = new Timer(OnArchiveTimerAlarm, null, timerDueTime, TimeSpan.FromDays(1));
 
             // This captures the resolved logs path. If the path is null, every run fails inside
             // the catch of the worker method.
-            void OnArchiveTimerALarm(object state)
+            void OnArchiveTimerAlarm(object state)
             {
                 CreateZipArchive(cashServerLogsPath, false);
             }
