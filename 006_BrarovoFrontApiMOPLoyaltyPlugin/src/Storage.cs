@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
             storage.Save();
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
