@@ -276,7 +276,7 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         {
             try
             {
-                var tmp = transaction_str.ToString();
+                var tmp = transaction_str;
                 int i = 0;
                 do
                 {
