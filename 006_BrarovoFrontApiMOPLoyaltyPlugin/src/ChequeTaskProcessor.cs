@@ -81,20 +81,20 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
 
                 var sales = chequeTask.Sales;
 
-                var abonementsProductsSkuInt = selnoviaData.data
+                var abonementProductIds = selnoviaData.data
                         ?.SelectMany(a => a.products?.Where(x => x.discount_type != null && x.coffee == true) ?? new List<ProductDescription>())
                         ?.Select(a => a.productId)
                         ?.ToList()
                     ?? new List<Guid>();
 
-                if (abonementsProductsSkuInt.Count == 0) return null;
+                if (abonementProductIds.Count == 0) return null;
 
-                PluginContext.Log.Info("Abonements products: " + JsonConvert.SerializeObject(abonementsProductsSkuInt.ToList()));
+                PluginContext.Log.Info("Abonements products: " + JsonConvert.SerializeObject(abonementProductIds.ToList()));
 
-                if (abonementsProductsSkuInt != null &&
-                    abonementsProductsSkuInt.Count > 0)
+                if (abonementProductIds != null &&
+                    abonementProductIds.Count > 0)
                 {
-                    foreach (var product_id in abonementsProductsSkuInt)
+                    foreach (var product_id in abonementProductIds)
                         sales.Remove(sales.FirstOrDefault(a => a.ProductId == product_id));
                 }
 
