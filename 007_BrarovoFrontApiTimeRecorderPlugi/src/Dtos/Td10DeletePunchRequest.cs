@@ -1,4 +1,3 @@
-using Brarovo.Front.Api.TimeRecorderPlugin.Extentions;
 using System.Xml.Serialization;
 
 namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.TimeRecorderPlugin.Cloud;
 using Brarovo.Front.Api.TimeRecorderPlugin.Dtos;
-using Brarovo.Front.Api.TimeRecorderPlugin.Extentions;
 using Brarovo.Front.Api.TimeRecorderPlugin.Properties;
 using System;
 using System.CodeDom;
