@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
                 // Created before the subscription, so the handler always has a collection to add
                 // contexts to. If an earlier line throws, it stays null, which is why Dispose uses
                 // a null check.
-                subscribtions = new CompositeDisposable();
+                subscriptions = new CompositeDisposable();
                 CloudApiConnectionStatus.ConnectedEvent += CloudApiConnectionStatusOnConnectedEvent;
                 PluginContext.Log.Info("Plugin started.");
             }
@@ -73,7 +73,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
         /// <summary>
         /// Runs on every status change: true builds and registers a new context, and false tears
         /// down the one held in _context. Two connects in a row replace _context, and the earlier
-        /// context is removed from subscribtions and disposed first.
+        /// context is removed from subscriptions and disposed first.
         /// </summary>
         private void CloudApiConnectionStatusOnConnectedEvent(bool connected) {
             if (connected) {
@@ -81,11 +81,11 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
                 PluginContext.Log.Info("Restart connection with galveRio...");
                 if (_context != null) {
                     // Remove also disposes the context if it is still held.
-                    subscribtions.Remove(_context);
+                    subscriptions.Remove(_context);
                 }
                 _context = new CloudContext();
                 _context.Register(new CloudService(false));
-                subscribtions.Add(_context);
+                subscriptions.Add(_context);
                 PluginContext.Log.Info("Restarted.");
             }
             else {
@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
                     try {
                         PluginContext.Log.Info("Disposing context...");
                         _context.Dispose();
-                        subscribtions.Remove(_context);
+                        subscriptions.Remove(_context);
                         PluginContext.Log.Info("Context disposed.");
                     }
                     catch {
@@ -115,7 +115,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
             // Disposing the composite disposes every context it still holds, so a context left
             // open at shutdown is released here.
             CloudApiConnectionStatus.ConnectedEvent -= CloudApiConnectionStatusOnConnectedEvent;
-            subscribtions?.Dispose();
+            subscriptions?.Dispose();
         }
 
         #region Свойства
@@ -130,7 +130,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin {
         #region Поля
 
         private CloudContext _context;
-        private CompositeDisposable subscribtions;
+        private CompositeDisposable subscriptions;
 
         #endregion
     }
