@@ -6,7 +6,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
     public class Td10ReadEmployeeResponse : Td10Response
     {
         [XmlElement("Employee")]
-        public Employee1 Employee { get; set; }
+        public EmployeeList Employee { get; set; }
 
         [XmlElement("Amount")]
         public int Amount { get; set; }

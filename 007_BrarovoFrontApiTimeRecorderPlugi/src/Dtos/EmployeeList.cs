@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
 {
     [XmlRoot("Employee")]
-    public class Employee1
+    public class EmployeeList
     {
         [XmlElement("EmployeeIndex")]
         public List<EmployeeIndex> EmployeeIndex { get; set; }
