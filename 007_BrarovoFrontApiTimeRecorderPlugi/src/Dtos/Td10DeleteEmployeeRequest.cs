@@ -6,7 +6,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
     public class Td10DeleteEmployeeRequest : Td10Request
     {
         [XmlElement("Employee")]
-        public Employee2 Employee { get; set; }
+        public EmployeeCard Employee { get; set; }
 
         public Td10DeleteEmployeeRequest()
             : base(EnumTd10Command.DeleteEmployee)
@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
 
         public Td10DeleteEmployeeRequest(int cardId) : this()
         {
-            this.Employee = new Employee2()
+            this.Employee = new EmployeeCard()
             {
                 CardId = cardId.ToString()
             };

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 namespace Brarovo.Front.Api.TimeRecorderPlugin.Dtos
 {
     [XmlRoot("Employee")]
-    public class Employee2
+    public class EmployeeCard
     {
         [XmlElement("CardId")]
         public string CardId { get; set; }
