@@ -34,9 +34,9 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Cloud
         /// <summary>
         /// creating new endpoint for front-proxy and new worker
         /// </summary>
-        public CloudService(bool yes = true)
+        public CloudService(bool startWorker = true)
         {
-            if (!yes) return;
+            if (!startWorker) return;
             PluginContext.Log.Info("Creating endpoint CloudService...");
             worker = new Worker();
             worker.SendStatusEvent += Worker_SendStatusEvent;
