@@ -146,8 +146,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin.Cloud
                     throw new TimeRecorderException("Пустой запрос", "Входящая строка пуста");
 
                 // начинаем инициализацию
-                JObject json = null;
-                json = JObject.Parse(request);
+                JObject json = JObject.Parse(request);
 
                 // получаем RequestId  
                 currentRequestId = json["requestId"]?.ToObject<string>()
