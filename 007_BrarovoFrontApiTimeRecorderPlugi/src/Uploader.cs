@@ -174,13 +174,13 @@ Pos :{3}", sender, args.Name, args.LineNumber, args.LinePosition);
             }
             catch (System.Net.WebException e) {
                 _isConnected = false;
-                errorResponse = new ErrorResponse { ErrorCode = 20000, ErrorMessage = e.Message };
+                errorResponse = new ErrorResponse { ErrorCode = (int)EnumErrorCodes.ConnectionError, ErrorMessage = e.Message };
                 PluginContext.Log.Error($"Uploader.SendDirectRequest (WebException) :: {e.Message}", e);
                 result.Error = errorResponse;
             }
             catch (Exception e) {
                 _isConnected = false;
-                errorResponse = new ErrorResponse { ErrorCode = 10000, ErrorMessage = e.Message };
+                errorResponse = new ErrorResponse { ErrorCode = (int)EnumErrorCodes.NoDataReceived, ErrorMessage = e.Message };
                 PluginContext.Log.Error($"Uploader.SendDirectRequest (Exception) :: {e.Message}", e);
                 result.Error = errorResponse;
             }
