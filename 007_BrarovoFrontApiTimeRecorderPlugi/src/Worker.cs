@@ -204,7 +204,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin
 
                     if (errorResponse != null)
                     {
-                        PluginHelpers.GetErrorResult(9000, errorResponse, requestId);
+                        PluginHelpers.GetErrorResult((int)EnumErrorCodes.InvalidRequestData, errorResponse, requestId);
                     }
 
                     var tdAddPunchRequest = new Td10AddPunchRequest(punch.CardNo, punch.State, punch.In, punch.Out, punch.UniqueId);
@@ -255,7 +255,7 @@ namespace Brarovo.Front.Api.TimeRecorderPlugin
                     PluginContext.Log.Info("2");
                     if (errorResponse != null)
                     {
-                        PluginHelpers.GetErrorResult(9000, errorResponse, requestId);
+                        PluginHelpers.GetErrorResult((int)EnumErrorCodes.InvalidRequestData, errorResponse, requestId);
                     }
                     PluginContext.Log.Info("3");
                     var (td10Response, td10ErrorResponse) = uploader.SendDirectRequest<Td10SetEmployeeRequest, Td10Response>(
