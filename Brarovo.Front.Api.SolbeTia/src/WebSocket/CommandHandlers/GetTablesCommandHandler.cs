@@ -65,7 +65,8 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
 
                 // If no section's Id text equals sectionId, the request is refused as INVALID_INPUT.
                 var sections = PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminalGroup);
-                if (sections.FirstOrDefault(x => x.Id.ToString() == sectionId) == null)
+                var section = sections.FirstOrDefault(x => x.Id.ToString() == sectionId);
+                if (section == null)
                 {
                     return new CommandHandleResult
                     {
@@ -79,7 +80,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                 // enumerated after Handle returns, not inside this try.
                 result.data = new
                 {
-                    tables = sections.FirstOrDefault(x => x.Id.ToString() == sectionId).Tables
+                    tables = section.Tables
                         .OrderBy(t => t.Number)
                         .Where(x => (!onlyFree || ordersManager.GetAllOrdersForTable(x.Id).Where(o => o.Status != Data.Orders.OrderStatus.Closed).Count() == 0))
                         .Select(y => new
