@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Brarovo.Front.Api.RemotingHelpers;
@@ -18,7 +20,7 @@ namespace Brarovo.Front.Api.galveRio.Client
             {
                 var binaryFormatter = new BinaryFormatter(surrogateSelector, new StreamingContext(StreamingContextStates.CrossProcess))
                 {
-                    Binder = binder
+                    Binder = binder ?? new RequestBinder(typeof(TRequest))
                 };
 
                 TRequest data = default;
@@ -42,6 +44,39 @@ namespace Brarovo.Front.Api.galveRio.Client
 
             var svcRegister = operationSvc.RegisterExternalOperation(serviceName, operationName, callbackWrapper);
             return new DisposableSubscription(svcRegister, callbackWrapper);
+        }
+
+        /// <summary>
+        /// Привязка по умолчанию: пропускает только типы, из которых состоит запрос.
+        /// </summary>
+        private sealed class RequestBinder : SerializationBinder
+        {
+            private readonly HashSet<Type> types = new HashSet<Type>();
+
+            public RequestBinder(Type requestType) => Add(requestType);
+
+            private void Add(Type type)
+            {
+                if (type == null || !types.Add(type))
+                    return;
+
+                Add(type.BaseType);
+                Add(type.GetElementType());
+                foreach (var argument in type.GetGenericArguments())
+                    Add(argument);
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    Add(field.FieldType);
+            }
+
+            /// <inheritdoc />
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (var type in types)
+                    if (type.FullName == typeName && type.Assembly.GetName().Name == new AssemblyName(assemblyName).Name)
+                        return type;
+
+                throw new SerializationException($"Type {typeName} is not part of the request");
+            }
         }
 
         /// <summary>
