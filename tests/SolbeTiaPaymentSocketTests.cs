@@ -148,6 +148,7 @@ namespace Brarovo.Tests
                 var tables = Request(run, "getTables", new { sectionId = run.Restaurant.Sections[0].Id, includeOrdersSummary = true })["data"]["tables"];
                 Assert.Equal(new[] { 1, 2 }, tables.Select(x => (int)x["number"]));
                 Assert.Equal(open.Id.ToString(), (string)tables[0]["ordersSummary"].Single()["orderId"]);
+                Assert.Equal(new[] { false, false }, tables.Select(x => (bool)x["isFree"]));
                 var hall = Request(run, "getHallPlan", new { includeTables = true })["data"]["sections"].Single();
                 Assert.Equal(new[] { false, false }, hall["tables"].Select(x => (bool)x["isFree"]));
 

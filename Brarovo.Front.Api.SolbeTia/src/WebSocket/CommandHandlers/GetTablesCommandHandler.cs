@@ -89,7 +89,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
                             name = y.Name,
                             tableId = y.Id,
                             seats = y.SeatingCapacity,
-                            isFree = ordersManager.GetAllOrdersForTable(y.Id).Where(o => o.Status != Data.Orders.OrderStatus.Closed).Count(),
+                            isFree = ordersManager.GetAllOrdersForTable(y.Id).Where(o => o.Status != Data.Orders.OrderStatus.Closed).Count() == 0,
                             ordersSummary = includeOrdersSummary ? ordersManager.GetAllOrdersForTable(y.Id)
                                 .Where(o => o.Status != Data.Orders.OrderStatus.Closed).Select(x => OrderConverter.ConvertToOrder(x)) : null,
                         })
