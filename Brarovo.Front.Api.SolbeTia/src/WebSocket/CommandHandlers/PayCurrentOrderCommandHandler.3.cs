@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
             var paymentOperationService = paymentOrder.PaymentOperationsService;
 
             TryExecuteOperationWithIOperationServiceFallback(request.orderId, paymentOperationService, 
-                (operations) => operations.CloseCurrentOrder(OrderCloseReason.Withdrawn));
+                (operations) => operations.CloseCurrentOrder(OrderCloseReason.Paid));
 
             return new CommandHandleResult
             {
