@@ -37,6 +37,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
             }
 
             var errorResult = new CommandHandleResult();
+            errorResult.success = true;
             var action = new Action(() => PayWebSocketOrder(new IdentBillOpenRequest()
             {
                 orderIdentityNumber = request.pluginRequest.orderIdentityNumber,
@@ -48,10 +49,7 @@ namespace Brarovo.Front.Api.SolbeTia.WebSocket.CommandHandlers
             ordersSessionsManager.AddSession(
                 OrderPayingSession.CreateComplete(request.orderId, action));
 
-            return new CommandHandleResult
-            {
-                success = true
-            };
+            return errorResult;
         }
 
         private void PayWebSocketOrder(IdentBillOpenRequest request, CommandHandleResult errorResult, 
