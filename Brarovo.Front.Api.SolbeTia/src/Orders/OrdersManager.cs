@@ -76,7 +76,7 @@ namespace Brarovo.Front.Api.SolbeTia.Orders
                         _logger.Info($"Handle delete of order: {orderAction.OrderId}", nameof(HandleOrderActionsProcess));
                         
                         foreach (var a in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
-                            a.Value.Remove(orderAction.OrderId);
+                            lock (a.Value) a.Value.Remove(orderAction.OrderId);
                     }
                     else if (!tableOrders.Any(a => a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))
                     {
@@ -98,13 +98,13 @@ namespace Brarovo.Front.Api.SolbeTia.Orders
                             {
                                 _logger.InfoOrder($"Delete order from table {old.Key}", order, nameof(HandleOrderActionsProcess));
 
-                                tableOrders[old.Key].Remove(order.Id);
+                                lock (old.Value) old.Value.Remove(order.Id);
                             } 
                         }
 
                         if (tableOrders.TryGetValue(order.Tables[0].Id, out var value))
                         {
-                            value.Add(order.Id);
+                            lock (value) value.Add(order.Id);
                         }
                         else
                         {
@@ -147,6 +147,7 @@ namespace Brarovo.Front.Api.SolbeTia.Orders
         {
             if (tableOrders.TryGetValue(tableId, out var orderIds))
             {
+                lock (orderIds) orderIds = orderIds.ToList();
                 _logger.Info($"Orders ids on table {tableId}: {string.Join(",", orderIds)}", nameof(GetAllOrdersForTable));
                 
                 var orders = orderIds.Distinct().Select(orderId => PluginContext.Operations.TryGetOrderById(orderId)).Where(o => o != null).ToList();
