@@ -209,11 +209,9 @@ namespace Brarovo.Front.Api.DigitalSignage.Services.Observers
                                     try
                                     {
                                         changedOrder = PluginContext.Operations.GetOrderById(changedOrder.Id);
-                                        var kitchenOrder = PluginContext.Operations.TryGetKitchenOrderByOrder(changedOrder);
-                                        if (kitchenOrder != null)
-                                            PluginContext.Operations.AddOrUpdateKitchenOrderExternalData(kitchenOrder,
-                                                "TerminalLastSaveTime",
-                                                new ExternalDataItem(hostTerminalId.ToString(), false));
+                                        PluginContext.Operations.AddOrderExternalData("TerminalLastSaveTime",
+                                            hostTerminalId.ToString(), false, changedOrder,
+                                            PluginContext.Operations.AuthenticateByPin("<PIN>"));
                                     }
                                     catch (EntityModifiedException e)
                                     {
