@@ -1211,7 +1211,9 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                             foreach (var recommendedProduct in recommendation.Products)
                             {
                                 
-                                var product = PluginContext.Operations.GetProductById(recommendedProduct.Id);
+                                var product = PluginContext.Operations.TryGetProductById(recommendedProduct.Id);
+                                if (product == null)
+                                    continue;
                                 var triggerProduct = PluginContext.Operations.GetProductById(recommendation.TriggerIds.FirstOrDefault());
                                 PluginContext.Log.Info($"Recommendation '{recommendation.Title}' details: trigger product '{triggerProduct?.Name}', recommended product '{product?.Name}'");
                                 var fileUrl = GetRecommendationPopupImage(recommendation.FileUrl);
@@ -1391,7 +1393,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         {
             foreach (var recommendedProductId in recommendedProductIds)
             {
-                var p = PluginContext.Operations.GetProductById(recommendedProductId);
+                var p = PluginContext.Operations.TryGetProductById(recommendedProductId);
                 // это номер в BRARATRO, но нам хтотся отправлять название файла с конфиг-сервака (равен Id и Code)
                 var ft = _imagesStorage.GetData(p?.Number);
                 if (!string.IsNullOrWhiteSpace(ft))

@@ -1556,14 +1556,13 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         }
 
         /// <summary>
-        /// Throws on null ids. Uses GetProductById, unlike the product list, which uses
-        /// TryGetProductById.
+        /// Throws on null ids. A product that is not found is passed over.
         /// </summary>
         private string GetFileId(Guid[] recommendedProductIds)
         {
             foreach (var id in recommendedProductIds)
             {
-                var recommendedProduct = PluginContext.Operations.GetProductById(id);
+                var recommendedProduct = PluginContext.Operations.TryGetProductById(id);
                 var image = _imagesStorage.GetData(recommendedProduct?.Number);
 
                 if (!string.IsNullOrWhiteSpace(image))

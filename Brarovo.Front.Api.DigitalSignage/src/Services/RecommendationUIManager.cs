@@ -94,7 +94,9 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                         {
                             foreach (var targetProduct in rec.Products)
                             {
-                                var productToRecommend = PluginContext.Operations.GetProductById(targetProduct.Id);
+                                var productToRecommend = PluginContext.Operations.TryGetProductById(targetProduct.Id);
+                                if (productToRecommend == null)
+                                    continue;
                                 var triggerProduct = PluginContext.Operations.GetProductById(rec.TriggerIds.FirstOrDefault());
                                 PluginContext.Log.Info($"Recommendation '{rec.Title}' details: trigger product '{triggerProduct?.Name}', recommended product '{productToRecommend?.Name}'");
                                 var img = this.GetRecommendationPopupImage(rec.FileUrl);
