@@ -44,6 +44,10 @@ namespace Brarovo.Front.Api.MOPLoyaltyPlugin
         internal static void SendTransaction(TransactionRequest request)
         {
             var response = Send(request, "POST", Properties.Settings.Default.transactions_url + "transactions/", out var error);
+            if (!string.IsNullOrEmpty(error))
+            {
+                throw new InvalidOperationException(error);
+            }
         }
 
         private static string Get(string url, out string error)
